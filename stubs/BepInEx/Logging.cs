@@ -1,0 +1,27 @@
+// Stand-in for BepInEx logging (BepInEx.Logging): log sources writing "[Level:Source] message" lines. Not the real product.
+using System;
+namespace BepInEx.Logging
+{
+    [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public string SourceName { get; }
+        public void Log(LogLevel level, object data)
+        {
+            string line = $"[{level,-7}:{SourceName,10}] {data}";
+            StandIn.LogLines.Add(line);
+            if (StandIn.EchoToConsole) Console.WriteLine(line);
+        }
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+    public static class Logger
+    {
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    }
+}

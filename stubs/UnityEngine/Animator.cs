@@ -1,0 +1,215 @@
+// Stand-in for the Unity engine (UnityEngine): the Animator, the plain controller it plays (layers, states, clips, parameters) and humanoid bones. Not the real product.
+using System.Collections.Generic;
+using System.Linq;
+namespace UnityEngine
+{
+    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public sealed class AnimationClip : Object
+    {
+        public AnimationClip(string name, float length, bool loop = false) { this.name = name; this.length = length; isLooping = loop; }
+        public float length { get; }
+        public bool isLooping { get; }
+    }
+
+    public sealed class AnimatorControllerParameter
+    {
+        public string name; public AnimatorControllerParameterType type;
+        public float defaultFloat; public int defaultInt; public bool defaultBool;
+        public int nameHash => Animator.StringToHash(name);
+    }
+    public sealed class AnimatorState
+    {
+        public string name; public AnimationClip motion; public float speed = 1f;
+        public string speedParameter; // a float parameter multiplying the speed, when set
+        public int nameHash => Animator.StringToHash(name);
+    }
+    public sealed class AnimatorControllerLayer
+    {
+        public string name; public float defaultWeight = 1f;
+        public readonly List<AnimatorState> states = new List<AnimatorState>(); // the first is the default state
+        public AnimatorState AddState(string name, AnimationClip motion = null, float speed = 1f, string speedParameter = null)
+        {
+            var s = new AnimatorState { name = name, motion = motion, speed = speed, speedParameter = speedParameter };
+            states.Add(s); return s;
+        }
+    }
+    // The controller a model carries: layers of states and the parameters, built in code.
+    public class RuntimeAnimatorController : Object
+    {
+        public readonly List<AnimatorControllerLayer> layers = new List<AnimatorControllerLayer>();
+        public readonly List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
+        public AnimationClip[] animationClips => layers.SelectMany(l => l.states).Select(s => s.motion).Where(c => c).Distinct().ToArray();
+        public AnimatorControllerLayer AddLayer(string name, float defaultWeight = 1f) { var l = new AnimatorControllerLayer { name = name, defaultWeight = defaultWeight }; layers.Add(l); return l; }
+        public void AddParameter(string name, AnimatorControllerParameterType type, float defaultValue = 0f) =>
+            parameters.Add(new AnimatorControllerParameter { name = name, type = type, defaultFloat = defaultValue, defaultInt = (int)defaultValue, defaultBool = defaultValue != 0f });
+    }
+
+    // A humanoid avatar maps bones to transform names; a bone left out is looked up by its own name (e.g. "LeftHand").
+    public sealed class Avatar : Object
+    {
+        public Avatar(bool isHuman) { this.isHuman = isHuman; }
+        public bool isHuman { get; }
+        public readonly Dictionary<HumanBodyBones, string> humanBones = new Dictionary<HumanBodyBones, string>();
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal int shortHash, fullHash; internal float norm, len; internal bool looping;
+        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == shortHash || h == fullHash; }
+        public float normalizedTime => norm;
+        public float length => len;
+        public bool loop => looping;
+    }
+    public struct AnimatorClipInfo
+    {
+        internal AnimatorClipInfo(AnimationClip c, float w) { clip = c; weight = w; }
+        public AnimationClip clip { get; }
+        public float weight { get; }
+    }
+
+    // Plays the controller's states per layer. Time runs from the engine's frame clock: before any read or change the
+    // animator catches up by the frames that passed (× speed × state speed), so it stands still while inactive or disabled.
+    public class Animator : Behaviour
+    {
+        sealed class Layer { public AnimatorState state, next; public float time, nextTime, fade, fadeLength, weight; }
+        sealed class Run
+        {
+            public Animator owner; public Layer[] layers; public double clock; public bool wasActive;
+            public readonly Dictionary<int, float> values = new Dictionary<int, float>();
+            public readonly Dictionary<HumanBodyBones, Transform> bones = new Dictionary<HumanBodyBones, Transform>();
+        }
+        Run run; RuntimeAnimatorController controller; Avatar av; float spd = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController { get => controller; set { controller = value; Rebind(); } }
+        public Avatar avatar { get => av; set { av = value; run?.bones.Clear(); } }
+        public bool isHuman => av && av.isHuman;
+        public bool applyRootMotion { get; set; }
+        public float speed { get => spd; set { Catch(); spd = value; } }
+        public AnimatorControllerParameter[] parameters => controller ? controller.parameters.ToArray() : new AnimatorControllerParameter[0];
+
+        public static int StringToHash(string name)
+        {
+            unchecked { uint h = 2166136261; foreach (char c in name ?? "") { h ^= c; h *= 16777619; } return (int)h; }
+        }
+        // Back to the default state of every layer, layer weights and parameter defaults (as on enabling).
+        public void Rebind()
+        {
+            run = new Run { owner = this, clock = Engine.time, wasActive = go && isActiveAndEnabled };
+            var ls = controller ? controller.layers : new List<AnimatorControllerLayer>();
+            run.layers = ls.Select((l, i) => new Layer { state = l.states.FirstOrDefault(), weight = i == 0 ? 1f : l.defaultWeight }).ToArray();
+            if (controller) foreach (var p in controller.parameters)
+                run.values[p.nameHash] = p.type == AnimatorControllerParameterType.Float ? p.defaultFloat : p.type == AnimatorControllerParameterType.Int ? p.defaultInt : p.defaultBool ? 1f : 0f;
+        }
+        Run R { get { Catch(); return run; } }
+        void Catch()
+        {
+            if (run == null || run.owner != this) Rebind();
+            double now = Engine.time; float dt = (float)(now - run.clock); run.clock = now;
+            bool active = isActiveAndEnabled;
+            if (active && !run.wasActive) { Rebind(); return; }
+            run.wasActive = active;
+            if (!active || dt <= 0f) return;
+            foreach (var l in run.layers) Advance(l, dt * spd);
+        }
+        void Advance(Layer l, float dt)
+        {
+            if (l.state == null) return;
+            l.time += dt * StateSpeed(l.state);
+            if (l.next == null) return;
+            l.nextTime += dt * StateSpeed(l.next); l.fade += dt;
+            if (l.fade >= l.fadeLength) { l.state = l.next; l.time = l.nextTime; l.next = null; }
+        }
+        float StateSpeed(AnimatorState s) => s.speed * (string.IsNullOrEmpty(s.speedParameter) ? 1f : Value(StringToHash(s.speedParameter)));
+        static float Length(AnimatorState s) => s.motion && s.motion.length > 0f ? s.motion.length : 1f;
+
+        public int GetLayerIndex(string layerName) => controller ? controller.layers.FindIndex(l => l.name == layerName) : -1;
+        Layer Lay(int i) { var r = R; return i >= 0 && i < r.layers.Length ? r.layers[i] : null; }
+        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : Lay(layerIndex)?.weight ?? 0f;
+        public void SetLayerWeight(int layerIndex, float weight) { var l = Lay(layerIndex); if (l != null && layerIndex > 0) l.weight = Mathf.Clamp01(weight); }
+
+        float Value(int hash) => run.values.TryGetValue(hash, out float v) ? v : 0f;
+        void Set(string name, float v) { var r = R; int h = StringToHash(name); if (r.values.ContainsKey(h)) r.values[h] = v; }
+        public void SetFloat(string name, float value) => Set(name, value);
+        public float GetFloat(string name) { R.values.TryGetValue(StringToHash(name), out float v); return v; }
+        public void SetBool(string name, bool value) => Set(name, value ? 1f : 0f);
+        public bool GetBool(string name) => GetFloat(name) != 0f;
+        public void SetInteger(string name, int value) => Set(name, value);
+        public void SetTrigger(string name) => Set(name, 1f);
+
+        // Finds a state by short name hash or "Layer.State" hash on the layer, or on the first layer that has it (layer -1).
+        AnimatorState Find(int hash, ref int layer)
+        {
+            if (!controller) return null;
+            int from = layer < 0 ? 0 : layer, to = layer < 0 ? controller.layers.Count - 1 : Mathf.Min(layer, controller.layers.Count - 1);
+            for (int i = from; i <= to; i++)
+                foreach (var s in controller.layers[i].states)
+                    if (s.nameHash == hash || StringToHash(controller.layers[i].name + "." + s.name) == hash) { layer = i; return s; }
+            return null;
+        }
+        public bool HasState(int layerIndex, int stateID) { int l = layerIndex; return layerIndex >= 0 && Find(stateID, ref l) != null; }
+        Layer Target(int hash, ref int layer, out AnimatorState state)
+        {
+            state = Find(hash, ref layer);
+            if (state == null) { Debug.LogWarning($"Animator.GotoState: State could not be found ({name})"); return null; }
+            return Lay(layer);
+        }
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
+        // Without a time the state starts over unless it is already the one playing.
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+            var l = Target(stateNameHash, ref layer, out var s); if (l == null) return;
+            if (float.IsNegativeInfinity(normalizedTime)) { if (l.state == s && l.next == null) return; normalizedTime = 0f; }
+            l.state = s; l.time = normalizedTime * Length(s); l.next = null;
+        }
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
+            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        {
+            var l = Target(stateHashName, ref layer, out var s); if (l == null) return;
+            Fade(l, s, fixedTransitionDuration, fixedTimeOffset);
+        }
+        // Durations and offsets here are fractions of the current and the target state's length.
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
+        {
+            var l = Target(StringToHash(stateName), ref layer, out var s); if (l == null) return;
+            float offset = float.IsInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset;
+            Fade(l, s, normalizedTransitionDuration * (l.state != null ? Length(l.state) : 0f), offset * Length(s));
+        }
+        static void Fade(Layer l, AnimatorState s, float seconds, float offset)
+        {
+            if (l.next == s) return;
+            if (seconds <= 0f || l.state == null) { l.state = s; l.time = offset; l.next = null; return; }
+            l.next = s; l.nextTime = offset; l.fade = 0f; l.fadeLength = seconds;
+        }
+        public bool IsInTransition(int layerIndex) => Lay(layerIndex)?.next != null;
+        AnimatorStateInfo Info(int layer, AnimatorState s, float time)
+        {
+            if (s == null) return default;
+            return new AnimatorStateInfo { shortHash = s.nameHash, fullHash = StringToHash(controller.layers[layer].name + "." + s.name), len = Length(s), norm = time / Length(s), looping = s.motion && s.motion.isLooping };
+        }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l == null ? default : Info(layerIndex, l.state, l.time); }
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l?.next == null ? default : Info(layerIndex, l.next, l.nextTime); }
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
+        {
+            var l = Lay(layerIndex);
+            if (l?.state == null || !l.state.motion) return new AnimatorClipInfo[0];
+            return new[] { new AnimatorClipInfo(l.state.motion, l.next != null ? 1f - l.fade / l.fadeLength : 1f) };
+        }
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (!isHuman) return null;
+            var r = R;
+            if (r.bones.TryGetValue(humanBoneId, out var t) && t && t.IsChildOf(transform)) return t;
+            string wanted = av.humanBones.TryGetValue(humanBoneId, out var mapped) ? mapped : humanBoneId.ToString();
+            return r.bones[humanBoneId] = Search(transform, wanted);
+        }
+        static Transform Search(Transform t, string name)
+        {
+            if (t.name == name) return t;
+            foreach (Transform c in t) { var f = Search(c, name); if (f) return f; }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using R2API;
+using RoR2;
+using Xunit;
+
+namespace CalvoTix.Tests
+{
+    public class PluginTests
+    {
+        [Fact]
+        public void LoaderLoadsThePluginWithItsSettingsBuffsAndStates()
+        {
+            Host.Start();
+            Assert.True(Chainloader.PluginInfos.ContainsKey(CalvoTixPlugin.PluginGUID));
+
+            var settings = typeof(CalvoTixPlugin).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType))
+                .Select(f => (ConfigEntryBase)f.GetValue(null)).ToList();
+            Assert.Equal(27, settings.Count);
+            Assert.All(settings, s => Assert.Equal(s.DefaultValue, s.BoxedValue));
+            string file = File.ReadAllText(Path.Combine(Host.ConfigFolder, CalvoTixPlugin.PluginGUID + ".cfg"));
+            Assert.All(settings, s => Assert.Contains(s.Definition.Key + " = ", file));
+
+            foreach (BuffDef buff in new[] { FighterContent.SkillArmorBuff, FighterContent.SkillSlowBuff, FighterContent.MasteryProgressBuff })
+                Assert.Same(buff, BuffCatalog.GetBuffDef(buff.buffIndex));
+            Assert.Equal(new[] { "FighterSkillArmor", "FighterSkillSlow", "FighterMasteryProgress" },
+                new[] { FighterContent.SkillArmorBuff.name, FighterContent.SkillSlowBuff.name, FighterContent.MasteryProgressBuff.name });
+            foreach (var state in new[] { typeof(FighterMainState), typeof(FlightState), typeof(TransformState), typeof(PowerDownState), typeof(FighterDeathState) })
+            {
+                ContentAddition.AddEntityState(state, out bool added);
+                Assert.False(added); // already registered by the plug-in
+            }
+        }
+    }
+}
