@@ -1,12 +1,48 @@
+// The start: the host's part (load the plug-ins, the title scene, character select, a run, the keys of a
+// short play-through) done through the stand-ins' StandIn classes, printing what happens.
 using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using CalvoTix;
+using RoR2;
+using UnityEngine;
 
 namespace CalvoTixExample
 {
-    static class Program
+    public static class Program
     {
         static void Main()
         {
-            Console.WriteLine("CalvoTix example");
+            BepInEx.StandIn.ConfigFolder = Path.Combine(Path.GetTempPath(), "calvotix-example", "config");
+            LoadPlugins();
+            Tenka tenka = TenkaPlugin.Fighter;
+            Say("Plug-ins loaded: " + string.Join(", ", Chainloader.PluginInfos.Keys));
+            Say($"Registered {Language.GetString(tenka.SurvivorDef.displayNameToken)}: {Language.GetString(tenka.SurvivorDef.descriptionToken)}");
+            foreach (FormDef form in tenka.Forms)
+                Say($"  form {form.displayName}: buff {(form.buffDef ? form.buffDef.name : "none")}, mastery needed {form.MasteryNeeded}");
+            foreach (FighterSkillDef skill in tenka.Skills)
+                Say($"  skill {Language.GetString(skill.skillNameToken)}: {skill.energyCost} Ki");
+            var page = RiskOfOptions.StandIn.Page(TenkaPlugin.GUID);
+            Say($"Settings page \"{page.Description}\": " + string.Join(", ", page.Options.Select(o => o.Name)));
+
+            CharacterBody body = RoR2.StandIn.StartRun(tenka.SurvivorDef);
+            UnityEngine.StandIn.StepSeconds(1f);
+            Report(body);
         }
+
+        // BepInEx loads CalvoTix, what it depends on, Risk of Options and the character mod.
+        public static void LoadPlugins() =>
+            BepInEx.StandIn.LoadPlugins(typeof(CalvoTixPlugin).Assembly, typeof(R2API.PrefabAPI).Assembly,
+                typeof(RiskOfOptions.ModSettingsManager).Assembly, typeof(TenkaPlugin).Assembly);
+
+        static void Report(CharacterBody body)
+        {
+            var energy = body.GetComponent<EnergyController>();
+            var forms = body.GetComponent<FormController>();
+            Say($"  {forms.CurrentForm.displayName}, Ki {energy.Current:0.0} / {energy.Max:0.0}");
+        }
+
+        static void Say(string line) => Console.WriteLine(line);
     }
 }

@@ -40,7 +40,7 @@ namespace RoR2
             byPath["Prefabs/Projectiles/MageLightningBombProjectile"] = LightningBomb();
             byPath["Prefabs/HuntressTrackingIndicator"] = UnityEngine.StandIn.NewPrefab("HuntressTrackingIndicator");
             var dust = UnityEngine.StandIn.NewPrefab("GenericFootstepDust");
-            var ps = dust.AddComponent<ParticleSystem>(); var main = ps.main; main.duration = 0.5f; main.loop = false;
+            var main = dust.AddComponent<ParticleSystem>().main; main.loop = false;
             byPath["Prefabs/GenericFootstepDust"] = dust;
         }
         static GameObject Child(string name, Transform parent, Vector3 localPosition)

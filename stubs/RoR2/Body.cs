@@ -7,7 +7,6 @@ using EntityStates;
 using KinematicCharacterController;
 using RoR2.Skills;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace RoR2
 {
@@ -39,7 +38,6 @@ namespace RoR2
             return def.buffIndex;
         }
         public static BuffDef GetBuffDef(BuffIndex i) => i >= 0 && (int)i < defs.Count ? defs[(int)i] : null;
-        public static BuffIndex FindBuffIndex(string name) { var d = defs.FirstOrDefault(x => x.name == name); return d ? d.buffIndex : BuffIndex.None; }
     }
     public static class RoR2Content
     {
@@ -88,7 +86,6 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public ModelLocator modelLocator { get; private set; }
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        public bool isPlayerControlled => master && master.GetComponent<PlayerCharacterMasterController>();
         // One process: the local player hosts, so every body is simulated here.
         public bool hasEffectiveAuthority => true;
         public Vector3 corePosition => transform.position;
@@ -128,7 +125,6 @@ namespace RoR2
         int Slot(BuffIndex i) { if ((int)i >= buffs.Length) Array.Resize(ref buffs, BuffCatalog.buffCount); return (int)i; }
         public int GetBuffCount(BuffIndex i) => i >= 0 && (int)i < buffs.Length ? buffs[(int)i] : 0;
         public int GetBuffCount(BuffDef def) => def ? GetBuffCount(def.buffIndex) : 0;
-        public bool HasBuff(BuffIndex i) => GetBuffCount(i) > 0;
         public bool HasBuff(BuffDef def) => GetBuffCount(def) > 0;
         public void SetBuffCount(BuffIndex i, int count)
         {
@@ -139,7 +135,6 @@ namespace RoR2
             buffs[(int)i] = count; statsDirty = true;
         }
         public void AddBuff(BuffIndex i) => SetBuffCount(i, GetBuffCount(i) + 1);
-        public void RemoveBuff(BuffIndex i) => SetBuffCount(i, GetBuffCount(i) - 1);
         // A stacking buff gains a stack per call, each with its own timer; a non-stacking one has its timer refreshed.
         public void AddTimedBuff(BuffDef def, float duration)
         {
@@ -233,7 +228,6 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
@@ -344,7 +338,6 @@ namespace RoR2
     {
         [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
         [SerializeField] NameTransformPair[] transformPairs;
-        public Transform FindChild(string childName) => transformPairs?.FirstOrDefault(p => p.name == childName).transform;
     }
     public struct BlendableVector3
     {
@@ -401,7 +394,6 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         public float health, barrier;
-        public bool godMode;
         public CharacterBody body { get; private set; }
         public float fullHealth => body ? body.maxHealth : health;
         public float fullCombinedHealth => fullHealth;
@@ -418,10 +410,9 @@ namespace RoR2
             barrier = Mathf.Max(0f, barrier - fullBarrier / 30f * dt);
         }
         public void AddBarrier(float value) { if (alive) barrier = Mathf.Min(barrier + value, fullBarrier); }
-        public float Heal(float amount) { if (!alive || amount <= 0f) return 0f; float old = health; health = Mathf.Min(fullHealth, health + amount); return health - old; }
         public void TakeDamage(DamageInfo damageInfo)
         {
-            if (!alive || godMode || (body && body.HasBuff(RoR2Content.Buffs.HiddenInvincibility))) { damageInfo.rejected = true; return; }
+            if (!alive || (body && body.HasBuff(RoR2Content.Buffs.HiddenInvincibility))) { damageInfo.rejected = true; return; }
             float before = combinedHealth, amount = damageInfo.damage;
             if (damageInfo.crit) amount *= 2f;
             float armor = body ? body.armor : 0f;
@@ -435,12 +426,8 @@ namespace RoR2
                 EntityStateMachine.FindByCustomName(gameObject, "Body")?.SetInterruptState(new StunState { stunDuration = 1f }, InterruptPriority.Stun);
             var report = new DamageReport(damageInfo, this, Mathf.Min(before, amount));
             GlobalEventManager.ServerDamageDealt(report);
-            if (!alive)
-            {
-                var death = GetComponent<CharacterDeathBehavior>();
-                if (death) death.OnDeath();
-                GlobalEventManager.ServerCharacterDeath(report);
-            }
+            var death = alive ? null : GetComponent<CharacterDeathBehavior>();
+            if (death) death.OnDeath();
         }
     }
 
@@ -458,23 +445,20 @@ namespace RoR2
     }
     public class DamageReport
     {
-        public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly GameObject attacker;
         public readonly float damageDealt;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
-            this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt;
-            victimBody = victim ? victim.body : null; attacker = damageInfo.attacker;
-            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            this.victim = victim; this.damageDealt = damageDealt;
+            victimBody = victim ? victim.body : null;
+            attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }
     }
     public static class GlobalEventManager
     {
-        public static event Action<DamageReport> onServerDamageDealt, onCharacterDeathGlobal;
+        public static event Action<DamageReport> onServerDamageDealt;
         internal static void ServerDamageDealt(DamageReport r) => onServerDamageDealt?.Invoke(r);
-        internal static void ServerCharacterDeath(DamageReport r) => onCharacterDeathGlobal?.Invoke(r);
     }
 
     public class HurtBoxGroup : MonoBehaviour { public HurtBox[] hurtBoxes = new HurtBox[0]; public HurtBox mainHurtBox; public int bullseyeCount; }
@@ -540,8 +524,8 @@ namespace RoR2
     public class BlastAttack
     {
         public enum FalloffModel { None, Linear }
-        public struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public float distanceSqr; }
-        public struct Result { public int hitCount; public HitPoint[] hitPoints; }
+        struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public float distanceSqr; }
+        public struct Result { public int hitCount; }
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex = TeamIndex.None;
         public float baseDamage, baseForce, radius, procCoefficient = 1f;
@@ -580,7 +564,7 @@ namespace RoR2
                 if (impactEffect != EffectIndex.Invalid)
                     EffectManager.SpawnEffect(impactEffect, new EffectData { origin = hit.hitPosition }, true);
             }
-            return new Result { hitCount = hits.Length, hitPoints = hits };
+            return new Result { hitCount = hits.Length };
         }
     }
 
@@ -635,16 +619,16 @@ namespace RoR2
     // Candidates are bullseye hurtboxes of living bodies in the team mask, in reach, inside the cone and (optionally) in sight.
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle }
+        public enum SortMode { None, Distance }
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
         public Vector3 searchOrigin, searchDirection;
         public SortMode sortMode = SortMode.Distance;
         public float maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
-        List<(HurtBox box, float dist, float angle)> candidates = new List<(HurtBox, float, float)>();
+        List<(HurtBox box, float dist)> candidates = new List<(HurtBox, float)>();
         public void RefreshCandidates()
         {
-            candidates = new List<(HurtBox, float, float)>();
+            candidates = new List<(HurtBox, float)>();
             foreach (var h in HurtBox.active)
             {
                 if (!h || !h.isBullseye || !h.healthComponent || !h.healthComponent.alive || !teamMaskFilter.HasTeam(h.teamIndex)) continue;
@@ -652,10 +636,9 @@ namespace RoR2
                 float dist = to.magnitude, angle = searchDirection.sqrMagnitude > 0f && dist > 0f ? Vector3.Angle(searchDirection, to) : 0f;
                 if (dist > maxDistanceFilter || angle > maxAngleFilter) continue;
                 if (filterByLoS && dist > 0f && Physics.Raycast(searchOrigin, to / dist, dist, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore)) continue;
-                candidates.Add((h, dist, angle));
+                candidates.Add((h, dist));
             }
             if (sortMode == SortMode.Distance) candidates = candidates.OrderBy(c => c.dist).ToList();
-            else if (sortMode == SortMode.Angle) candidates = candidates.OrderBy(c => c.angle).ToList();
         }
         public void FilterOutGameObject(GameObject gameObject) => candidates.RemoveAll(c => c.box.healthComponent.gameObject == gameObject);
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.box);

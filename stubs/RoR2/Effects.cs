@@ -8,7 +8,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         static readonly List<EffectDef> defs = new List<EffectDef>();
-        public static int effectCount => defs.Count;
         // Registers a prefab once (ContentAddition.AddEffect) and gives its index.
         public static EffectIndex Register(GameObject prefab)
         {

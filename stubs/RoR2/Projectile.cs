@@ -8,7 +8,6 @@ namespace RoR2.Projectile
     {
         static readonly List<GameObject> prefabs = new List<GameObject>();
         public static int Register(GameObject prefab) { if (!prefabs.Contains(prefab)) prefabs.Add(prefab); return prefabs.IndexOf(prefab); }
-        public static int FindProjectileIndex(GameObject prefab) => prefabs.IndexOf(prefab);
     }
     public struct FireProjectileInfo
     {

@@ -54,32 +54,28 @@ namespace RoR2
     {
         [SerializeField] SkillFamily _skillFamily;
         public string skillName;
-        public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get; private set; }
         public SkillDef.BaseSkillInstanceData skillInstanceData { get; set; }
         public CharacterBody characterBody { get; private set; }
         public EntityStateMachine stateMachine { get; private set; }
-        public int stock, maxStock, bonusStockFromBody;
-        public float rechargeStopwatch, cooldownScale = 1f, flatCooldownReduction;
+        public int stock, maxStock;
+        public float rechargeStopwatch, cooldownScale = 1f;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.baseRechargeInterval * cooldownScale - flatCooldownReduction) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
+        public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.baseRechargeInterval * cooldownScale) : 0f;
         void Awake()
         {
             characterBody = GetComponent<CharacterBody>();
             if (_skillFamily && !skillDef) AssignSkill(_skillFamily.defaultSkillDef);
         }
-        public void AssignSkill(SkillDef def)
+        void AssignSkill(SkillDef def)
         {
             skillDef = def;
             stateMachine = def ? EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName) : null;
-            RecalculateMaxStock();
-            if (def && def.fullRestockOnAssign) stock = maxStock;
+            maxStock = def ? def.baseMaxStock : 0;
+            stock = def && def.fullRestockOnAssign ? maxStock : Mathf.Min(stock, maxStock);
             rechargeStopwatch = 0f;
             skillInstanceData = def ? def.OnAssigned(this) : null;
         }
-        public void RecalculateMaxStock() { maxStock = skillDef ? skillDef.baseMaxStock + bonusStockFromBody : 0; stock = Mathf.Min(stock, maxStock); }
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
         public bool ExecuteIfReady()
         {

@@ -1,7 +1,6 @@
 // Stand-in for Risk of Rain 2 (RoR2): entity states and their state machines. Not the real product.
 using System;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -46,7 +46,6 @@ namespace RoR2.UI
         SurvivorDef currentSurvivorDef;
         public Transform characterDisplayPad;
         public GameObject currentDisplay;
-        public SurvivorDef selectedSurvivorDef => currentSurvivorDef;
         // Choosing a survivor shows its display model on the pad, wearing the chosen skin.
         public void SelectSurvivor(SurvivorDef survivorDef, int skinIndex = 0)
         {

@@ -138,7 +138,11 @@ namespace UnityEngine
                 dt.parentT = parent; parent.children.Add(dt);
                 if (worldStays) { dt.rotation = st.rotation; dt.position = st.position; dt.localScale = SafeDivide(st.lossyScale, parent.lossyScale); }
             }
-            else if (!asset) { dst.sceneData = activeScene; activeScene.roots.Add(dst); }
+            else
+            {
+                if (!asset) { dst.sceneData = activeScene; activeScene.roots.Add(dst); }
+                if (st.parentT != null) { dt.rotation = st.rotation; dt.position = st.position; dt.localScale = st.lossyScale; }
+            }
             if (pose.HasValue) { dt.rotation = pose.Value.r; dt.position = pose.Value.p; }
             foreach (var pair in map.ToArray()) if (pair.Key is Component sc) CopyFields(sc, (Component)pair.Value, map);
             Activate(dst);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): vectors, quaternions, Mathf, colours, rects, rays, bounds, random. Not the real product.
+// Stand-in for the Unity engine (UnityEngine): vectors, quaternions, Mathf, colours, rects, rays, a matrix, random. Not the real product.
 using System;
 using System.Globalization;
 namespace UnityEngine
@@ -150,12 +150,13 @@ namespace UnityEngine
         {
             get
             {
-                float m12 = 2f * (y * z - w * x), m02 = 2f * (x * z + w * y), m22 = 1f - 2f * (x * x + y * y);
-                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m20 = 2f * (x * z - w * y), m00 = 1f - 2f * (y * y + z * z);
-                float sx = Mathf.Clamp(-m12, -1f, 1f), ex = (float)Math.Asin(sx), ey, ez;
-                if (Math.Abs(sx) < 0.99999f) { ey = (float)Math.Atan2(m02, m22); ez = (float)Math.Atan2(m10, m11); }
-                else { ey = (float)Math.Atan2(-m20, m00); ez = 0f; }
-                float W(float r) { float d = r * Mathf.Rad2Deg % 360f; return d < 0f ? d + 360f : d; }
+                double X = x, Y = y, Z = z, Wd = w;
+                double m12 = 2 * (Y * Z - Wd * X), m02 = 2 * (X * Z + Wd * Y), m22 = 1 - 2 * (X * X + Y * Y);
+                double m10 = 2 * (X * Y + Wd * Z), m11 = 1 - 2 * (X * X + Z * Z), m20 = 2 * (X * Z - Wd * Y), m00 = 1 - 2 * (Y * Y + Z * Z);
+                double sx = Math.Max(-1, Math.Min(1, -m12)), ex = Math.Asin(sx), ey, ez;
+                if (Math.Abs(sx) < 0.9999999) { ey = Math.Atan2(m02, m22); ez = Math.Atan2(m10, m11); }
+                else { ey = Math.Atan2(-m20, m00); ez = 0; }
+                float W(double r) { float d = (float)(r * 180 / Math.PI % 360); return d < 0f ? d + 360f : d; }
                 return new Vector3(W(ex), W(ey), W(ez));
             }
             set => this = Euler(value);
@@ -208,6 +209,7 @@ namespace UnityEngine
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int f) => Math.Abs(f);
         public static float Sin(float f) => (float)Math.Sin(f);
+        public static float Cos(float f) => (float)Math.Cos(f);
         public static float Tan(float f) => (float)Math.Tan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);

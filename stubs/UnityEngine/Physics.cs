@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): colliders and physics queries (ray and sphere casts, overlaps). Not the real product.
+// Stand-in for the Unity engine (UnityEngine): colliders and physics queries (ray and sphere casts). Not the real product.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,7 +149,7 @@ namespace UnityEngine
             t = 0f; inside = (o - ClampBox(o, e)).sqrMagnitude <= r * r;
             if (inside) return true;
             float best = float.MaxValue;
-            for (int i = 0; i < 3; i++) { var g = e; g[i] += r; if (Slab(o, d, g, out float ti) && ti < best) best = ti; }
+            for (int i = 0; i < (r > 0f ? 3 : 1); i++) { var g = e; g[i] += r; if (Slab(o, d, g, out float ti) && ti < best) best = ti; }
             if (r > 0f)
                 for (int axis = 0; axis < 3; axis++)
                     for (int sa = -1; sa <= 1; sa += 2) for (int sb = -1; sb <= 1; sb += 2)
@@ -168,14 +168,12 @@ namespace UnityEngine
     {
         const int DefaultRaycastLayers = ~(1 << 2);
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        static int collidersVer = -1; static List<Collider> colliders;
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal;
-            foreach (var go in Engine.AllLoaded())
-            {
-                if ((mask & (1 << go.layer)) == 0 || !go.live) continue;
-                foreach (var c in go.comps) if (c is Collider col && col && col.enabled && (triggers || !col.isTrigger)) yield return col;
-            }
+            if (collidersVer != Engine.version) { colliders = Engine.AllLoaded().SelectMany(g => g.comps.OfType<Collider>()).ToList(); collidersVer = Engine.version; }
+            foreach (var c in colliders) if (c && (mask & (1 << c.go.layer)) != 0 && c.enabled && (triggers || !c.isTrigger) && c.go.live) yield return c;
         }
         static List<RaycastHit> Sweep(Vector3 o, float r, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool keepStartOverlaps)
         {
