@@ -1,14 +1,18 @@
 using System.IO;
-using CalvoTix;
+using System.Linq;
+using CalvoTixExample;
+using RoR2;
+using UnityEngine;
 
 namespace CalvoTix.Tests
 {
-    // Starts the stand-in host once for the whole test run: BepInEx loads CalvoTix and the plug-ins it
-    // depends on from a fresh config folder.
+    // Starts the stand-in host once for the whole test run, as the example does: BepInEx loads CalvoTix,
+    // what it depends on, Risk of Options and the example's character mod from a fresh config folder.
     static class Host
     {
         static bool started;
         public static string ConfigFolder { get; private set; }
+        public static Tenka Tenka => TenkaPlugin.Fighter;
 
         public static void Start()
         {
@@ -17,8 +21,18 @@ namespace CalvoTix.Tests
             ConfigFolder = Path.Combine(Path.GetTempPath(), "calvotix-tests-" + System.Guid.NewGuid().ToString("N"));
             BepInEx.StandIn.ConfigFolder = ConfigFolder;
             BepInEx.StandIn.EchoToConsole = false;
-            BepInEx.StandIn.LoadPlugins(typeof(CalvoTixPlugin).Assembly, typeof(R2API.PrefabAPI).Assembly,
-                typeof(RiskOfOptions.ModSettingsManager).Assembly);
+            Program.LoadPlugins();
         }
+
+        // A fresh run with the example's fighter, stepped a little so its parts have started.
+        public static CharacterBody StartRun(string stage = "golemplains")
+        {
+            Start();
+            CharacterBody body = RoR2.StandIn.StartRun(Tenka.SurvivorDef, 0, stage);
+            UnityEngine.StandIn.Step(2);
+            return body;
+        }
+
+        public static bool Logged(string text) => BepInEx.StandIn.LogLines.Any(l => l.Contains(text));
     }
 }
