@@ -10,8 +10,19 @@ using UnityEngine;
 
 namespace CalvoTixExample
 {
-    public static class Program
+    public static partial class Program
     {
+        // Each part of the play-through lives beside this file; one left out is skipped.
+        static partial void PlayTitle();
+        static partial void PlayCharacterSelect(Tenka tenka);
+        static partial void PlaySkills(CharacterBody body);
+        static partial void PlayForms(CharacterBody body);
+        static partial void PlayFlight(CharacterBody body);
+        static partial void PlayMastery(CharacterBody body);
+        static partial void PlayHud(CharacterBody body);
+        static partial void PlayEffects(CharacterBody body);
+        static partial void PlayModelAndSound(CharacterBody body);
+
         static void Main()
         {
             BepInEx.StandIn.ConfigFolder = Path.Combine(Path.GetTempPath(), "calvotix-example", "config");
@@ -26,8 +37,20 @@ namespace CalvoTixExample
             var page = RiskOfOptions.StandIn.Page(TenkaPlugin.GUID);
             Say($"Settings page \"{page.Description}\": " + string.Join(", ", page.Options.Select(o => o.Name)));
 
+            PlayTitle();
+            PlayCharacterSelect(tenka);
             CharacterBody body = RoR2.StandIn.StartRun(tenka.SurvivorDef);
             UnityEngine.StandIn.StepSeconds(1f);
+            Say("Run started on " + SceneCatalog.mostRecentSceneDef.baseSceneName + ":");
+            Report(body);
+            PlaySkills(body);
+            PlayForms(body);
+            PlayFlight(body);
+            PlayMastery(body);
+            PlayHud(body);
+            PlayEffects(body);
+            PlayModelAndSound(body);
+            Say("End of the play-through:");
             Report(body);
         }
 
