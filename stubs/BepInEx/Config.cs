@@ -18,26 +18,8 @@ namespace BepInEx.Configuration
     }
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description ?? ""; AcceptableValues = acceptableValues; }
+        public ConfigDescription(string description) { Description = description ?? ""; }
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-    }
-    public abstract class AcceptableValueBase
-    {
-        public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
-    }
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue");
-            MinValue = minValue; MaxValue = maxValue;
-        }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {Toml.Write(MinValue)} to {Toml.Write(MaxValue)}";
     }
     public sealed class SettingChangedEventArgs : EventArgs
     {
@@ -70,21 +52,19 @@ namespace BepInEx.Configuration
             try { BoxedValue = Toml.Read(value, SettingType); }
             catch (Exception e) { ConfigFile.log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
         }
-        protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
         internal void Write(TextWriter w)
         {
             foreach (var line in Description.Description.Split('\n')) if (line.Trim().Length > 0) w.WriteLine("## " + line.TrimEnd());
             w.WriteLine("# Setting type: " + SettingType.Name);
             w.WriteLine("# Default value: " + Toml.Write(DefaultValue));
-            if (Description.AcceptableValues != null) w.WriteLine(Description.AcceptableValues.ToDescriptionString());
             w.WriteLine($"{Definition.Key} = {GetSerializedValue()}");
         }
     }
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description) : base(file, definition, typeof(T), defaultValue, description)
-        { value = ClampValue(defaultValue); }
+        { value = defaultValue; }
         T value;
         public event EventHandler SettingChanged;
         public T Value
@@ -92,7 +72,6 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
@@ -115,10 +94,9 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            var definition = new ConfigDefinition(section, key); var configDescription = new ConfigDescription(description);
             if (!Toml.Supports(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
             if (entries.TryGetValue(definition, out var old))
                 return old as ConfigEntry<T> ?? throw new InvalidOperationException($"{definition} is already bound as {old.SettingType.Name}.");
