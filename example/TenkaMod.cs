@@ -40,7 +40,7 @@ namespace CalvoTixExample
         public override string DisplayName => "Tenka";
         public override string Subtitle => "The Restless Student";
         public override string Description => "Tenka trades blows up close and answers from afar with a charged beam.";
-        public override string DeathSound => "Play_tenka_death";
+        public override string DeathSound => "Play_tenka_death|Play_tenka_fall";
         public override string MenuIntroVoice => "Play_tenka_hello|Play_tenka_ready";
 
         public readonly List<FighterSkillDef> Skills = new List<FighterSkillDef>();
@@ -205,6 +205,13 @@ namespace CalvoTixExample
             foreach (var (state, length) in new[] { ("Idle", 1f), ("Run", 0.8f), ("Fall", 1f), ("Jump", 0.5f),
                 ("SurvivorSelect", 2f), ("Transform_SSJ", 3f), ("Punch1", 0.6f), ("Punch2", 0.7f), ("Stunned", 1f), ("Death", 2f) })
                 body.AddState(state, new AnimationClip(state, length, state == "Idle" || state == "Run"), 1f, "speedScale");
+            // Moving switches Idle and Run; running lifts the feet in turn.
+            AnimatorState idle = body.states[0], run = body.states[1];
+            idle.AddTransition(run).AddCondition(AnimatorConditionMode.If, 0f, "fighterMoving");
+            run.AddTransition(idle).AddCondition(AnimatorConditionMode.IfNot, 0f, "fighterMoving");
+            foreach (var (foot, lift) in new[] { ("Hips/LeftUpperLeg/LeftLowerLeg/LeftFoot", 0.2f), ("Hips/RightUpperLeg/RightLowerLeg/RightFoot", 0.6f) })
+                run.motion.SetCurve(foot, typeof(Transform), "localPosition.y",
+                    new AnimationCurve(new Keyframe(lift - 0.2f, -0.42f), new Keyframe(lift, -0.3f), new Keyframe(lift + 0.2f, -0.42f)));
             AnimatorControllerLayer gesture = controller.AddLayer("Gesture", 0f);
             foreach (var (state, length) in new[] { ("BufferEmpty", 0.1f), ("KiCharge", 1f), ("Beam_Charge", 1f), ("Beam_Fire", 1f) })
                 gesture.AddState(state, new AnimationClip(state, length, true), 1f, "speedScale");

@@ -524,7 +524,7 @@ namespace CalvoTix
                 {
                     Vector3 p = cameraPivot.position;
                     if (holdCameraHeight)
-                        p.y += Mathf.Min(0f, heldCameraBodyY - transform.position.y);
+                        p.y += Mathf.Max(0f, heldCameraBodyY - transform.position.y);
                     p.y += cameraRise;
                     cameraPivot.position = p;
                 }

@@ -119,7 +119,7 @@ namespace CalvoTix
             // deathSoundPlayed keeps it to one play.
             if (!body.healthComponent || body.healthComponent.alive) return;
             deathSoundPlayed = true;
-            FighterUtil.PlaySound(survivor.DeathSound + VoiceSuffix, gameObject, FighterSoundKind.Voice);
+            FighterUtil.PlayVoice(survivor.DeathSound, gameObject);
         }
 
         private int appliedFormIndex = -1;

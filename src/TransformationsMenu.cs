@@ -909,6 +909,7 @@ namespace CalvoTix {
             // Nothing is built or found, so there is nothing to undo.
             if (shownFighter == null && !listRoot && !infoPanel) return;
             HideVanillaOverview(false);
+            SetTabTitle(null);
             ClearMenu();
             // The panel pieces belonged to the old screen and are searched for again on the next
             // one.

@@ -24,10 +24,12 @@ namespace CalvoTix.Tests
             Program.LoadPlugins();
         }
 
-        // A fresh run with the example's fighter, stepped a little so its parts have started.
+        // A fresh run with the example's fighter, stepped a little so its parts have started. Keys a
+        // test left held are let go first.
         public static CharacterBody StartRun(string stage = "golemplains")
         {
             Start();
+            foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode))) UnityEngine.StandIn.Release(key);
             CharacterBody body = RoR2.StandIn.StartRun(Tenka.SurvivorDef, 0, stage);
             UnityEngine.StandIn.Step(2);
             return body;

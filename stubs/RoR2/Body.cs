@@ -286,9 +286,11 @@ namespace RoR2
             isGrounded = false;
             if (dy > 0f && Physics.Raycast(pos, Vector3.up, out RaycastHit ceiling, half + dy, world, QueryTriggerInteraction.Ignore))
             { dy = Mathf.Max(0f, ceiling.distance - half); velocity.y = 0f; }
-            if (velocity.y <= 0f && !forcedAir && Physics.Raycast(pos, Vector3.down, out RaycastHit ground, half - dy + (wasGrounded ? 0.3f : 0.01f), world, QueryTriggerInteraction.Ignore) && ground.normal.y > 0.5f)
+            // The capsule never sinks into the ground; while ForceUnground holds it does not snap down or count as grounded.
+            if (velocity.y <= 0f && Physics.Raycast(pos, Vector3.down, out RaycastHit ground, half - dy + (wasGrounded && !forcedAir ? 0.3f : 0.01f), world, QueryTriggerInteraction.Ignore) && ground.normal.y > 0.5f)
             {
-                pos.y = ground.point.y + half; velocity.y = 0f; isGrounded = true; jumpCount = 0;
+                pos.y = ground.point.y + half; velocity.y = 0f;
+                if (!forcedAir) { isGrounded = true; jumpCount = 0; }
             }
             else pos.y += dy;
             if (Motor) Motor.SetPosition(pos); else transform.position = pos;

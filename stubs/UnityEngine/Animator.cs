@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): the Animator, the plain controller it plays (layers, states, clips, parameters) and humanoid bones. Not the real product.
+// Stand-in for the Unity engine (UnityEngine): the Animator, the plain controller it plays (layers, states, transitions, clips with curves, parameters), humanoid bones and the pose it writes each frame. Not the real product.
 using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
@@ -11,6 +11,24 @@ namespace UnityEngine
         public AnimationClip(string name, float length, bool loop = false) { this.name = name; this.length = length; isLooping = loop; }
         public float length { get; }
         public bool isLooping { get; }
+        // Curves on a transform under the animator, by path: "localPosition.x|y|z" and "localEulerAngles.x|y|z", in seconds.
+        internal readonly Dictionary<string, AnimationCurve[]> curves = new Dictionary<string, AnimationCurve[]>();
+        internal static readonly string[] channels = { "localPosition.x", "localPosition.y", "localPosition.z", "localEulerAngles.x", "localEulerAngles.y", "localEulerAngles.z" };
+        public void SetCurve(string relativePath, System.Type type, string propertyName, AnimationCurve curve)
+        {
+            int i = System.Array.IndexOf(channels, propertyName);
+            if (type != typeof(Transform) || i < 0) return;
+            if (!curves.TryGetValue(relativePath, out var c)) curves[relativePath] = c = new AnimationCurve[6];
+            c[i] = curve;
+        }
+    }
+    public enum AnimatorConditionMode { If = 1, IfNot = 2, Greater = 3, Less = 4 }
+    // Leaves its state for the destination (a cross-fade of duration seconds) once all its conditions hold.
+    public sealed class AnimatorStateTransition
+    {
+        public AnimatorState destinationState; public float duration = 0.1f;
+        public readonly List<(AnimatorConditionMode mode, float threshold, string parameter)> conditions = new List<(AnimatorConditionMode, float, string)>();
+        public void AddCondition(AnimatorConditionMode mode, float threshold, string parameter) => conditions.Add((mode, threshold, parameter));
     }
 
     public sealed class AnimatorControllerParameter
@@ -24,6 +42,8 @@ namespace UnityEngine
         public string name; public AnimationClip motion; public float speed = 1f;
         public string speedParameter; // a float parameter multiplying the speed, when set
         public int nameHash => Animator.StringToHash(name);
+        public readonly List<AnimatorStateTransition> transitions = new List<AnimatorStateTransition>();
+        public AnimatorStateTransition AddTransition(AnimatorState destinationState) { var t = new AnimatorStateTransition { destinationState = destinationState }; transitions.Add(t); return t; }
     }
     public sealed class AnimatorControllerLayer
     {
@@ -110,7 +130,64 @@ namespace UnityEngine
             if (active && !run.wasActive) { Rebind(); return; }
             run.wasActive = active;
             if (!active || dt <= 0f) return;
-            foreach (var l in run.layers) Advance(l, dt * spd);
+            foreach (var l in run.layers) { Advance(l, dt * spd); Transit(l); }
+        }
+        void Transit(Layer l)
+        {
+            if (l.state == null || l.next != null) return;
+            foreach (var t in l.state.transitions)
+                if (t.destinationState != null && t.conditions.All(Holds)) { Fade(l, t.destinationState, t.duration, 0f); return; }
+        }
+        bool Holds((AnimatorConditionMode mode, float threshold, string parameter) c)
+        {
+            float v = Value(StringToHash(c.parameter));
+            return c.mode == AnimatorConditionMode.If ? v != 0f : c.mode == AnimatorConditionMode.IfNot ? v == 0f : c.mode == AnimatorConditionMode.Greater ? v > c.threshold : v < c.threshold;
+        }
+
+        // Each frame between Update and LateUpdate the animator writes its pose: the humanoid bones and every transform its clips
+        // animate go back to their rest pose, then take the playing states' curves, blended over a cross-fade and by layer weight.
+        Dictionary<Transform, (Vector3 p, Quaternion r)> rest;
+        static int posedVersion = -1; static List<Animator> posed;
+        internal static void PoseAll()
+        {
+            if (posedVersion != Engine.version) { posed = Engine.AllLoaded().SelectMany(g => g.comps.OfType<Animator>()).ToList(); posedVersion = Engine.version; }
+            foreach (var a in posed) if (a && a.isActiveAndEnabled && a.controller) try { a.Pose(); } catch (System.Exception e) { Engine.Report(e); }
+        }
+        void Pose()
+        {
+            var r = R;
+            if (rest == null)
+            {
+                rest = new Dictionary<Transform, (Vector3, Quaternion)>();
+                if (isHuman) foreach (HumanBodyBones b in System.Enum.GetValues(typeof(HumanBodyBones))) { var t = GetBoneTransform(b); if (t) rest[t] = (t.localPosition, t.localRotation); }
+                foreach (var clip in controller.animationClips) foreach (var path in clip.curves.Keys) { var t = transform.Find(path); if (t) rest[t] = (t.localPosition, t.localRotation); }
+            }
+            foreach (var kv in rest) if (kv.Key) { kv.Key.localPosition = kv.Value.p; kv.Key.localRotation = kv.Value.r; }
+            for (int i = 0; i < r.layers.Length; i++)
+            {
+                var l = r.layers[i]; float w = i == 0 ? 1f : l.weight;
+                if (l.state == null || w <= 0f) continue;
+                float f = l.next != null ? Mathf.Clamp01(l.fade / l.fadeLength) : 0f;
+                var paths = Paths(l.state).Concat(l.next != null ? Paths(l.next) : Enumerable.Empty<string>()).Distinct();
+                foreach (var path in paths)
+                {
+                    var t = transform.Find(path);
+                    if (!t || !rest.TryGetValue(t, out var at)) continue;
+                    var (p0, q0) = Sample(l.state, l.time, path, at);
+                    var (p1, q1) = l.next != null ? Sample(l.next, l.nextTime, path, at) : (p0, q0);
+                    t.localPosition = Vector3.Lerp(t.localPosition, Vector3.Lerp(p0, p1, f), w);
+                    t.localRotation = Quaternion.Slerp(t.localRotation, Quaternion.Slerp(q0, q1, f), w);
+                }
+            }
+        }
+        static IEnumerable<string> Paths(AnimatorState s) => s.motion ? s.motion.curves.Keys : Enumerable.Empty<string>();
+        static (Vector3, Quaternion) Sample(AnimatorState s, float time, string path, (Vector3 p, Quaternion r) at)
+        {
+            if (!s.motion || !s.motion.curves.TryGetValue(path, out var c)) return at;
+            float len = Length(s), u = s.motion.isLooping ? time - len * (float)System.Math.Floor(time / len) : Mathf.Min(time, len);
+            Vector3 p = at.p, e = at.r.eulerAngles;
+            for (int k = 0; k < 3; k++) { if (c[k] != null) p[k] = c[k].Evaluate(u); if (c[k + 3] != null) e[k] = c[k + 3].Evaluate(u); }
+            return (p, c[3] == null && c[4] == null && c[5] == null ? at.r : Quaternion.Euler(e));
         }
         void Advance(Layer l, float dt)
         {

@@ -51,6 +51,7 @@ namespace UnityEngine
             if (!c) return;
             if (!c.awoken) { c.awoken = true; if (c is MonoBehaviour) Call(c, "Awake"); }
             if (c is Behaviour b && c && b.enabledF && !b.enabledCalled && c.go.live) CallEnable(b);
+            if (c is ParticleSystem ps) ps.Observe();
         }
         internal static void CallEnable(Behaviour b) { b.enabledCalled = true; if (b is MonoBehaviour) Call(b, "OnEnable"); }
         internal static void CallDisable(Behaviour b) { if (!b.enabledCalled) return; b.enabledCalled = false; if (b is MonoBehaviour) Call(b, "OnDisable"); }
@@ -69,7 +70,7 @@ namespace UnityEngine
         }
         static void Deactivate(GameObject go)
         {
-            foreach (var c in go.comps.ToArray()) if (c is Behaviour b) { CallDisable(b); if (b is MonoBehaviour mb) StopRoutines(mb); }
+            foreach (var c in go.comps.ToArray()) if (c is Behaviour b) { CallDisable(b); if (b is MonoBehaviour mb) StopRoutines(mb); } else if (c is ParticleSystem ps) ps.Observe();
             foreach (var ch in go.transform.children.ToArray()) if (ch.gameObject.activeSelfF) Deactivate(ch.gameObject);
         }
         static void StopRoutines(MonoBehaviour mb) { foreach (var co in coroutines) if (co.owner == mb) co.done = true; }
@@ -297,6 +298,7 @@ namespace UnityEngine
             RunStarts();
             RunPhase("Update");
             RunCoroutines();
+            Animator.PoseAll();
             RunPhase("LateUpdate");
             GUI.draws.Clear();
             foreach (var e in new[] { EventType.Layout, EventType.Repaint }) { Event.current = new Event { type = e }; RunPhase("OnGUI"); }

@@ -73,8 +73,8 @@ namespace UnityEngine
 
     // Keeps its settings (the module structs write straight through to the system) and counts live particles:
     // emission by rate and bursts over the duration, each particle living its start lifetime. Like the Animator,
-    // it catches up with the engine's frame clock whenever it is read or changed; play-on-awake starts it the first
-    // time it is seen active.
+    // it catches up with the engine's frame clock whenever it is read or changed; play-on-awake starts it each time
+    // its object becomes active.
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
@@ -97,10 +97,10 @@ namespace UnityEngine
             {
                 if (sim == null || sim.owner != this) sim = new Sim { owner = this, clock = Engine.time };
                 var x = sim; float dt = (float)(Engine.time - x.clock); x.clock = Engine.time;
-                bool active = go && go.activeInHierarchy;
-                if (active && !x.seenActive && playOnAwake_) { Begin(x); dt = 0f; }
+                bool active = go && go.activeInHierarchy, was = x.seenActive;
+                if (active && !was && playOnAwake_) Begin(x);
                 x.seenActive = active;
-                while (active && x.playing && dt > 0f) { float h = Mathf.Min(dt, 0.02f); Advance(x, h); dt -= h; }
+                while (active && was && x.playing && dt > 0f) { float h = Mathf.Min(dt, 0.02f); Advance(x, h); dt -= h; }
                 return x;
             }
         }
@@ -128,6 +128,8 @@ namespace UnityEngine
         static void Begin(Sim x) { if (!x.emitting) { x.time = 0f; x.carry = 0f; } x.playing = x.emitting = true; }
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
 
+        // The engine shows it each activation and deactivation, so play-on-awake starts it when it wakes.
+        internal void Observe() => _ = S;
         public bool isPlaying => S.playing;
         public bool isEmitting => S.playing && S.emitting;
         public int particleCount => S.ages.Count;
