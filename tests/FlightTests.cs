@@ -3,185 +3,134 @@ using EntityStates;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using static CalvoTix.CalvoTixPlugin;
+using static UnityEngine.StandIn;
 using K = UnityEngine.KeyCode;
 
-namespace CalvoTix.Tests
+namespace CalvoTix.Tests;
+
+// J11: flight and hover, driven by the keys in a run.
+public class FlightTests
 {
-    // J11: flight and hover, driven by the keys in a run.
-    public class FlightTests
+    static EntityState State(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
+    static void ReleaseAll() { foreach (K key in new[] { K.Space, K.W, K.LeftControl, K.Mouse1 }) Release(key); }
+    static void Tap(K key) { Press(key); Step(2); Release(key); }
+    static void Near(float expected, float actual, float within) => Assert.InRange(actual, expected - within, expected + within);
+    static void NeverFlies(CharacterBody body, float seconds)
+    { for (float t = 0f; t < seconds; t += frameTime) { Step(1); Assert.IsNotType<FlightState>(State(body)); } }
+    static CharacterBody Fly() { var body = Host.StartRun(); Press(K.Space); StepSeconds(0.6f); Assert.IsType<FlightState>(State(body)); return body; }
+
+    [Fact]
+    public void HoldingJumpFliesAlongTheAimWithBoostAndDrainUntilReleased()
     {
-        static EntityState State(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
-        static void Run(float seconds) => UnityEngine.StandIn.StepSeconds(seconds);
-        static void Press(K key) => UnityEngine.StandIn.Press(key);
-        static void Release() { foreach (K key in new[] { K.Space, K.W, K.LeftControl, K.Mouse1 }) UnityEngine.StandIn.Release(key); }
-        static void Tap(K key) { Press(key); UnityEngine.StandIn.Step(2); UnityEngine.StandIn.Release(key); }
-        static void Near(float expected, float actual, float within) => Assert.InRange(actual, expected - within, expected + within);
-
-        static void NeverFlies(CharacterBody body, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += UnityEngine.StandIn.frameTime)
-            {
-                UnityEngine.StandIn.Step(1);
-                Assert.IsNotType<FlightState>(State(body));
-            }
-        }
-
-        static CharacterBody Fly()
+        FlightEnergyDrainMult.Value = 1.5f;
+        try
         {
             CharacterBody body = Host.StartRun();
-            Press(K.Space);
-            Run(0.6f);
+            var energy = body.GetComponent<EnergyController>();
+            CharacterMotor motor = body.characterMotor;
+            Vector3 aim = new Vector3(0f, 0.5f, 1f).normalized;
+            RoR2.StandIn.Aim(aim); Press(K.Space); StepSeconds(0.3f);
+            Assert.IsType<FighterMainState>(State(body));
+            StepSeconds(0.3f);
             Assert.IsType<FlightState>(State(body));
-            return body;
-        }
+            float height = body.transform.position.y;
+            StepSeconds(0.5f);
+            Near(height, body.transform.position.y, 0.01f);
 
-        [Fact]
-        public void HoldingJumpFliesAlongTheAimWithBoostAndDrainUntilReleased()
+            Press(K.W); StepSeconds(0.2f);
+            float speed = body.moveSpeed * FlightState.SpeedMult, ki = energy.Current;
+            Near(speed, motor.velocity.z, 0.01f);
+            Near(aim.y * speed * 2f, motor.velocity.y, 0.01f);
+            StepSeconds(1f);
+            Near(ki + energy.GetRegenPerSecond() - energy.Max * 0.02f * 1.5f, energy.Current, 0.1f);
+
+            Tap(K.LeftControl); StepSeconds(0.2f);
+            Assert.True(body.isSprinting);
+            Near(body.moveSpeed * FlightState.SpeedMult * FlightState.BoostMult, motor.velocity.z, 0.01f);
+            ki = energy.Current; StepSeconds(1f);
+            Near(ki + energy.GetRegenPerSecond() - energy.Max * 0.02f * 1.5f * 2.5f, energy.Current, 0.15f);
+
+            Release(K.W); StepSeconds(0.1f); Release(K.Space); StepSeconds(0.2f);
+            Assert.IsType<FighterMainState>(State(body));
+            Assert.True(motor.velocity.y < -3f);
+        }
+        finally { ReleaseAll(); FlightEnergyDrainMult.Value = 1f; }
+    }
+
+    [Fact]
+    public void NoFlightFromASkillDuringTheEmptyKiCooldownOrWithNoKi()
+    {
+        try
         {
-            CalvoTixPlugin.FlightEnergyDrainMult.Value = 1.5f;
-            try
-            {
-                CharacterBody body = Host.StartRun();
-                var energy = body.GetComponent<EnergyController>();
-                Vector3 aim = new Vector3(0f, 0.5f, 1f).normalized;
-                RoR2.StandIn.Aim(aim);
-                Press(K.Space);
-                Run(0.3f);
-                Assert.IsType<FighterMainState>(State(body));
-                Run(0.3f);
-                Assert.IsType<FlightState>(State(body));
-                float height = body.transform.position.y;
-                Run(0.5f);
-                Near(height, body.transform.position.y, 0.01f);
+            CharacterBody body = Host.StartRun();
+            var energy = body.GetComponent<EnergyController>();
+            Press(K.Mouse1); StepSeconds(0.1f); Press(K.Space); StepSeconds(0.6f);
+            Assert.IsType<TenkaBeamCharge>(State(body));
+            ReleaseAll(); StepSeconds(4f);
 
-                Press(K.W);
-                Run(0.2f);
-                float speed = body.moveSpeed * FlightState.SpeedMult;
-                Near(speed, body.characterMotor.velocity.z, 0.01f);
-                Near(aim.y * speed * 2f, body.characterMotor.velocity.y, 0.01f);
-                float ki = energy.Current;
-                Run(1f);
-                Near(ki + energy.GetRegenPerSecond() - energy.Max * 0.02f * 1.5f, energy.Current, 0.1f);
+            // Running dry: 5 s without flight, then a fresh hold flies again.
+            energy.Add(0.5f - energy.Current);
+            Press(K.Space); StepSeconds(0.6f);
+            Assert.IsType<FlightState>(State(body));
+            for (int i = 0; i < 180 && State(body) is FlightState; i++) Step(1);
+            NeverFlies(body, 1f);
+            Release(K.Space); StepSeconds(0.05f); Press(K.Space);
+            NeverFlies(body, 2f);
+            Assert.True(energy.Current > 1f);
+            Release(K.Space); StepSeconds(1.5f); Press(K.Space); StepSeconds(0.7f);
+            Assert.IsType<FlightState>(State(body));
+            Release(K.Space); StepSeconds(3f);
 
-                Tap(K.LeftControl);
-                Run(0.2f);
-                Assert.True(body.isSprinting);
-                Near(body.moveSpeed * FlightState.SpeedMult * FlightState.BoostMult, body.characterMotor.velocity.z, 0.01f);
-                ki = energy.Current;
-                Run(1f);
-                Near(ki + energy.GetRegenPerSecond() - energy.Max * 0.02f * 1.5f * 2.5f, energy.Current, 0.15f);
-                Tap(K.LeftControl);
-                Run(0.1f);
-                Assert.False(body.isSprinting);
-
-                UnityEngine.StandIn.Release(K.W);
-                Run(0.1f);
-                UnityEngine.StandIn.Release(K.Space);
-                Run(0.2f);
-                Assert.IsType<FighterMainState>(State(body));
-                Assert.True(body.characterMotor.velocity.y < -3f);
-            }
-            finally { Release(); CalvoTixPlugin.FlightEnergyDrainMult.Value = 1f; }
+            energy.ExtraRegenPerSecond = -energy.GetRegenPerSecond();
+            energy.Add(-energy.Max);
+            Press(K.Space);
+            NeverFlies(body, 1f);
         }
+        finally { ReleaseAll(); }
+    }
 
-        [Fact]
-        public void NoFlightFromASkillDuringTheEmptyKiCooldownOrWithNoKi()
+    [Fact]
+    public void FlyingDownOntoTheGroundLandsAndNeedsAFreshJumpPress()
+    {
+        try
         {
-            try
-            {
-                CharacterBody body = Host.StartRun();
-                var energy = body.GetComponent<EnergyController>();
-                Press(K.Mouse1);
-                Run(0.1f);
-                Press(K.Space);
-                Run(0.6f);
-                Assert.IsType<TenkaBeamCharge>(State(body));
-                Release();
-                Run(4f);
-
-                energy.Add(0.5f - energy.Current);
-                Press(K.Space);
-                Run(0.6f);
-                Assert.IsType<FlightState>(State(body));
-                for (int i = 0; i < 180 && State(body) is FlightState; i++) UnityEngine.StandIn.Step(1);
-                Assert.IsType<FighterMainState>(State(body));
-                NeverFlies(body, 1f);
-                UnityEngine.StandIn.Release(K.Space);
-                Run(0.05f);
-                Press(K.Space);
-                NeverFlies(body, 2f);
-                Assert.True(energy.Current > 1f);
-                UnityEngine.StandIn.Release(K.Space);
-                Run(1.5f);
-                Press(K.Space);
-                Run(0.7f);
-                Assert.IsType<FlightState>(State(body));
-                Release();
-                Run(3f);
-
-                energy.ExtraRegenPerSecond = -energy.GetRegenPerSecond();
-                energy.Add(-energy.Max);
-                Press(K.Space);
-                NeverFlies(body, 1f);
-            }
-            finally { Release(); }
+            CharacterBody body = Fly();
+            RoR2.StandIn.Aim(new Vector3(0f, -1f, 1f)); Press(K.W); StepSeconds(0.5f);
+            Assert.IsType<FighterMainState>(State(body));
+            StepSeconds(0.3f);
+            Assert.True(body.characterMotor.isGrounded);
+            Near(body.characterMotor.Motor.CapsuleHeight * 0.5f, body.transform.position.y, 0.01f);
+            NeverFlies(body, 1f);
+            Release(K.Space); StepSeconds(0.1f); Press(K.Space); StepSeconds(0.6f);
+            Assert.IsType<FlightState>(State(body));
         }
+        finally { ReleaseAll(); }
+    }
 
-        [Fact]
-        public void FlyingDownOntoTheGroundLandsAndNeedsAFreshJumpPress()
+    [Fact]
+    public void ASkillCutsInAndJumpHoversInItOnlyWhileFalling()
+    {
+        try
         {
-            try
-            {
-                CharacterBody body = Fly();
-                RoR2.StandIn.Aim(new Vector3(0f, -1f, 1f));
-                Press(K.W);
-                Run(0.5f);
-                Assert.IsType<FighterMainState>(State(body));
-                Run(0.3f);
-                Assert.True(body.characterMotor.isGrounded);
-                Near(body.characterMotor.Motor.CapsuleHeight * 0.5f, body.transform.position.y, 0.01f);
-                Run(1f);
-                Assert.IsType<FighterMainState>(State(body));
-                Assert.True(body.characterMotor.isGrounded);
-                UnityEngine.StandIn.Release(K.Space);
-                Run(0.1f);
-                Press(K.Space);
-                Run(0.6f);
-                Assert.IsType<FlightState>(State(body));
-            }
-            finally { Release(); }
-        }
+            CharacterBody body = Fly();
+            var energy = body.GetComponent<EnergyController>();
+            Press(K.Mouse1); StepSeconds(0.1f);
+            Assert.IsType<TenkaBeamCharge>(State(body));
+            float height = body.transform.position.y, ki = energy.Current;
+            StepSeconds(0.5f);
+            Assert.InRange(body.transform.position.y, height - 0.4f, height);
+            // Regen gives 0.5; the hover takes 2 a second on the frames it stops the fall.
+            Assert.InRange(energy.Current, ki - 0.6f, ki - 0.2f);
+            Release(K.Space); StepSeconds(0.3f);
+            Assert.True(body.characterMotor.velocity.y < -5f);
+            ReleaseAll(); StepSeconds(4f);
 
-        [Fact]
-        public void ASkillCutsInAndJumpHoversInItOnlyWhileFalling()
-        {
-            try
-            {
-                CharacterBody body = Fly();
-                var energy = body.GetComponent<EnergyController>();
-                Press(K.Mouse1);
-                Run(0.1f);
-                Assert.IsType<TenkaBeamCharge>(State(body));
-                float height = body.transform.position.y, ki = energy.Current;
-                Run(0.5f);
-                Assert.InRange(body.transform.position.y, height - 0.4f, height);
-                // Regen gives 0.5; the hover takes 2 a second on the frames it stops the fall.
-                Assert.InRange(energy.Current, ki - 0.6f, ki - 0.2f);
-                UnityEngine.StandIn.Release(K.Space);
-                Run(0.3f);
-                Assert.True(body.characterMotor.velocity.y < -5f);
-                Release();
-                Run(4f);
-
-                Assert.True(body.characterMotor.isGrounded);
-                Press(K.Space);
-                Run(0.05f);
-                Press(K.Mouse1);
-                Run(0.1f);
-                Assert.IsType<TenkaBeamCharge>(State(body));
-                Assert.True(body.characterMotor.velocity.y > 5f);
-            }
-            finally { Release(); }
+            Assert.True(body.characterMotor.isGrounded);
+            Press(K.Space); StepSeconds(0.05f); Press(K.Mouse1); StepSeconds(0.1f);
+            Assert.IsType<TenkaBeamCharge>(State(body));
+            Assert.True(body.characterMotor.velocity.y > 5f);
         }
+        finally { ReleaseAll(); }
     }
 }

@@ -30,6 +30,9 @@ namespace CalvoTix.Tests
         {
             Start();
             foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode))) UnityEngine.StandIn.Release(key);
+            // Every run starts where frames and fixed steps line up (each 0.1 s), so key timings repeat.
+            for (int i = 0; i < 6 && System.Math.Abs(Time.time * 10.0 - System.Math.Round(Time.time * 10.0)) > 0.02; i++)
+                UnityEngine.StandIn.Step(1);
             CharacterBody body = RoR2.StandIn.StartRun(Tenka.SurvivorDef, 0, stage);
             UnityEngine.StandIn.Step(2);
             return body;

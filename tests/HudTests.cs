@@ -22,7 +22,7 @@ namespace CalvoTix.Tests
         }
         static string Text(string path) => Part<Text>(path).text;
         static float Fill(string bar) => ((RectTransform)Part<Image>(bar + "/Fill").transform).anchorMax.x;
-        static void Tap(KeyCode key) { Keys.Press(key); Keys.Step(3); Keys.Release(key); Keys.Step(2); }
+        static void Tap(KeyCode key) { Keys.Press(key); Keys.Step(3); Keys.Release(key); Keys.Step(6); }
 
         [Fact]
         public void KiBarAndFormPanelFollowTheFighterInARun()
@@ -44,7 +44,7 @@ namespace CalvoTix.Tests
             // The power-up's portrait meter fills while the rage is on (hold Transform), and empties on Power Down.
             Image meter = Part<Image>("FighterPortraitMeter/Fill");
             Assert.Equal(0f, meter.fillAmount);
-            Keys.Press(KeyCode.F); Keys.StepSeconds(0.4f); Keys.Release(KeyCode.F); Keys.Step(2);
+            Keys.Press(KeyCode.F); Keys.StepSeconds(0.4f); Keys.Release(KeyCode.F); Keys.Step(6);
             Assert.Equal(1f, meter.fillAmount);
             Tap(KeyCode.X);
             Assert.Equal(0f, meter.fillAmount);

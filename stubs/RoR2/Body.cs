@@ -86,8 +86,8 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public ModelLocator modelLocator { get; private set; }
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        // One process: the local player hosts, so every body is simulated here.
-        public bool hasEffectiveAuthority => true;
+        // One process: the local player hosts, so every body but another player's is driven here.
+        public bool hasEffectiveAuthority => !(master && master.GetComponent<PlayerCharacterMasterController>() is var player && player && !player.local);
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position + Vector3.down * (characterMotor && characterMotor.Motor ? characterMotor.Motor.CapsuleHeight * 0.5f : 0f);
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
@@ -252,7 +252,7 @@ namespace RoR2
         public CharacterGravityParameters gravityParameters;
         public KinematicCharacterMotor Motor;
         public bool isGrounded { get; private set; }
-        public bool hasEffectiveAuthority => true;
+        public bool hasEffectiveAuthority => !body || body.hasEffectiveAuthority;
         public bool useGravity => gravityParameters.useGravity;
         public static float gravity = -30f;
         CharacterBody body;
