@@ -203,7 +203,8 @@ namespace CalvoTixExample
             var controller = new RuntimeAnimatorController();
             AnimatorControllerLayer body = controller.AddLayer("Body");
             foreach (var (state, length) in new[] { ("Idle", 1f), ("Run", 0.8f), ("Fall", 1f), ("Jump", 0.5f),
-                ("SurvivorSelect", 2f), ("Transform_SSJ", 3f), ("Punch1", 0.6f), ("Punch2", 0.7f), ("Stunned", 1f), ("Death", 2f) })
+                ("SurvivorSelect", 2f), ("Transform_SSJ", 3f), ("Punch1", 0.6f), ("Punch2", 0.7f), ("Stunned", 1f), ("Death", 2f),
+                ("Flight_Idle", 1f), ("Flight_Forward", 1f) })
                 body.AddState(state, new AnimationClip(state, length, state == "Idle" || state == "Run"), 1f, "speedScale");
             // Moving switches Idle and Run; running lifts the feet in turn.
             AnimatorState idle = body.states[0], run = body.states[1];
