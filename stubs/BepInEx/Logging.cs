@@ -2,23 +2,20 @@
 using System;
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error, Warning, Info }
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void Log(LogLevel level, object data)
+        void Log(LogLevel level, object data)
         {
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             StandIn.LogLines.Add(line);
             if (StandIn.EchoToConsole) Console.WriteLine(line);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
     public static class Logger
     {

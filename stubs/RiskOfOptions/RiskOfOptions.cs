@@ -40,7 +40,6 @@ namespace RiskOfOptions
     public static class StandIn
     {
         public static bool RestartRequired { get; internal set; }
-        public static IReadOnlyDictionary<string, ModPage> Pages => ModSettingsManager.pages;
         public static ModPage Page(string modGuid) => ModSettingsManager.pages.TryGetValue(modGuid, out var p) ? p : null;
         public static void Reset() { ModSettingsManager.pages.Clear(); RestartRequired = false; }
     }
@@ -60,7 +59,6 @@ namespace RiskOfOptions.Options
         public string ModName { get; internal set; }
         public abstract ConfigEntryBase ConfigEntry { get; }
         public abstract BaseOptionConfig Config { get; }
-        public string Category => ConfigEntry.Definition.Section;
         public string Name => ConfigEntry.Definition.Key;
         public string Description => ConfigEntry.Description.Description;
         // What the control shows for the entry's current value.

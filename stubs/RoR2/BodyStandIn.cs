@@ -9,7 +9,6 @@ namespace RoR2
     {
         // The world part builds the local player's HUD and camera rig here.
         static partial void OnPlayerSpawned(CharacterMaster master, CharacterBody body);
-        public static CharacterBody PlayerBody => PlayerCharacterMasterController.instances.FirstOrDefault(p => p.local)?.master.GetBody();
         // Starts a run on a stage and spawns the local player's master and body on the ground.
         public static CharacterBody StartRun(GameObject bodyPrefab, uint skinIndex = 0, string stage = "golemplains")
         {

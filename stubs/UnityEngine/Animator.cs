@@ -202,7 +202,6 @@ namespace UnityEngine
 
         public int GetLayerIndex(string layerName) => controller ? controller.layers.FindIndex(l => l.name == layerName) : -1;
         Layer Lay(int i) { var r = R; return i >= 0 && i < r.layers.Length ? r.layers[i] : null; }
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : Lay(layerIndex)?.weight ?? 0f;
         public void SetLayerWeight(int layerIndex, float weight) { var l = Lay(layerIndex); if (l != null && layerIndex > 0) l.weight = Mathf.Clamp01(weight); }
 
         float Value(int hash) => run.values.TryGetValue(hash, out float v) ? v : 0f;
@@ -211,8 +210,6 @@ namespace UnityEngine
         public float GetFloat(string name) { R.values.TryGetValue(StringToHash(name), out float v); return v; }
         public void SetBool(string name, bool value) => Set(name, value ? 1f : 0f);
         public bool GetBool(string name) => GetFloat(name) != 0f;
-        public void SetInteger(string name, int value) => Set(name, value);
-        public void SetTrigger(string name) => Set(name, 1f);
 
         // Finds a state by short name hash or "Layer.State" hash on the layer, or on the first layer that has it (layer -1).
         AnimatorState Find(int hash, ref int layer)
@@ -247,12 +244,6 @@ namespace UnityEngine
             Fade(l, s, fixedTransitionDuration, fixedTimeOffset);
         }
         // Durations and offsets here are fractions of the current and the target state's length.
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            var l = Target(StringToHash(stateName), ref layer, out var s); if (l == null) return;
-            float offset = float.IsInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset;
-            Fade(l, s, normalizedTransitionDuration * (l.state != null ? Length(l.state) : 0f), offset * Length(s));
-        }
         static void Fade(Layer l, AnimatorState s, float seconds, float offset)
         {
             if (l.next == s) return;
@@ -267,12 +258,6 @@ namespace UnityEngine
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l == null ? default : Info(layerIndex, l.state, l.time); }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l?.next == null ? default : Info(layerIndex, l.next, l.nextTime); }
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
-        {
-            var l = Lay(layerIndex);
-            if (l?.state == null || !l.state.motion) return new AnimatorClipInfo[0];
-            return new[] { new AnimatorClipInfo(l.state.motion, l.next != null ? 1f - l.fade / l.fadeLength : 1f) };
-        }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {

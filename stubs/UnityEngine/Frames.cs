@@ -381,7 +381,6 @@ namespace UnityEngine.SceneManagement
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         internal static void RaiseLoaded(Scene s, LoadSceneMode m) { foreach (Action<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? new Delegate[0]) try { h(s, m); } catch (Exception e) { Engine.Report(e); } }
-        public static Scene GetActiveScene() => new Scene(Engine.activeScene);
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.LoadScene(sceneName, mode);
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {

@@ -47,7 +47,6 @@ namespace UnityEngine
         }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color; }
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture");
@@ -108,7 +107,6 @@ namespace UnityEngine
     {
         Dictionary<int, object> props = new Dictionary<int, object>();
         HashSet<string> keywords = new HashSet<string>();
-        int queue = 2000;
         internal Renderer instanceOf;
         public Shader shader { get; set; }
         public Material(Shader shader)
@@ -118,12 +116,11 @@ namespace UnityEngine
         }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; queue = source.queue;
+            shader = source.shader; name = source.name;
             props = new Dictionary<int, object>(source.props); keywords = new HashSet<string>(source.keywords);
         }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get => queue; set => queue = value; }
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int id) => props.ContainsKey(id);
         T Get<T>(int id, T fallback) => props.TryGetValue(id, out var v) && v is T t ? t : fallback;
@@ -145,7 +142,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 v) { var st = ST(name); props[Shader.PropertyToID(name + "_ST")] = new Vector4(st.x, st.y, v.x, v.y); }
         public Vector2 GetTextureOffset(string name) { var st = ST(name); return new Vector2(st.z, st.w); }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         protected internal override Object CloneObject() { var c = (Material)base.CloneObject(); c.props = new Dictionary<int, object>(props); c.keywords = new HashSet<string>(keywords); c.instanceOf = null; return c; }
     }
@@ -163,8 +159,8 @@ namespace UnityEngine
 
     public struct BoneWeight
     {
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0, boneIndex1, boneIndex2;
+        public float weight0, weight1, weight2;
     }
 
     // Vertex data, submesh index lists and blend shapes, all kept and read back.
@@ -386,7 +382,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public T Result { get; }
         public AsyncOperationStatus Status { get; }
         public Exception OperationException { get; }
-        public bool IsDone => true;
         public T WaitForCompletion()
         {
             if (Status == AsyncOperationStatus.Failed) Debug.LogError(OperationException.Message);

@@ -19,9 +19,7 @@ namespace UnityEngine
         // Prefabs are dormant: outside every scene, nothing on them runs until a copy is instantiated.
         public static GameObject NewPrefab(string name) => new GameObject(name, (Transform)null, (SceneData)null);
         public static GameObject ClonePrefab(GameObject original) => (GameObject)Engine.Instantiate(original, null, false, null, true);
-        public static bool IsPrefab(GameObject go) => go.transform.root.gameObject.sceneData == null;
         public static IReadOnlyList<(Rect rect, Texture texture, Color color)> GuiDraws => GUI.draws;
-        public static IReadOnlyList<Exception> Errors => Engine.errors;
         public static void Reset() { Engine.Reset(); GUI.draws.Clear(); GUI.color = Color.white; Random.InitState(0); }
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var call in calls.ToArray()) call(); }
     }
 }
@@ -91,7 +89,7 @@ namespace UnityEngine.UI
 {
     public struct UIVertex
     {
-        public Vector3 position, normal; public Vector4 tangent; public Color32 color; public Vector4 uv0, uv1;
+        public Vector3 position, normal; public Vector4 tangent; public Color32 color; public Vector4 uv0;
     }
 
     // Keeps vertices and triangle indices as a graphic and its mesh effects build them.
@@ -106,8 +104,6 @@ namespace UnityEngine.UI
         public void AddUIVertexTriangleStream(List<UIVertex> stream) { int start = verts.Count; verts.AddRange(stream); for (int i = 0; i < stream.Count; i++) indices.Add(start + i); }
         // One vertex per triangle corner, in triangle order.
         public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (int i in indices) stream.Add(verts[i]); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
     }
     public interface IMeshModifier { void ModifyMesh(VertexHelper verts); }
 
@@ -349,7 +345,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 }
