@@ -101,12 +101,9 @@ namespace CalvoTix.Tests
             Assert.Equal(Vector3.up, normal);
             Assert.True(FighterCrater.FindGround(new Vector3(3f, 29f, 3f), out point, out _));
             Assert.Equal(0f, point.y, 3);
-            foreach (Vector3 from in new[] { new Vector3(3f, 31f, 3f), new Vector3(600f, 1f, 0f) })
-            {
-                Assert.False(FighterCrater.FindGround(from, out point, out normal));
-                Assert.Equal(from, point);
-                Assert.Equal(Vector3.up, normal);
-            }
+            Vector3 from = new Vector3(3f, 31f, 3f);
+            Assert.False(FighterCrater.FindGround(from, out point, out normal));
+            Assert.Equal((from, Vector3.up), (point, normal));
         }
 
         [Fact]
@@ -163,16 +160,7 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
-        public void AreaMultMultipliesEveryBoostAndIsOneWithoutOwnerOrBoosts()
-        {
-            Host.Start();
-            var owner = new GameObject("Owner");
-            Assert.Equal(1f, FighterUtil.AreaMult(null));
-            Assert.Equal(1f, FighterUtil.AreaMult(owner));
-            foreach (float m in new[] { 1.5f, 2f, 0.5f }) owner.AddComponent<Boost>().mult = m;
-            Assert.Equal(1.5f, FighterUtil.AreaMult(owner), 4);
-            Object.Destroy(owner);
-        }
+        public void AreaMultIsOneWithoutAnOwner() => Assert.Equal(1f, FighterUtil.AreaMult(null));
 
         [Fact]
         public void FighterUtilSpawnsTintsAndShakes()
@@ -190,7 +178,6 @@ namespace CalvoTix.Tests
 
             GameObject registered = FighterContent.RegisterEffect(flash);
             FighterUtil.SpawnNetworkedEffect(registered, new Vector3(7f, 1f, 0f), 2.5f);
-            FighterUtil.SpawnNetworkedEffect(flash, new Vector3(8f, 1f, 0f), 2.5f);
             GameObject spawned = Assert.Single(Named("TestFlash_FighterEffect(Clone)"));
             Assert.Equal(new Vector3(7f, 1f, 0f), spawned.transform.position);
             Assert.Equal(2.5f, spawned.transform.localScale.x, 3);

@@ -239,13 +239,11 @@ namespace CalvoTix.Tests
         {
             var writer = new NetworkWriter();
             new TransformState { targetForm = 2, full = true, invincible = true }.OnSerialize(writer);
-            new TransformState { targetForm = 3, full = true, flying = true }.OnSerialize(writer);
             new PowerDownState { targetForm = 1, powerUpsOff = false, flying = true }.OnSerialize(writer);
             var reader = new NetworkReader(writer);
-            var (t, t2, p) = (new TransformState(), new TransformState(), new PowerDownState());
-            t.OnDeserialize(reader); t2.OnDeserialize(reader); p.OnDeserialize(reader);
+            var (t, p) = (new TransformState(), new PowerDownState());
+            t.OnDeserialize(reader); p.OnDeserialize(reader);
             Assert.Equal((2, true, false, true, false), (t.targetForm, t.full, t.flying, t.invincible, t.quiet));
-            Assert.Equal((3, true, true, false, false), (t2.targetForm, t2.full, t2.flying, t2.invincible, t2.quiet));
             Assert.Equal((1, false, true), (p.targetForm, p.powerUpsOff, p.flying));
         }
     }

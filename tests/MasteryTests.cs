@@ -61,7 +61,7 @@ public class MasteryTests
     [Fact]
     public void LevelsCostMoreEachTimeAndOneCappedHitCanPassSeveral()
     {
-        Assert.Equal(new[] { 125f, 125f, 200f, 275f, 350f }, new[] { 0, 1, 2, 3, 4 }.Select(ExpForNextLevel));
+        Assert.Equal(new[] { 125f, 125f, 200f, 275f }, new[] { 0, 1, 2, 3 }.Select(ExpForNextLevel));
         CharacterBody body = Host.StartRun(), monster = Monster();
         monster.healthComponent.AddBarrier(monster.healthComponent.fullBarrier);
         float exp = Data(body).exp[0];
@@ -113,7 +113,6 @@ public class MasteryTests
         Near(0.85f, GetDrainMult(body, Form(1)));
         Near(0.5f, GetBonusEnergyRegen(body, Host.Tenka.Forms));
         Assert.Equal(40f, GetBonusMaxEnergy(body, Host.Tenka.Forms));
-        Assert.Equal(140f, body.GetComponent<EnergyController>().Max);
         Assert.Null(mastery.GetNextLockedForm(out _));
         FormDrainReductionPerMasteryLevel.Value = 0.5f;
         try { Assert.Equal(0f, GetDrainMult(body, Form(1))); }

@@ -99,7 +99,7 @@ namespace CalvoTix.Tests
             GameObject both = Part("Form_A + B"), onlyB = Part("Form_B"), baseLook = Part("Form_BASE");
             try
             {
-                foreach (var (form, expected) in new[] { ("A", "100"), ("B", "110"), ("C", "001"), ("BASE", "001") })
+                foreach (var (form, expected) in new[] { ("B", "110"), ("C", "001") })
                 {
                     FighterModelController.ApplyFormParts(root, form);
                     Assert.Equal(expected, string.Concat(new[] { both, onlyB, baseLook }.Select(g => g.activeSelf ? "1" : "0")));

@@ -16,14 +16,17 @@ namespace CalvoTix.Tests
         {
             Host.Start();
             Assert.True(Chainloader.PluginInfos.ContainsKey(CalvoTixPlugin.PluginGUID));
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<CalvoTixPlugin>().GetComponent<TransformationsMenu>());
 
             var settings = typeof(CalvoTixPlugin).GetFields(BindingFlags.Public | BindingFlags.Static)
                 .Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType))
                 .Select(f => (ConfigEntryBase)f.GetValue(null)).ToList();
             Assert.Equal(27, settings.Count);
             Assert.All(settings, s => Assert.Equal(s.DefaultValue, s.BoxedValue));
-            string file = File.ReadAllText(Path.Combine(Host.ConfigFolder, CalvoTixPlugin.PluginGUID + ".cfg"));
+            string path = Path.Combine(Host.ConfigFolder, CalvoTixPlugin.PluginGUID + ".cfg"), file = File.ReadAllText(path);
             Assert.All(settings, s => Assert.Contains(s.Definition.Key + " = ", file));
+            File.WriteAllText(path, file.Replace("Hold Time = 0.4", "Hold Time = 0.7"));
+            Assert.Equal(0.7f, new ConfigFile(path, false).Bind("Flight", "Hold Time", 0.4f, "").Value); // read on the next start
 
             foreach (BuffDef buff in new[] { FighterContent.SkillArmorBuff, FighterContent.SkillSlowBuff, FighterContent.MasteryProgressBuff })
                 Assert.Same(buff, BuffCatalog.GetBuffDef(buff.buffIndex));

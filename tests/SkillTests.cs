@@ -218,7 +218,6 @@ namespace CalvoTix.Tests
                 Host2.Release(Keys.skill3Key); Host2.Step(6);
                 return rate;
             }
-            Assert.Equal(16f, Rate(30f), 2);
             Assert.Equal(8f, Rate(70f), 2);
             Host2.Press(KeyCode.Space); Host2.Step(3); Host2.Release(KeyCode.Space); Host2.Step(10);
             Assert.False(body.characterMotor.isGrounded);

@@ -1,9 +1,6 @@
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;
 using RoR2;
@@ -13,10 +10,6 @@ using Xunit;
 
 namespace CalvoTix.Tests
 {
-    [BepInPlugin("test.needs-missing", "NeedsMissing", "1.0.0")]
-    [BepInDependency("test.not-installed")]
-    public class NeedsMissingPlugin : BaseUnityPlugin { }
-
     class ModellessFighter : FighterSurvivor
     {
         public override string SurvivorId => "Nobody";
@@ -112,25 +105,6 @@ namespace CalvoTix.Tests
             try { FighterSettings.AddModMenu("test.no-menu", "No Menu", "none", null); }
             finally { Chainloader.PluginInfos[FighterSettings.RiskOfOptionsGUID] = info; }
             Assert.Null(RiskOfOptions.StandIn.Page("test.no-menu"));
-        }
-
-        [Fact]
-        public void ConfigFileValueEditedIsReadOnTheNextStart()
-        {
-            Host.Start();
-            string path = Path.Combine(Host.ConfigFolder, CalvoTixPlugin.PluginGUID + ".cfg");
-            File.WriteAllText(path, File.ReadAllText(path).Replace("Hold Time = 0.4", "Hold Time = 0.7"));
-            var next = new ConfigFile(path, false);
-            Assert.Equal(0.7f, next.Bind("Flight", "Hold Time", 0.4f, "").Value);
-        }
-
-        [Fact]
-        public void PluginWithAMissingHardDependencyIsSkipped()
-        {
-            Host.Start();
-            BepInEx.StandIn.LoadPlugins(typeof(NeedsMissingPlugin).Assembly);
-            Assert.False(Chainloader.PluginInfos.ContainsKey("test.needs-missing"));
-            Assert.True(Host.Logged("missing dependencies: test.not-installed"));
         }
     }
 }

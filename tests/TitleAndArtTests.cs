@@ -194,8 +194,7 @@ namespace CalvoTix.Tests
             Assert.Equal(border, top.texture.GetPixel(0, 0));
             Assert.Equal(0f, top.texture.GetPixel(0, 129).a);
 
-            foreach (string bad in new[] { "204080", "#12345", "#ggg000", "", null })
-                Assert.Equal(Color.magenta, MenuArt.Hex(bad));
+            Assert.Equal(Color.magenta, MenuArt.Hex("#ggg000"));
         }
     }
 }

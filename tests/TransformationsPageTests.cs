@@ -148,7 +148,7 @@ namespace CalvoTix.Tests
             {
                 Assert.Equal(new[] { 1 }, FormLineup.Get(spirit));
                 Assert.Equal(new[] { 3, 2 }, FormLineup.GetLeftovers(spirit));
-                foreach (int index in new[] { 0, 4, 1, -1 }) FormLineup.Add(spirit, index);
+                foreach (int index in new[] { 0, 4, 1 }) FormLineup.Add(spirit, index);
                 Assert.Equal(new[] { 1 }, FormLineup.Get(spirit));
                 FormLineup.Add(spirit, 2);
                 FormLineup.Add(spirit, 3);

@@ -14,31 +14,24 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition o) => o != null && o.Section == Section && o.Key == Key;
         public override bool Equals(object o) => Equals(o as ConfigDefinition);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
     public class ConfigDescription
     {
-        public ConfigDescription(string description) { Description = description ?? ""; }
+        public ConfigDescription(string description) { Description = description; }
         public string Description { get; }
-    }
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
     // Text form of values in the file: bool, numbers, string and enums.
     static class Toml
     {
-        internal static bool Supports(Type t) => t.IsEnum || t == typeof(string) || t == typeof(bool) || (t.IsPrimitive && typeof(IConvertible).IsAssignableFrom(t)) || t == typeof(decimal);
         internal static string Write(object v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
-        internal static object Read(string s, Type t) => t.IsEnum ? Enum.Parse(t, s, true) : t == typeof(string) ? s : Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+        internal static object Read(string s, Type t) => t.IsEnum ? Enum.Parse(t, s, true) : Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
     }
     public abstract class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
             ConfigFile = configFile; Definition = definition; SettingType = settingType; DefaultValue = defaultValue;
-            Description = configDescription ?? new ConfigDescription("");
+            Description = configDescription;
         }
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
@@ -47,12 +40,7 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => Toml.Write(BoxedValue);
-        public void SetSerializedValue(string value)
-        {
-            try { BoxedValue = Toml.Read(value, SettingType); }
-            catch (Exception e) { ConfigFile.log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
-        }
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        public void SetSerializedValue(string value) => BoxedValue = Toml.Read(value, SettingType);
         internal void Write(TextWriter w)
         {
             foreach (var line in Description.Description.Split('\n')) if (line.Trim().Length > 0) w.WriteLine("## " + line.TrimEnd());
@@ -75,14 +63,13 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
     public class ConfigFile
     {
-        internal static readonly Logging.ManualLogSource log = Logging.Logger.CreateLogSource("BepInEx");
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         readonly BepInPlugin owner;
@@ -92,18 +79,13 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload(); else if (saveOnInit) Save();
         }
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var definition = new ConfigDefinition(section, key); var configDescription = new ConfigDescription(description);
-            if (!Toml.Supports(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
-            if (entries.TryGetValue(definition, out var old))
-                return old as ConfigEntry<T> ?? throw new InvalidOperationException($"{definition} is already bound as {old.SettingType.Name}.");
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             entries[definition] = entry;
             if (orphans.TryGetValue(definition, out string text)) { orphans.Remove(definition); entry.SetSerializedValue(text); }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
         // Reads the file: bound entries take its values, the rest wait for their Bind.
@@ -138,11 +120,6 @@ namespace BepInEx.Configuration
                     }
                 }
             }
-        }
-        internal void OnSettingChanged(object sender, ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
         }
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster }
+    public enum TeamIndex : sbyte { None = -1, Player, Monster }
     public struct TeamMask
     {
         public byte a;
@@ -50,7 +50,7 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, HasBackstabPassive = 128 }
+        [Flags] public enum BodyFlags { HasBackstabPassive = 128 }
         public string baseNameToken, subtitleNameToken;
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
@@ -60,10 +60,7 @@ namespace RoR2
         public Transform aimOriginTransform;
         public uint skinIndex;
         public GameObject masterObject;
-        public float baseMaxHealth = 110f, levelMaxHealth = 33f, baseRegen = 1f, levelRegen = 0.2f, baseMoveSpeed = 7f, levelMoveSpeed,
-            baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower, baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f,
-            levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor, sprintingSpeedMultiplier = 1.45f;
-        public int baseJumpCount = 1;
+        public float baseMaxHealth = 110f, levelMaxHealth = 33f, baseMoveSpeed = 7f, baseDamage = 12f, levelDamage = 2.4f;
         // Results of RecalculateStats; R2API's stat hook adjusts them while onRecalculateStatsGlobal runs.
         public float maxHealth { get; set; }
         public float regen { get; set; }
@@ -83,7 +80,6 @@ namespace RoR2
         public CharacterMotor characterMotor { get; private set; }
         public CharacterDirection characterDirection { get; private set; }
         public SkillLocator skillLocator { get; private set; }
-        public TeamComponent teamComponent { get; private set; }
         public ModelLocator modelLocator { get; private set; }
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
         // One process: the local player hosts, so every body but another player's is driven here.
@@ -105,7 +101,7 @@ namespace RoR2
         void Awake()
         {
             healthComponent = GetComponent<HealthComponent>(); inputBank = GetComponent<InputBankTest>(); characterMotor = GetComponent<CharacterMotor>();
-            characterDirection = GetComponent<CharacterDirection>(); skillLocator = GetComponent<SkillLocator>(); teamComponent = GetComponent<TeamComponent>();
+            characterDirection = GetComponent<CharacterDirection>(); skillLocator = GetComponent<SkillLocator>();
             modelLocator = GetComponent<ModelLocator>();
             buffs = new int[BuffCatalog.buffCount]; timedBuffs = new List<TimedBuff>();
             RecalculateStats();
@@ -149,13 +145,10 @@ namespace RoR2
         public void RecalculateStats()
         {
             float lv = level - 1f, oldMax = maxHealth;
-            maxHealth = baseMaxHealth + levelMaxHealth * lv; regen = baseRegen + levelRegen * lv;
-            moveSpeed = baseMoveSpeed + levelMoveSpeed * lv; acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * lv; maxJumpCount = baseJumpCount;
-            damage = baseDamage + levelDamage * lv; attackSpeed = baseAttackSpeed + levelAttackSpeed * lv;
-            crit = baseCrit + levelCrit * lv; armor = baseArmor + levelArmor * lv;
+            maxHealth = baseMaxHealth + levelMaxHealth * lv; regen = 1f + 0.2f * lv; moveSpeed = baseMoveSpeed; acceleration = 80f;
+            jumpPower = 15f; maxJumpCount = 1; damage = baseDamage + levelDamage * lv; attackSpeed = 1f; crit = 1f; armor = 0f;
             onRecalculateStatsGlobal?.Invoke(this);
-            if (sprinting) moveSpeed *= sprintingSpeedMultiplier;
+            if (sprinting) moveSpeed *= 1.45f;
             moveSpeed = Mathf.Max(0f, moveSpeed); attackSpeed = Mathf.Max(0.1f, attackSpeed); maxHealth = Mathf.Max(1f, maxHealth);
             if (healthComponent)
             {
@@ -170,7 +163,7 @@ namespace RoR2
     public class CharacterMaster : MonoBehaviour
     {
         public GameObject bodyPrefab;
-        public TeamIndex teamIndex = TeamIndex.Neutral;
+        public TeamIndex teamIndex = TeamIndex.None;
         GameObject bodyInstanceObject;
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstanceObject;
@@ -297,8 +290,8 @@ namespace RoR2
         }
     }
 
-    // Turns the model toward the move vector at turnSpeed degrees per second.
     public class RootMotionAccumulator : MonoBehaviour { }
+    // Turns the model toward the move vector at turnSpeed degrees per second.
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform, overrideAnimatorForwardTransform;
@@ -356,13 +349,13 @@ namespace RoR2
         public Transform cameraPivotTransform;
         public CharacterCameraParams cameraParams;
         List<Override> overrides = new List<Override>();
-        public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
+        public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration)
         {
             var o = new Override { request = request };
             overrides.Add(o);
             return new CameraParamsOverrideHandle { target = o };
         }
-        public CameraParamsOverrideHandle RemoveParamsOverride(CameraParamsOverrideHandle handle, float transitionDuration = 0.2f)
+        public CameraParamsOverrideHandle RemoveParamsOverride(CameraParamsOverrideHandle handle, float transitionDuration)
         {
             overrides.Remove(handle.target as Override);
             return default;
@@ -435,7 +428,7 @@ namespace RoR2
 
     [Flags] public enum DamageType { Generic = 0, Stun1s = 32 }
     public enum DamageColorIndex { Default }
-    public enum AttackerFiltering { Default, NeverHitSelf }
+    public enum AttackerFiltering { NeverHitSelf }
     public class DamageInfo
     {
         public GameObject attacker, inflictor;
@@ -621,7 +614,7 @@ namespace RoR2
     // Candidates are bullseye hurtboxes of living bodies in the team mask, in reach, inside the cone and (optionally) in sight.
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance }
+        public enum SortMode { Distance }
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
         public Vector3 searchOrigin, searchDirection;
@@ -640,7 +633,7 @@ namespace RoR2
                 if (filterByLoS && dist > 0f && Physics.Raycast(searchOrigin, to / dist, dist, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore)) continue;
                 candidates.Add((h, dist));
             }
-            if (sortMode == SortMode.Distance) candidates = candidates.OrderBy(c => c.dist).ToList();
+            candidates = candidates.OrderBy(c => c.dist).ToList();
         }
         public void FilterOutGameObject(GameObject gameObject) => candidates.RemoveAll(c => c.box.healthComponent.gameObject == gameObject);
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.box);

@@ -46,7 +46,7 @@ namespace RoR2
         // A monster-team body standing at position (its feet), with a master of its own and no input.
         public static CharacterBody SpawnMonster(GameObject bodyPrefab, Vector3 position) => Spawn(NewMaster("MonsterMaster", bodyPrefab, TeamIndex.Monster), position, 0);
         public static void Aim(Vector3 direction) { foreach (var p in PlayerCharacterMasterController.instances) if (p.local) p.aimDirection = direction.normalized; }
-        public static void EndRun() { if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject); }
+        static void EndRun() { if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject); }
         public static IReadOnlyList<AkSoundEngine.Playing> Sounds => AkSoundEngine.plays;
         public static float BusVolume(GameObject emitter, GameObject listener) => AkSoundEngine.busVolumes.TryGetValue((emitter, listener), out var v) ? v : 1f;
         // A stage scene standing on a flat world-layer ground at y = 0.

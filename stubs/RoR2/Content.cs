@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 namespace RoR2
 {
-    public enum HullClassification { Human, Golem, BeetleQueen }
+    public enum HullClassification { Human }
     public class ItemDisplayRuleSet : ScriptableObject { }
     public static class ViewablesCatalog
     {
@@ -112,6 +112,6 @@ namespace RoR2
 }
 namespace RoR2.Networking
 {
-    // One process: the local player hosts the session.
-    public static class NetworkManagerSystem { public static bool isHost => UnityEngine.Networking.NetworkServer.active; }
+    // src imports this namespace but calls nothing in it.
+    public static class NetworkManagerSystem { }
 }

@@ -27,7 +27,6 @@ namespace RoR2
     public class EffectData
     {
         public Vector3 origin; public Quaternion rotation = Quaternion.identity; public float scale = 1f;
-        public EffectData Clone() => (EffectData)MemberwiseClone();
     }
     public static class EffectManager
     {
@@ -44,20 +43,18 @@ namespace RoR2
             if (def == null || !def.prefab || effectData == null) return;
             var instance = Object.Instantiate(def.prefab, effectData.origin, effectData.rotation);
             var component = instance.GetComponent<EffectComponent>();
-            if (!component) return;
-            component.effectData = effectData.Clone();
-            if (component.applyScale) instance.transform.localScale = Vector3.one * effectData.scale;
+            if (component && component.applyScale) instance.transform.localScale = Vector3.one * effectData.scale;
         }
     }
     public class EffectComponent : MonoBehaviour
     {
-        public bool applyScale; public string soundName = ""; public EffectData effectData;
+        public bool applyScale; public string soundName = "";
         void Start() { if (!string.IsNullOrEmpty(soundName)) Util.PlaySound(soundName, gameObject); }
     }
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
+        public enum VFXPriority { Always }
+        public enum VFXIntensity { Medium }
         public VFXPriority vfxPriority; public VFXIntensity vfxIntensity;
     }
     public class DestroyOnTimer : MonoBehaviour

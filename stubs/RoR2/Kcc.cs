@@ -10,6 +10,6 @@ namespace KinematicCharacterController
         internal float ungroundTimer;
         public Vector3 TransientPosition => transform.position;
         public void SetPosition(Vector3 position) => transform.position = position;
-        public void ForceUnground(float time = 0.1f) => ungroundTimer = Mathf.Max(ungroundTimer, time);
+        public void ForceUnground(float time) => ungroundTimer = Mathf.Max(ungroundTimer, time);
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, Stun, Frozen, Death }
 
     public struct SerializableEntityStateType
     {
@@ -58,16 +58,16 @@ namespace EntityStates
     // Copies the body's stats at entry, as the game's base state does.
     public class BaseState : EntityState
     {
-        protected float damageStat, attackSpeedStat = 1f, moveSpeedStat, critStat;
+        protected float damageStat, attackSpeedStat = 1f, critStat;
         protected bool isGrounded => characterMotor && characterMotor.isGrounded;
         public override void OnEnter()
         {
             base.OnEnter();
-            if (characterBody) { damageStat = characterBody.damage; attackSpeedStat = characterBody.attackSpeed; moveSpeedStat = characterBody.moveSpeed; critStat = characterBody.crit; }
+            if (characterBody) { damageStat = characterBody.damage; attackSpeedStat = characterBody.attackSpeed; critStat = characterBody.crit; }
         }
         protected bool RollCrit() => Util.CheckRoll(critStat);
         // Aim mode: the body faces the aim for the duration; snap turns it at once.
-        protected void StartAimMode(float duration = 2f, bool snap = false)
+        protected void StartAimMode(float duration, bool snap = false)
         {
             if (characterBody) characterBody.SetAimTimer(duration);
             if (characterDirection && inputBank) { Vector3 d = inputBank.aimDirection; d.y = 0f; if (d.sqrMagnitude > 1e-6f) { characterDirection.moveVector = d; if (snap) characterDirection.forward = d; } }
@@ -88,9 +88,8 @@ namespace EntityStates
 
     public class Idle : EntityState { }
 
-    public class BaseCharacterMain : BaseState { }
     // The main state: walks and turns with the move input, sprints, jumps and fires the skills whose buttons are held.
-    public class GenericCharacterMain : BaseCharacterMain
+    public class GenericCharacterMain : BaseState
     {
         public override void FixedUpdate()
         {
@@ -161,7 +160,7 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName;
-        public SerializableEntityStateType initialStateType, mainStateType;
+        public SerializableEntityStateType mainStateType;
         public EntityState state { get; private set; }
         EntityState nextState;
         internal CharacterBody body;
@@ -175,7 +174,7 @@ namespace RoR2
         void Start()
         {
             if (state != null) return;
-            var first = nextState ?? NewState(initialStateType) ?? NewState(mainStateType) ?? new Idle();
+            var first = nextState ?? NewState(mainStateType) ?? new Idle();
             SetState(first);
         }
         public void SetNextState(EntityState newNextState) { if (newNextState != null) { newNextState.outer = this; nextState = newNextState; } }

@@ -46,15 +46,15 @@ namespace RoR2.UI
         SurvivorDef currentSurvivorDef;
         public Transform characterDisplayPad;
         public GameObject currentDisplay;
-        // Choosing a survivor shows its display model on the pad, wearing the chosen skin.
-        public void SelectSurvivor(SurvivorDef survivorDef, int skinIndex = 0)
+        // Choosing a survivor shows its display model on the pad, wearing its first skin.
+        public void SelectSurvivor(SurvivorDef survivorDef)
         {
             if (survivorDef == currentSurvivorDef) return;
             currentSurvivorDef = survivorDef;
             if (currentDisplay) Destroy(currentDisplay);
             currentDisplay = survivorDef && survivorDef.displayPrefab ? Instantiate(survivorDef.displayPrefab, characterDisplayPad ? characterDisplayPad : transform) : null;
             var skins = currentDisplay ? currentDisplay.GetComponentInChildren<ModelSkinController>() : null;
-            if (skins) skins.ApplySkin(skinIndex);
+            if (skins) skins.ApplySkin(0);
         }
     }
 }

@@ -4,11 +4,11 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4 }
 
     public sealed class AnimationClip : Object
     {
-        public AnimationClip(string name, float length, bool loop = false) { this.name = name; this.length = length; isLooping = loop; }
+        public AnimationClip(string name, float length, bool loop) { this.name = name; this.length = length; isLooping = loop; }
         public float length { get; }
         public bool isLooping { get; }
         // Curves on a transform under the animator, by path: "localPosition.x|y|z" and "localEulerAngles.x|y|z", in seconds.
@@ -22,19 +22,19 @@ namespace UnityEngine
             c[i] = curve;
         }
     }
-    public enum AnimatorConditionMode { If = 1, IfNot = 2, Greater = 3, Less = 4 }
+    public enum AnimatorConditionMode { If = 1, IfNot = 2 }
     // Leaves its state for the destination (a cross-fade of duration seconds) once all its conditions hold.
     public sealed class AnimatorStateTransition
     {
         public AnimatorState destinationState; public float duration = 0.1f;
-        public readonly List<(AnimatorConditionMode mode, float threshold, string parameter)> conditions = new List<(AnimatorConditionMode, float, string)>();
-        public void AddCondition(AnimatorConditionMode mode, float threshold, string parameter) => conditions.Add((mode, threshold, parameter));
+        public readonly List<(AnimatorConditionMode mode, string parameter)> conditions = new List<(AnimatorConditionMode, string)>();
+        public void AddCondition(AnimatorConditionMode mode, float threshold, string parameter) => conditions.Add((mode, parameter));
     }
 
     public sealed class AnimatorControllerParameter
     {
         public string name; public AnimatorControllerParameterType type;
-        public float defaultFloat; public int defaultInt; public bool defaultBool;
+        public float defaultFloat; public bool defaultBool;
         public int nameHash => Animator.StringToHash(name);
     }
     public sealed class AnimatorState
@@ -49,7 +49,7 @@ namespace UnityEngine
     {
         public string name; public float defaultWeight = 1f;
         public readonly List<AnimatorState> states = new List<AnimatorState>(); // the first is the default state
-        public AnimatorState AddState(string name, AnimationClip motion = null, float speed = 1f, string speedParameter = null)
+        public AnimatorState AddState(string name, AnimationClip motion, float speed, string speedParameter)
         {
             var s = new AnimatorState { name = name, motion = motion, speed = speed, speedParameter = speedParameter };
             states.Add(s); return s;
@@ -63,7 +63,7 @@ namespace UnityEngine
         public AnimationClip[] animationClips => layers.SelectMany(l => l.states).Select(s => s.motion).Where(c => c).Distinct().ToArray();
         public AnimatorControllerLayer AddLayer(string name, float defaultWeight = 1f) { var l = new AnimatorControllerLayer { name = name, defaultWeight = defaultWeight }; layers.Add(l); return l; }
         public void AddParameter(string name, AnimatorControllerParameterType type, float defaultValue = 0f) =>
-            parameters.Add(new AnimatorControllerParameter { name = name, type = type, defaultFloat = defaultValue, defaultInt = (int)defaultValue, defaultBool = defaultValue != 0f });
+            parameters.Add(new AnimatorControllerParameter { name = name, type = type, defaultFloat = defaultValue, defaultBool = defaultValue != 0f });
     }
 
     // A humanoid avatar maps bones to transform names; a bone left out is looked up by its own name (e.g. "LeftHand").
@@ -71,7 +71,6 @@ namespace UnityEngine
     {
         public Avatar(bool isHuman) { this.isHuman = isHuman; }
         public bool isHuman { get; }
-        public readonly Dictionary<HumanBodyBones, string> humanBones = new Dictionary<HumanBodyBones, string>();
     }
 
     public struct AnimatorStateInfo
@@ -81,12 +80,6 @@ namespace UnityEngine
         public float normalizedTime => norm;
         public float length => len;
         public bool loop => looping;
-    }
-    public struct AnimatorClipInfo
-    {
-        internal AnimatorClipInfo(AnimationClip c, float w) { clip = c; weight = w; }
-        public AnimationClip clip { get; }
-        public float weight { get; }
     }
 
     // Plays the controller's states per layer. Time runs from the engine's frame clock: before any read or change the
@@ -119,7 +112,7 @@ namespace UnityEngine
             var ls = controller ? controller.layers : new List<AnimatorControllerLayer>();
             run.layers = ls.Select((l, i) => new Layer { state = l.states.FirstOrDefault(), weight = i == 0 ? 1f : l.defaultWeight }).ToArray();
             if (controller) foreach (var p in controller.parameters)
-                run.values[p.nameHash] = p.type == AnimatorControllerParameterType.Float ? p.defaultFloat : p.type == AnimatorControllerParameterType.Int ? p.defaultInt : p.defaultBool ? 1f : 0f;
+                run.values[p.nameHash] = p.type == AnimatorControllerParameterType.Float ? p.defaultFloat : p.defaultBool ? 1f : 0f;
         }
         Run R { get { Catch(); return run; } }
         void Catch()
@@ -138,10 +131,10 @@ namespace UnityEngine
             foreach (var t in l.state.transitions)
                 if (t.destinationState != null && t.conditions.All(Holds)) { Fade(l, t.destinationState, t.duration, 0f); return; }
         }
-        bool Holds((AnimatorConditionMode mode, float threshold, string parameter) c)
+        bool Holds((AnimatorConditionMode mode, string parameter) c)
         {
             float v = Value(StringToHash(c.parameter));
-            return c.mode == AnimatorConditionMode.If ? v != 0f : c.mode == AnimatorConditionMode.IfNot ? v == 0f : c.mode == AnimatorConditionMode.Greater ? v > c.threshold : v < c.threshold;
+            return c.mode == AnimatorConditionMode.If ? v != 0f : v == 0f;
         }
 
         // Each frame between Update and LateUpdate the animator writes its pose: the humanoid bones and every transform its clips
@@ -228,17 +221,14 @@ namespace UnityEngine
             if (state == null) { Debug.LogWarning($"Animator.GotoState: State could not be found ({name})"); return null; }
             return Lay(layer);
         }
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
-        // Without a time the state starts over unless it is already the one playing.
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        public void Play(string stateName, int layer, float normalizedTime)
         {
-            var l = Target(stateNameHash, ref layer, out var s); if (l == null) return;
-            if (float.IsNegativeInfinity(normalizedTime)) { if (l.state == s && l.next == null) return; normalizedTime = 0f; }
+            var l = Target(StringToHash(stateName), ref layer, out var s); if (l == null) return;
             l.state = s; l.time = normalizedTime * Length(s); l.next = null;
         }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset = 0f) =>
             CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset = 0f)
         {
             var l = Target(stateHashName, ref layer, out var s); if (l == null) return;
             Fade(l, s, fixedTransitionDuration, fixedTimeOffset);
@@ -264,8 +254,7 @@ namespace UnityEngine
             if (!isHuman) return null;
             var r = R;
             if (r.bones.TryGetValue(humanBoneId, out var t) && t && t.IsChildOf(transform)) return t;
-            string wanted = av.humanBones.TryGetValue(humanBoneId, out var mapped) ? mapped : humanBoneId.ToString();
-            return r.bones[humanBoneId] = Search(transform, wanted);
+            return r.bones[humanBoneId] = Search(transform, humanBoneId.ToString());
         }
         static Transform Search(Transform t, string name)
         {

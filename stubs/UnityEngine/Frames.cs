@@ -21,7 +21,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), nextDown = new HashSet<KeyCode>(), nextUp = new HashSet<KeyCode>();
         internal static double time, fixedTime, unscaledTime; internal static float dt, unscaledDt; internal static bool inFixed; internal static int frame;
-        internal static readonly List<Exception> errors = new List<Exception>();
         internal static int version; // bumped on every change to which objects, components and parents exist
 
         // ---- messages found by reflection, cached per type ----
@@ -41,7 +40,7 @@ namespace UnityEngine
             if (m == null) return;
             try { m(target); } catch (Exception e) { Report(e); }
         }
-        internal static void Report(Exception e) { errors.Add(e); Debug.LogException(e); }
+        internal static void Report(Exception e) => Debug.LogException(e);
         internal static object Create(Type t) { try { return Activator.CreateInstance(t, true); } catch (MissingMethodException) { return FormatterServices.GetUninitializedObject(t); } }
         internal static Vector3 SafeDivide(Vector3 a, Vector3 b) => new Vector3(b.x == 0f ? 0f : a.x / b.x, b.y == 0f ? 0f : a.y / b.y, b.z == 0f ? 0f : a.z / b.z);
 
@@ -127,7 +126,6 @@ namespace UnityEngine
         // ---- cloning ----
         internal static Object Instantiate(Object original, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? pose, bool asset = false)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null) { var c = original.CloneObject(); c.name = original.name + "(Clone)"; return c; }
             var map = new Dictionary<object, object>(new RefEq()); version++;
@@ -235,7 +233,6 @@ namespace UnityEngine
         // ---- coroutines ----
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            if (routine == null) throw new NullReferenceException("routine is null");
             if (!owner.go.live) { Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!"); return null; }
             var co = new Coroutine { owner = owner }; co.stack.Push(routine);
             Advance(co);
@@ -300,29 +297,19 @@ namespace UnityEngine
             RunCoroutines();
             Animator.PoseAll();
             RunPhase("LateUpdate");
-            GUI.draws.Clear();
             foreach (var e in new[] { EventType.Layout, EventType.Repaint }) { Event.current = new Event { type = e }; RunPhase("OnGUI"); }
             foreach (var p in pendingDestroy.ToArray()) if (p.time <= time + 1e-6) { pendingDestroy.Remove(p); DestroyNow(p.obj); }
             pendingDestroy.RemoveAll(p => !p.obj);
         }
-        internal static void Reset()
-        {
-            foreach (var s in scenes) foreach (var r in s.roots.ToArray()) DestroyNow(r);
-            version++; scenes.Clear(); activeScene = new SceneData { name = "" }; dontDestroy = new SceneData { name = "DontDestroyOnLoad" };
-            scenes.Add(activeScene); scenes.Add(dontDestroy);
-            pendingDestroy.Clear(); coroutines.Clear(); held.Clear(); down.Clear(); up.Clear(); nextDown.Clear(); nextUp.Clear(); errors.Clear();
-            time = fixedTime = unscaledTime = 0; dt = unscaledDt = 0; frame = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
-        }
-        internal static Scene LoadScene(string name, LoadSceneMode mode)
+        internal static Scene LoadScene(string name)
         {
             version++;
-            if (mode == LoadSceneMode.Single)
-                foreach (var s in scenes.ToArray()) if (s != dontDestroy) { foreach (var r in s.roots.ToArray()) DestroyNow(r); s.loaded = false; scenes.Remove(s); }
+            foreach (var s in scenes.ToArray()) if (s != dontDestroy) { foreach (var r in s.roots.ToArray()) DestroyNow(r); s.loaded = false; scenes.Remove(s); }
             var sd = new SceneData { name = name }; scenes.Add(sd);
-            if (mode == LoadSceneMode.Single) activeScene = sd;
+            activeScene = sd;
             var scene = new Scene(sd);
             StandIn.BuildScene(scene);
-            SceneManager.RaiseLoaded(scene, mode);
+            SceneManager.RaiseLoaded(scene, LoadSceneMode.Single);
             return scene;
         }
     }
@@ -346,11 +333,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift = 304, LeftControl = 306, LeftAlt = 308, Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
+        Space = 32, A = 97, D = 100, F = 102, R = 114, S = 115, V = 118, W = 119, X = 120,
+        LeftShift = 304, LeftControl = 306, Mouse0 = 323, Mouse1
     }
 
     public class YieldInstruction { }
@@ -364,7 +348,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
     public struct Scene : IEquatable<Scene>
     {
         readonly SceneData data;
@@ -381,11 +365,8 @@ namespace UnityEngine.SceneManagement
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         internal static void RaiseLoaded(Scene s, LoadSceneMode m) { foreach (Action<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? new Delegate[0]) try { h(s, m); } catch (Exception e) { Engine.Report(e); } }
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.LoadScene(sceneName, mode);
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
-            if (go.transform.parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
-            if (scene.Data == null || !scene.Data.loaded) throw new ArgumentException("Scene is not loaded");
             Engine.MoveRoot(go, scene.Data);
         }
     }

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): logging, screen, camera projection, immediate-mode GUI record. Not the real product.
+// Stand-in for the Unity engine (UnityEngine): logging, screen, camera projection, immediate-mode GUI. Not the real product.
 using System;
-using System.Collections.Generic;
 namespace UnityEngine
 {
     public static class Debug
@@ -38,11 +37,10 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new Event { type = EventType.Repaint };
     }
 
-    // Nothing is drawn: each DrawTexture call is kept (with the GUI colour) for the frame's OnGUI pass.
+    // Nothing is drawn.
     public static class GUI
     {
         public static Color color = Color.white;
-        internal static readonly List<(Rect rect, Texture texture, Color color)> draws = new List<(Rect, Texture, Color)>();
-        public static void DrawTexture(Rect position, Texture image) => draws.Add((position, image, color));
+        public static void DrawTexture(Rect position, Texture image) { }
     }
 }

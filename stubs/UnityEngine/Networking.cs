@@ -24,8 +24,7 @@ namespace UnityEngine.Networking
     public class NetworkReader
     {
         readonly BinaryReader r;
-        public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer ?? new byte[0])); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
+        public NetworkReader(NetworkWriter writer) { r = new BinaryReader(new MemoryStream(writer.ToArray())); }
         public int ReadInt32() => r.ReadInt32();
         public float ReadSingle() => r.ReadSingle();
         public bool ReadBoolean() => r.ReadBoolean();

@@ -5,8 +5,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemShapeType { Cone = 4 }
     public enum ParticleSystemRenderMode { Billboard }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
@@ -130,11 +130,9 @@ namespace UnityEngine
 
         // The engine shows it each activation and deactivation, so play-on-awake starts it when it wakes.
         internal void Observe() => _ = S;
-        public bool isPlaying => S.playing;
         public bool isEmitting => S.playing && S.emitting;
         public int particleCount => S.ages.Count;
-        public void Play(bool withChildren = true) { foreach (var p in Family(withChildren)) Begin(p.S); }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var p in Family(withChildren))
             {
@@ -142,10 +140,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { x.ages.Clear(); x.lives.Clear(); }
                 if (x.ages.Count == 0) x.playing = false;
             }
-        }
-        public void Clear(bool withChildren = true)
-        {
-            foreach (var p in Family(withChildren)) { var x = p.S; x.ages.Clear(); x.lives.Clear(); if (!x.emitting) x.playing = false; }
         }
 
         public MainModule main => new MainModule(this);
@@ -161,7 +155,7 @@ namespace UnityEngine
             public float duration
             {
                 get => s.duration_;
-                set { if (s.isPlaying) Debug.LogError("Setting the duration while system is still playing is not supported. Call Stop with ParticleSystemStopBehavior.StopEmittingAndClear first."); else s.duration_ = Mathf.Max(0.05f, value); }
+                set => s.duration_ = value;
             }
             public bool loop { get => s.loop_; set => s.loop_ = value; }
             public bool playOnAwake { get => s.playOnAwake_; set => s.playOnAwake_ = value; }

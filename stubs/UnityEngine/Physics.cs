@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public struct LayerMask
     {
@@ -27,7 +27,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         // Sweeps a sphere of radius r (0 = a ray) along unit dir; t is the travel to first contact.
         internal abstract bool Cast(Vector3 o, Vector3 dir, float r, out float t, out Vector3 point, out Vector3 normal, out bool inside);
     }
@@ -166,20 +165,18 @@ namespace UnityEngine
 
     public static class Physics
     {
-        const int DefaultRaycastLayers = ~(1 << 2);
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         static int collidersVer = -1; static List<Collider> colliders;
-        static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
+        static IEnumerable<Collider> Candidates(int mask)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal;
             if (collidersVer != Engine.version) { colliders = Engine.AllLoaded().SelectMany(g => g.comps.OfType<Collider>()).ToList(); collidersVer = Engine.version; }
-            foreach (var c in colliders) if (c && (mask & (1 << c.go.layer)) != 0 && c.enabled && (triggers || !c.isTrigger) && c.go.live) yield return c;
+            foreach (var c in colliders) if (c && (mask & (1 << c.go.layer)) != 0 && c.enabled && c.go.live) yield return c;
         }
-        static List<RaycastHit> Sweep(Vector3 o, float r, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool keepStartOverlaps)
+        static List<RaycastHit> Sweep(Vector3 o, float r, Vector3 dir, float max, int mask, bool keepStartOverlaps)
         {
             var hits = new List<RaycastHit>(); dir = dir.normalized;
             if (dir == Vector3.zero) return hits;
-            foreach (var c in Candidates(mask, q))
+            foreach (var c in Candidates(mask))
             {
                 if (!c.Cast(o, dir, r, out float t, out var p, out var n, out bool inside) || t > max) continue;
                 if (inside) { if (keepStartOverlaps) hits.Add(new RaycastHit { c = c, d = 0f, p = Vector3.zero, n = -dir }); continue; }
@@ -192,15 +189,14 @@ namespace UnityEngine
             hit = default; if (hits.Count == 0) return false;
             hit = hits.OrderBy(h => h.d).First(); return true;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, 0f, direction, maxDistance, layerMask, q, false).Count > 0;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Sweep(origin, 0f, direction, maxDistance, layerMask, q, false), out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Sweep(origin, radius, direction, maxDistance, layerMask, q, false), out hitInfo);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, radius, direction, maxDistance, layerMask, q, true).ToArray();
+        // No collider here is a trigger, so the trigger rule changes nothing.
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = default)
+            => Sweep(origin, 0f, direction, maxDistance, layerMask, false).Count > 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q = default)
+            => First(Sweep(origin, 0f, direction, maxDistance, layerMask, false), out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q = default)
+            => First(Sweep(origin, radius, direction, maxDistance, layerMask, false), out hitInfo);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = default)
+            => Sweep(origin, radius, direction, maxDistance, layerMask, true).ToArray();
     }
 }

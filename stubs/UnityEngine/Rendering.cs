@@ -8,7 +8,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 = 1 }
 }
 namespace UnityEngine
 {
@@ -24,17 +24,15 @@ namespace UnityEngine
         public virtual int height => 0;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public uint updateCount { get; protected set; }
     }
 
-    // Keeps its pixels (row by row from the bottom); Apply counts the uploads a real engine would make.
+    // Keeps its pixels (row by row from the bottom).
     public class Texture2D : Texture
     {
         Color[] pixels; int w, h;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
             w = width; h = height; pixels = new Color[width * height];
         }
         public override int width => w;
@@ -47,31 +45,22 @@ namespace UnityEngine
         }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color; }
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture");
-            Array.Copy(colors, pixels, pixels.Length);
-        }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => updateCount++;
+        public void Apply() { }
         static Texture2D white;
-        public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4) { name = "UnityWhite" }; white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); white.Apply(); } return white; } }
+        public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4) { name = "UnityWhite" }; Array.Fill(white.pixels, Color.white); } return white; } }
         protected internal override Object CloneObject() { var c = (Texture2D)base.CloneObject(); c.pixels = (Color[])pixels.Clone(); return c; }
     }
 
-    // Keeps its texture, rect, pivot (in pixels, as Unity reports it), pixels per unit and border.
+    // Keeps its texture, rect, pivot (in pixels, as Unity reports it) and border.
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
-            if (!texture) throw new ArgumentNullException(nameof(texture));
-            if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height) { Debug.LogError("Could not create sprite: the rect lies outside the texture."); return null; }
-            if (pixelsPerUnit <= 0f) { Debug.LogError("Could not create sprite: pixelsPerUnit must be above 0."); return null; }
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), border = border };
         }
     }
 
@@ -157,11 +146,7 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     }
 
-    public struct BoneWeight
-    {
-        public int boneIndex0, boneIndex1, boneIndex2;
-        public float weight0, weight1, weight2;
-    }
+    public struct BoneWeight { }
 
     // Vertex data, submesh index lists and blend shapes, all kept and read back.
     public sealed class Mesh : Object
@@ -177,37 +162,24 @@ namespace UnityEngine
         public bool isReadable { get; private set; } = true;
         public Mesh() { name = ""; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Checked(value); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Checked(value); }
-        public Color[] colors { get => (Color[])cols.Clone(); set => cols = Checked(value); }
-        public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = Checked(value); }
+        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
+        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Copy(value); }
+        public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
+        public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
-        T[] Checked<T>(T[] v)
-        {
-            v = v ?? new T[0];
-            if (v.Length != 0 && v.Length != verts.Length) throw new ArgumentException($"Mesh.{typeof(T).Name}: array length {v.Length} does not match the {verts.Length} vertices");
-            return (T[])v.Clone();
-        }
+        static T[] Copy<T>(T[] v) => (T[])v.Clone();
         public int subMeshCount
         {
             get => subs.Count;
             set { value = Math.Max(1, value); while (subs.Count > value) subs.RemoveAt(subs.Count - 1); while (subs.Count < value) subs.Add(new int[0]); }
         }
         // Setting triangles recalculates the bounds, as in Unity.
-        public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { subs = new List<int[]> { CheckIndices(value) }; RecalculateBounds(); } }
-        public int[] GetTriangles(int submesh) => (int[])Sub(submesh).Clone();
-        public void SetTriangles(int[] triangles, int submesh) { Sub(submesh); subs[submesh] = CheckIndices(triangles); RecalculateBounds(); }
-        int[] Sub(int i) { if (i < 0 || i >= subs.Count) throw new IndexOutOfRangeException($"submesh {i} out of range (subMeshCount {subs.Count})"); return subs[i]; }
-        int[] CheckIndices(int[] t)
-        {
-            t = t ?? new int[0];
-            if (t.Length % 3 != 0) throw new ArgumentException("Triangle index count must be a multiple of 3");
-            foreach (int i in t) if (i < 0 || i >= verts.Length) throw new ArgumentException($"Triangle index {i} is out of bounds ({verts.Length} vertices)");
-            return (int[])t.Clone();
-        }
+        public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { subs = new List<int[]> { Copy(value) }; RecalculateBounds(); } }
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public void SetTriangles(int[] triangles, int submesh) { subs[submesh] = Copy(triangles); RecalculateBounds(); }
         Vector2[] GetUV(int channel) => (Vector2[])(uvs[channel] ?? new Vector2[0]).Clone();
         public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(GetUV(channel)); }
-        public void SetUVs(int channel, Vector2[] v) => uvs[channel] = Checked(v);
+        public void SetUVs(int channel, Vector2[] v) => uvs[channel] = Copy(v);
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -225,11 +197,9 @@ namespace UnityEngine
         }
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
-            if (deltaVertices == null || deltaVertices.Length != verts.Length) throw new ArgumentException("AddBlendShapeFrame: delta count does not match the vertices");
             int i = shapes.FindIndex(s => s.name == shapeName);
             if (i < 0) { shapes.Add((shapeName, new List<BlendFrame>())); i = shapes.Count - 1; }
             var frames = shapes[i].frames;
-            if (frames.Count > 0 && frames[frames.Count - 1].weight >= frameWeight) throw new ArgumentException("AddBlendShapeFrame: frame weights must increase");
             frames.Add(new BlendFrame { weight = frameWeight, dv = (Vector3[])deltaVertices.Clone(), dn = (Vector3[])deltaNormals?.Clone(), dt = (Vector3[])deltaTangents?.Clone() });
         }
         protected internal override Object CloneObject()
@@ -314,30 +284,16 @@ namespace UnityEngine
         }
     }
 
-    // A bundle file here is one that starts with the "UnityFS" signature, followed by one asset name a line.
-    // The assets themselves are objects the host packs in memory for that file (Pack), as nothing is decoded from disk.
+    // A bundle file starts with the "UnityFS" signature; nothing is decoded from it, so a bundle holds no assets here.
     public class AssetBundle : Object
     {
-        static readonly Dictionary<string, Object[]> packed = new Dictionary<string, Object[]>();
-        Object[] assets = new Object[0];
-        public static void Pack(string path, params Object[] assets)
-        {
-            File.WriteAllLines(path, new[] { "UnityFS" }.Concat(assets.Select(a => a.name)));
-            packed[Path.GetFullPath(path)] = assets;
-        }
         public static AssetBundle LoadFromFile(string path)
         {
-            string[] lines = File.Exists(path) ? File.ReadAllLines(path) : null;
-            if (lines == null || lines.Length == 0 || lines[0] != "UnityFS")
-            {
-                Debug.LogError($"Unable to read header from archive file: {path}");
-                return null;
-            }
-            packed.TryGetValue(Path.GetFullPath(path), out var objs);
-            var names = new HashSet<string>(lines.Skip(1));
-            return new AssetBundle { name = Path.GetFileName(path), assets = (objs ?? new Object[0]).Where(a => a && names.Contains(a.name)).ToArray() };
+            if (File.ReadLines(path).FirstOrDefault() == "UnityFS") return new AssetBundle { name = Path.GetFileName(path) };
+            Debug.LogError($"Unable to read header from archive file: {path}");
+            return null;
         }
-        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
+        public T LoadAsset<T>(string name) where T : Object => null;
     }
 }
 namespace UnityEngine.AddressableAssets
@@ -349,43 +305,26 @@ namespace UnityEngine.AddressableAssets
         public static readonly Dictionary<string, object> registry = new Dictionary<string, object>();
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
-            string k = key is AssetReference r ? r.AssetGUID : key?.ToString();
-            if (k != null && registry.TryGetValue(k, out var v))
-            {
-                if (v is Func<object> make) registry[k] = v = make();
-                if (v is T t) return new AsyncOperationHandle<T>(t, AsyncOperationStatus.Succeeded, null);
-                return new AsyncOperationHandle<T>(default, AsyncOperationStatus.Failed, new InvalidKeyException(k, typeof(T)));
-            }
-            return new AsyncOperationHandle<T>(default, AsyncOperationStatus.Failed, new InvalidKeyException(k, typeof(T)));
+            string k = key.ToString();
+            if (!registry.TryGetValue(k, out var v)) return default;
+            if (v is Func<object> make) registry[k] = v = make();
+            return new AsyncOperationHandle<T> { result = v is T t ? t : default };
         }
-    }
-    public class InvalidKeyException : Exception
-    {
-        public InvalidKeyException(string key, Type type) : base($"No Location found for Key={key}, Type={type}") { }
     }
     public class AssetReference
     {
-        public string AssetGUID { get; }
-        public AssetReference(string guid) { AssetGUID = guid ?? ""; }
-        public object RuntimeKey => AssetGUID;
-        public bool RuntimeKeyIsValid() => AssetGUID.Length > 0;
-        public AsyncOperationHandle<T> LoadAssetAsync<T>() => Addressables.LoadAssetAsync<T>(AssetGUID);
+        readonly string guid;
+        public AssetReference(string guid) { this.guid = guid; }
+        public object RuntimeKey => guid;
+        public bool RuntimeKeyIsValid() => guid.Length > 0;
     }
     public class AssetReferenceGameObject : AssetReference { public AssetReferenceGameObject(string guid) : base(guid) { } }
 }
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
     public struct AsyncOperationHandle<T>
     {
-        internal AsyncOperationHandle(T result, AsyncOperationStatus status, Exception error) { Result = result; Status = status; OperationException = error; }
-        public T Result { get; }
-        public AsyncOperationStatus Status { get; }
-        public Exception OperationException { get; }
-        public T WaitForCompletion()
-        {
-            if (Status == AsyncOperationStatus.Failed) Debug.LogError(OperationException.Message);
-            return Result;
-        }
+        internal T result;
+        public T WaitForCompletion() => result;
     }
 }

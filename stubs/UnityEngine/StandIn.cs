@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): the host's part - stepping frames, pressing keys, loading scenes, prefabs, reset. Not the real product.
+// Stand-in for the Unity engine (UnityEngine): the host's part - stepping frames, pressing keys, loading scenes, prefabs. Not the real product.
 using System;
-using System.Collections.Generic;
 using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
@@ -13,13 +12,11 @@ namespace UnityEngine
         public static void Press(KeyCode key) { if (Engine.held.Add(key)) Engine.nextDown.Add(key); }
         public static void Release(KeyCode key) { if (Engine.held.Remove(key)) Engine.nextUp.Add(key); }
         // Loads a scene at once; SceneBuilding lets a stand-in fill it before sceneLoaded is raised.
-        public static Scene LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => Engine.LoadScene(name, mode);
+        public static Scene LoadScene(string name) => Engine.LoadScene(name);
         public static event Action<Scene> SceneBuilding;
         internal static void BuildScene(Scene s) { foreach (Action<Scene> h in SceneBuilding?.GetInvocationList() ?? new Delegate[0]) try { h(s); } catch (Exception e) { Engine.Report(e); } }
         // Prefabs are dormant: outside every scene, nothing on them runs until a copy is instantiated.
         public static GameObject NewPrefab(string name) => new GameObject(name, (Transform)null, (SceneData)null);
         public static GameObject ClonePrefab(GameObject original) => (GameObject)Engine.Instantiate(original, null, false, null, true);
-        public static IReadOnlyList<(Rect rect, Texture texture, Color color)> GuiDraws => GUI.draws;
-        public static void Reset() { Engine.Reset(); GUI.draws.Clear(); GUI.color = Color.white; Random.InitState(0); }
     }
 }
