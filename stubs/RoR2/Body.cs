@@ -485,34 +485,13 @@ namespace RoR2
                 }
             }
         }
-        // The point of the collider nearest to p (its centre when there is no collider).
-        public Vector3 ClosestPoint(Vector3 p)
+        public Vector3 ClosestPoint(Vector3 p) => collider ? collider.ClosestPoint(p) : transform.position;
+        // A living hurtbox of another team than the attack's (any team for None) that is not the attacker's own.
+        internal static bool Hittable(HurtBox h, GameObject attacker, TeamIndex team)
         {
-            Vector3 s = transform.lossyScale;
-            switch (collider)
-            {
-                case CapsuleCollider c:
-                {
-                    float r = c.radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)), half = Mathf.Max(0f, c.height * Mathf.Abs(s.y) * 0.5f - r);
-                    Vector3 axis = c.direction == 0 ? transform.right : c.direction == 2 ? transform.forward : transform.up;
-                    Vector3 centre = transform.TransformPoint(c.center), a = centre - axis * half, b = centre + axis * half;
-                    Vector3 ab = b - a, onSeg = a + ab * (ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : 0f);
-                    Vector3 d = p - onSeg; return d.magnitude <= r ? p : onSeg + d.normalized * r;
-                }
-                case SphereCollider c:
-                {
-                    Vector3 centre = transform.TransformPoint(c.center), d = p - centre; float r = c.radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-                    return d.magnitude <= r ? p : centre + d.normalized * r;
-                }
-                case BoxCollider c:
-                {
-                    Vector3 l = transform.InverseTransformPoint(p) - c.center, e = c.size * 0.5f;
-                    return transform.TransformPoint(c.center + new Vector3(Mathf.Clamp(l.x, -e.x, e.x), Mathf.Clamp(l.y, -e.y, e.y), Mathf.Clamp(l.z, -e.z, e.z)));
-                }
-                default: return transform.position;
-            }
+            var hc = h ? h.healthComponent : null;
+            return hc && hc.alive && !(attacker && hc.gameObject == attacker) && (team == TeamIndex.None || h.teamIndex != team);
         }
-        internal static bool HostileTo(HurtBox h, TeamIndex team) => team == TeamIndex.None || h.teamIndex != team;
     }
 
     // Hits every hurtbox (one per health component) within radius of position that belongs to another team.
@@ -536,10 +515,8 @@ namespace RoR2
             var best = new Dictionary<HealthComponent, HitPoint>();
             foreach (var h in HurtBox.active.ToArray())
             {
-                var hc = h ? h.healthComponent : null;
-                if (!hc || !hc.alive) continue;
-                // The attacker counts as its own team's member, so it is never hit.
-                if ((attacker && hc.gameObject == attacker) || !HurtBox.HostileTo(h, teamIndex)) continue;
+                if (!HurtBox.Hittable(h, attacker, teamIndex)) continue;
+                var hc = h.healthComponent;
                 Vector3 p = h.ClosestPoint(position);
                 float d2 = (p - position).sqrMagnitude;
                 if (d2 > radius * radius) continue;
@@ -589,8 +566,8 @@ namespace RoR2
                 var hits = new Dictionary<HealthComponent, (float along, Vector3 point)>();
                 foreach (var h in HurtBox.active.ToArray())
                 {
-                    var hc = h ? h.healthComponent : null;
-                    if (!hc || !hc.alive || (owner && hc.gameObject == owner) || !HurtBox.HostileTo(h, team)) continue;
+                    if (!HurtBox.Hittable(h, owner, team)) continue;
+                    var hc = h.healthComponent;
                     Vector3 c = h.transform.position;
                     float along = Mathf.Clamp(Vector3.Dot(c - origin, dir), 0f, length);
                     Vector3 onLine = origin + dir * along, p = h.ClosestPoint(onLine);

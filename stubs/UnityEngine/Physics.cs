@@ -29,6 +29,9 @@ namespace UnityEngine
         public bool enabled = true;
         // Sweeps a sphere of radius r (0 = a ray) along unit dir; t is the travel to first contact.
         internal abstract bool Cast(Vector3 o, Vector3 dir, float r, out float t, out Vector3 point, out Vector3 normal, out bool inside);
+        // The point of the collider nearest to position (position itself when inside).
+        public abstract Vector3 ClosestPoint(Vector3 position);
+        internal static Vector3 Round(Vector3 p, Vector3 core, float R) { var d = p - core; return d.magnitude <= R ? p : core + d.normalized * R; }
     }
 
     public class SphereCollider : Collider
@@ -43,6 +46,7 @@ namespace UnityEngine
             normal = hit ? (o + dir * t - c).normalized : Vector3.zero; point = c + normal * R;
             return hit;
         }
+        public override Vector3 ClosestPoint(Vector3 position) => Round(position, WorldCenter, WorldRadius);
     }
 
     public class CapsuleCollider : Collider
@@ -65,6 +69,7 @@ namespace UnityEngine
             normal = hit ? (o + dir * t - q).normalized : Vector3.zero; point = q + normal * R;
             return hit;
         }
+        public override Vector3 ClosestPoint(Vector3 position) { World(out var a, out var b, out float R); return Round(position, PhysicsMath.ClosestOnSegment(position, a, b), R); }
     }
 
     public class BoxCollider : Collider
@@ -86,6 +91,7 @@ namespace UnityEngine
             normal = hit ? rot * n.normalized : Vector3.zero; point = c + rot * q;
             return hit;
         }
+        public override Vector3 ClosestPoint(Vector3 position) { World(out var c, out var rot, out var e); return c + rot * PhysicsMath.ClampBox(Quaternion.Inverse(rot) * (position - c), e); }
     }
 
     internal static class PhysicsMath
