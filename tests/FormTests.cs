@@ -20,34 +20,30 @@ namespace CalvoTix.Tests
         public bool IsHudAllowed(CameraRigController r) => false;
 
         static void Tap(KeyCode key, float hold = 0.05f) { U.Press(key); U.StepSeconds(hold); U.Release(key); U.Step(4); }
-        static EntityStates.EntityState State(CharacterBody body, string machine = "Body") => EntityStateMachine.FindByCustomName(body.gameObject, machine).state;
         static string Form(CharacterBody body) => body.GetComponent<FormController>().CurrentForm.abbreviation;
         // The form, the Body machine's state and the Weapon machine's state.
-        static string Now(CharacterBody body) => $"{Form(body)} {State(body).GetType().Name} {State(body, "Weapon").GetType().Name}";
+        static string Now(CharacterBody body) => $"{Form(body)} {Host.State(body).GetType().Name} {Host.State(body, "Weapon").GetType().Name}";
         static EnergyController Ki(CharacterBody body) => body.GetComponent<EnergyController>();
         static FormDef Tenka(string abbreviation) => Host.Tenka.Forms.Single(f => f.abbreviation == abbreviation);
         static void Mastery(CharacterBody body, string form, int level) => body.SetBuffCount(Tenka(form).masteryBuff.buffIndex, level);
         static bool LoggedSince(int line, string text) => BepInEx.StandIn.LogLines.Skip(line).Any(l => l.Contains(text));
 
-        static void ReleaseKeys() { foreach (KeyCode key in Enum.GetValues(typeof(KeyCode))) U.Release(key); U.Step(1); }
-
         // A run with Forms Need Mastery and Transformation Cutscenes set, both restored afterwards; no key stays held.
         static void InRun(Action<CharacterBody> play, bool needMastery = true, bool cutscenes = true)
         {
             Host.Start();
-            ReleaseKeys();
             var (mastery, full) = (CalvoTixPlugin.FormsNeedMastery, CalvoTixPlugin.FullCutscenes);
             var old = (mastery.Value, full.Value);
             (mastery.Value, full.Value) = (needMastery, cutscenes);
             try { play(Host.StartRun()); }
-            finally { (mastery.Value, full.Value) = old; ReleaseKeys(); }
+            finally { (mastery.Value, full.Value) = old; Host.ReleaseKeys(); U.Step(1); }
         }
 
         [Fact]
         public void TappingTransformPlaysTheFullCutsceneTheFirstTimeThenSwitchesQuickly() => InRun(body =>
         {
             Tap(F);
-            var state = Assert.IsType<TransformState>(State(body));
+            var state = Assert.IsType<TransformState>(Host.State(body));
             Assert.True(state.full && state.invincible && body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
             U.StepSeconds(1.8f); Assert.Equal("BASE", Form(body));
             U.StepSeconds(0.3f); Assert.Equal("SSJ", Form(body));
@@ -77,12 +73,12 @@ namespace CalvoTix.Tests
             foreach (bool first in new[] { true, false })
             {
                 U.StepSeconds(2.1f); Tap(F);
-                var state = Assert.IsType<TransformState>(State(body));
+                var state = Assert.IsType<TransformState>(Host.State(body));
                 Assert.Equal((true, first), (state.full, state.invincible));
                 U.StepSeconds(3.3f); Tap(X, 0.3f);
             }
             body = Host.StartRun(); Tap(F);
-            Assert.True(Assert.IsType<TransformState>(State(body)).invincible);
+            Assert.True(Assert.IsType<TransformState>(Host.State(body)).invincible);
         });
 
         [Fact]

@@ -29,7 +29,7 @@ namespace CalvoTix.Tests
         public static CharacterBody StartRun(string stage = "golemplains")
         {
             Start();
-            foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode))) UnityEngine.StandIn.Release(key);
+            ReleaseKeys();
             // Every run starts where frames and fixed steps line up (each 0.1 s), so key timings repeat.
             for (int i = 0; i < 6 && System.Math.Abs(Time.time * 10.0 - System.Math.Round(Time.time * 10.0)) > 0.02; i++)
                 UnityEngine.StandIn.Step(1);
@@ -37,6 +37,9 @@ namespace CalvoTix.Tests
             UnityEngine.StandIn.Step(2);
             return body;
         }
+
+        public static void ReleaseKeys() { foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode))) UnityEngine.StandIn.Release(key); }
+        public static EntityStates.EntityState State(CharacterBody body, string machine = "Body") => EntityStateMachine.FindByCustomName(body.gameObject, machine).state;
 
         public static bool Logged(string text) => BepInEx.StandIn.LogLines.Any(l => l.Contains(text));
     }

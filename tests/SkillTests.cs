@@ -12,20 +12,13 @@ namespace CalvoTix.Tests
     {
         static CharacterBody Monster(CharacterBody player, Vector3 offset) =>
             RoR2.StandIn.SpawnMonster(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody"), player.footPosition + offset);
-        static object State(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Body").state;
         static void Hold(KeyCode key, float seconds) { Host2.Press(key); Host2.StepSeconds(seconds); Host2.Release(key); }
-        // A fresh run with no key left held by an earlier test.
-        static CharacterBody Run()
-        {
-            foreach (var key in new[] { Keys.skill1Key, Keys.skill2Key, Keys.skill3Key, Keys.skill4Key, Keys.jumpKey }) Host2.Release(key);
-            return Host.StartRun();
-        }
         static EnergyController Ki(CharacterBody b) => b.GetComponent<EnergyController>();
 
         [Fact]
         public void KiPoolStartsFullGrowsWithLevelMasteryAndStocksAndRegenerates()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             Assert.Equal(100f, ki.Max);
             Assert.Equal(100f, ki.Current);
@@ -43,15 +36,15 @@ namespace CalvoTix.Tests
         [Fact]
         public void KiCostSkillsNeedKiTakeTheCostAndCooldownFollowsTheSetting()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             Hold(Keys.skill2Key, 0.1f);
-            Assert.IsType<TenkaBeamCharge>(State(body));
+            Assert.IsType<TenkaBeamCharge>(Host.State(body));
             Assert.Equal(80f, ki.Current, 0);
             Host2.StepSeconds(3f);
             ki.Add(-ki.Current + 5f);
             Hold(Keys.skill2Key, 0.1f);
-            Assert.IsType<FighterMainState>(State(body)); // 5 Ki: the 20 Ki beam does not fire
+            Assert.IsType<FighterMainState>(Host.State(body)); // 5 Ki: the 20 Ki beam does not fire
             ki.Add(100f);
 
             bool Blast() { float k = ki.Current; Hold(Keys.skill4Key, 0.1f); bool fired = ki.Current < k - 5f; Host2.StepSeconds(1f); return fired; }
@@ -72,18 +65,18 @@ namespace CalvoTix.Tests
         [Fact]
         public void KiChargeRefillsWhileHeldWithArmorAndAura()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             ki.Add(-80f);
             Host2.Press(Keys.skill3Key);
             Host2.StepSeconds(1f);
-            Assert.IsType<KiChargeState>(State(body));
+            Assert.IsType<KiChargeState>(Host.State(body));
             Assert.Equal(20f + 16f + 1f, ki.Current, 0);
             Assert.Equal(100f, body.armor);
             Assert.True(body.GetComponent<FormController>().IsChargingKi);
             Host2.Release(Keys.skill3Key);
             Host2.Step(6);
-            Assert.IsType<FighterMainState>(State(body));
+            Assert.IsType<FighterMainState>(Host.State(body));
             Assert.Equal(0f, body.armor);
             Assert.False(body.GetComponent<FormController>().IsChargingKi);
         }
@@ -91,7 +84,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void MeleeComboLungesAtTheTargetHitsGainsKiAndChains()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             var monster = Monster(body, new Vector3(2f, 0f, 8f));
             Host2.StepSeconds(0.2f);
@@ -105,16 +98,16 @@ namespace CalvoTix.Tests
             Assert.True(monster.healthComponent.health < monster.maxHealth - 30f);
             Assert.True(ki.Current > 55f, "Ki gained per hit");
             Host2.StepSeconds(0.5f);
-            Assert.Equal(1, Assert.IsType<TenkaCombo>(State(body)).swingIndex);
+            Assert.Equal(1, Assert.IsType<TenkaCombo>(Host.State(body)).swingIndex);
             Host2.Release(Keys.skill1Key);
             Host2.StepSeconds(1f);
-            Assert.IsType<FighterMainState>(State(body));
+            Assert.IsType<FighterMainState>(Host.State(body));
         }
 
         [Fact]
         public void BeamChargeDrainsMoreAsItGrowsFiresOnReleaseAndExplodesAtItsEnd()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             var front = Monster(body, new Vector3(0f, 0f, 6f));
             Host2.Press(Keys.skill2Key);
@@ -124,10 +117,10 @@ namespace CalvoTix.Tests
             Assert.True(a - b > 4f && b - ki.Current > (a - b) + 1f, "the drain grows with the charge");
             Host2.Release(Keys.skill2Key);
             Host2.Step(3);
-            Assert.IsType<TenkaBeamFire>(State(body));
+            Assert.IsType<TenkaBeamFire>(Host.State(body));
             Host2.StepSeconds(2f);
             Assert.True(front.healthComponent.health < front.maxHealth - 200f);
-            Assert.IsType<FighterMainState>(State(body));
+            Assert.IsType<FighterMainState>(Host.State(body));
 
             // A tap fires at charge ~1 (range ~60): a monster 4 m past the line's end takes only the explosion.
             RoR2.StandIn.Aim(-Vector3.right);
@@ -144,7 +137,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void TrackerPicksTheNearestVisibleEnemyInTheCone()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var tracker = body.GetComponent<FighterTargetTracker>();
             var behind = Monster(body, new Vector3(0f, 0f, -3f));
             Monster(body, new Vector3(5f, 0f, 5f)); // 45 degrees off
@@ -168,7 +161,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void CostFollowsCooldownScaleWithAFloorOfOne()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             body.skillLocator.secondary.cooldownScale = 0.5f;
             body.skillLocator.special.cooldownScale = 0.05f;
@@ -183,14 +176,14 @@ namespace CalvoTix.Tests
         [Fact]
         public void KiStaysWithinZeroAndMaxAndDrainOffIgnoresCosts()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             ki.Add(500f);
             Assert.Equal(100f, ki.Current);
             var monster = Monster(body, new Vector3(0f, 0f, 100f));
             Hold(Keys.skill2Key, 3f); // runs dry at charge ~2.9 and fires by itself: range ~116
             Assert.InRange(ki.Current, 0f, 0.5f); // fired dry, then regen
-            Assert.IsType<TenkaBeamFire>(State(body));
+            Assert.IsType<TenkaBeamFire>(Host.State(body));
             Host2.StepSeconds(2f);
             Assert.True(monster.healthComponent.health < monster.maxHealth, "the charged beam reaches 100 m");
             try
@@ -208,7 +201,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void KiChargeIsSlowerInTheAirAndAboveSixtyPercent()
         {
-            var body = Run();
+            var body = Host.StartRun();
             var ki = Ki(body);
             float Rate(float start)
             {
