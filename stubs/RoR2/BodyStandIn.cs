@@ -55,9 +55,14 @@ namespace RoR2
             UnityEngine.StandIn.LoadScene(stage);
             var def = ScriptableObject.CreateInstance<SceneDef>(); def.name = def.baseSceneName = stage;
             SceneCatalog.mostRecentSceneDef = def;
+            Ground(500f);
+        }
+        // A square world-layer slab whose top is at y = 0.
+        static void Ground(float size)
+        {
             var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(500f, 1f, 500f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(size, 1f, size);
         }
         static CharacterMaster NewMaster(string name, GameObject bodyPrefab, TeamIndex team)
         {

@@ -94,7 +94,7 @@ namespace RoR2.Projectile
                 return;
             }
             transform.position += step;
-            if (dist > 0f) transform.rotation = Quaternion.LookRotation(step);
+            transform.rotation = Quaternion.LookRotation(step);
         }
     }
     public class ProjectileImpactExplosion : MonoBehaviour

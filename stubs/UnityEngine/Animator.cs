@@ -66,7 +66,7 @@ namespace UnityEngine
             parameters.Add(new AnimatorControllerParameter { name = name, type = type, defaultFloat = defaultValue, defaultBool = defaultValue != 0f });
     }
 
-    // A humanoid avatar maps bones to transform names; a bone left out is looked up by its own name (e.g. "LeftHand").
+    // A humanoid avatar: each bone is the transform under the animator named like it (e.g. "LeftHand").
     public sealed class Avatar : Object
     {
         public Avatar(bool isHuman) { this.isHuman = isHuman; }
@@ -233,7 +233,7 @@ namespace UnityEngine
             var l = Target(stateHashName, ref layer, out var s); if (l == null) return;
             Fade(l, s, fixedTransitionDuration, fixedTimeOffset);
         }
-        // Durations and offsets here are fractions of the current and the target state's length.
+        // A cross-fade of seconds into s, starting offset seconds into it; no fade when seconds is 0 or nothing plays yet.
         static void Fade(Layer l, AnimatorState s, float seconds, float offset)
         {
             if (l.next == s) return;

@@ -71,7 +71,7 @@ namespace UnityEngine
         public bool activeSelf => activeSelfF;
         public bool activeInHierarchy { get { for (var t = transform; t != null; t = t.parentT) if (!t.go.activeSelfF) return false; return true; } }
         // Live: active and in a loaded scene. Only live objects get lifecycle messages, frames, physics and searches; a prefab is never live.
-        internal bool live { get { var t = transform; while (t.parentT != null) t = t.parentT; return activeInHierarchy && t.go.sceneData != null && t.go.sceneData.loaded; } }
+        internal bool live { get { var scene = transform.root.go.sceneData; return activeInHierarchy && scene != null && scene.loaded; } }
         public Scene scene => new Scene(transform.root.gameObject.sceneData);
         public void SetActive(bool value)
         {

@@ -211,7 +211,7 @@ namespace UnityEngine
             if (t.IsSerializable && t.Assembly != typeof(object).Assembly)
             {
                 var c = FormatterServices.GetUninitializedObject(t); map[v] = c;
-                foreach (var f in Fields(t)) if (!f.IsNotSerialized) f.SetValue(c, CopyValue(f.GetValue(v), map));
+                CopyFields(v, c, map);
                 return c;
             }
             return v;

@@ -44,7 +44,7 @@ namespace UnityEngine
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
     public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
-    // Colour and alpha keys blended linearly.
+    // Colour and alpha keys, kept in time order.
     [Serializable] public class Gradient
     {
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
@@ -52,20 +52,6 @@ namespace UnityEngine
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = colorKeys.OrderBy(k => k.time).ToArray(); this.alphaKeys = alphaKeys.OrderBy(k => k.time).ToArray();
-        }
-        static (int, int, float) Seg(float[] t, float x)
-        {
-            if (x <= t[0]) return (0, 0, 0f);
-            for (int i = 1; i < t.Length; i++) if (x <= t[i]) return (i - 1, i, (x - t[i - 1]) / Mathf.Max(1e-6f, t[i] - t[i - 1]));
-            return (t.Length - 1, t.Length - 1, 0f);
-        }
-        public Color Evaluate(float time)
-        {
-            var (a, b, f) = Seg(colorKeys.Select(k => k.time).ToArray(), time);
-            Color c = Color.Lerp(colorKeys[a].color, colorKeys[b].color, f);
-            (a, b, f) = Seg(alphaKeys.Select(k => k.time).ToArray(), time);
-            c.a = Mathf.Lerp(alphaKeys[a].alpha, alphaKeys[b].alpha, f);
-            return c;
         }
     }
 
@@ -229,9 +215,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public Color Evaluate(float time, float lerpFactor) =>
-                mode == ParticleSystemGradientMode.Gradient ? gradient?.Evaluate(time) ?? Color.white
-                : mode == ParticleSystemGradientMode.TwoColors ? Color.Lerp(colorMin, colorMax, lerpFactor) : colorMax;
         }
     }
 }
