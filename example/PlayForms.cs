@@ -30,9 +30,7 @@ namespace CalvoTixExample
 
         static void TapFormKey(KeyCode key)
         {
-            UnityEngine.StandIn.Press(key);
-            UnityEngine.StandIn.Step(3);
-            UnityEngine.StandIn.Release(key);
+            Hold(key, 0.05f);
             UnityEngine.StandIn.Step(4);
         }
     }

@@ -15,7 +15,6 @@ namespace CalvoTixExample
             var mastery = body.GetComponent<MasteryController>();
             Text notice = RoR2.StandIn.Hud.GetComponentsInChildren<Text>(true).First(t => t.name == "Notice");
             string Levels() => string.Join(", ", TenkaPlugin.Fighter.Forms.Select(f => $"{f.abbreviation} {MasteryController.GetLevel(body, f)}"));
-            void Hold(KeyCode key, float seconds) { UnityEngine.StandIn.Press(key); UnityEngine.StandIn.StepSeconds(seconds); UnityEngine.StandIn.Release(key); }
             FormDef next = mastery.GetNextLockedForm(out int needed);
             Say($"Mastery: levels {Levels()}; {next?.displayName} needs {needed} more");
             CalvoTixPlugin.MasteryExpMult.Value = 5f;

@@ -17,18 +17,16 @@ namespace CalvoTixExample
             UnityEngine.StandIn.StepSeconds(0.2f);
             HurtBox target = body.GetComponent<FighterTargetTracker>().Target;
             Say($"A Lemurian appears 5 m ahead ({monster.health:0} health); tracked target: {(target ? target.healthComponent.name : "none")}");
-            void Hold(KeyCode key, float seconds, string what)
+            void Use(KeyCode key, float seconds, string what)
             {
                 float health = monster.health;
-                UnityEngine.StandIn.Press(key);
-                UnityEngine.StandIn.StepSeconds(seconds);
-                UnityEngine.StandIn.Release(key);
+                Hold(key, seconds);
                 UnityEngine.StandIn.StepSeconds(2f);
                 Say($"  {what}: Lemurian {health:0} -> {monster.health:0} health, Ki {energy.Current:0.0} / {energy.Max:0.0}");
             }
-            Hold(Keys.skill1Key, 0.1f, "Rush (a lunging punch)");
-            Hold(Keys.skill2Key, 0.8f, "Wave Beam (held 0.8 s, 20 Ki)");
-            Hold(Keys.skill3Key, 1.5f, "Charge Ki (held 1.5 s)");
+            Use(Keys.skill1Key, 0.1f, "Rush (a lunging punch)");
+            Use(Keys.skill2Key, 0.8f, "Wave Beam (held 0.8 s, 20 Ki)");
+            Use(Keys.skill3Key, 1.5f, "Charge Ki (held 1.5 s)");
         }
     }
 }

@@ -67,5 +67,13 @@ namespace CalvoTixExample
         }
 
         static void Say(string line) => Console.WriteLine(line);
+
+        // Holds a key down for a while, then lets it go.
+        static void Hold(KeyCode key, float seconds)
+        {
+            UnityEngine.StandIn.Press(key);
+            UnityEngine.StandIn.StepSeconds(seconds);
+            UnityEngine.StandIn.Release(key);
+        }
     }
 }
