@@ -252,6 +252,8 @@ namespace CalvoTix
             var identity = BodyPrefab.AddComponent<FighterIdentity>();
             identity.survivorId = SurvivorId;
 
+            // Before EnergyController, whose Start fills the pool from a Max that counts mastery.
+            BodyPrefab.AddComponent<MasteryController>();
             BodyPrefab.AddComponent<EnergyController>();
             BodyPrefab.AddComponent<FormController>();
             BodyPrefab.AddComponent<FlightController>();
@@ -261,7 +263,6 @@ namespace CalvoTix
             model.cameraZoom = CameraZoom;
             BodyPrefab.AddComponent<FighterTargetTracker>();
 
-            BodyPrefab.AddComponent<MasteryController>();
             BodyPrefab.AddComponent<FighterHud>();
         }
 

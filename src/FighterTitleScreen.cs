@@ -45,10 +45,10 @@ namespace CalvoTix
             {
                 // A null check means always shown. Each entry is guarded on its own, so one
                 // failure doesn't stop the rest.
-                if (entry.show != null && !entry.show())
-                    continue;
                 try
                 {
+                    if (entry.show != null && !entry.show())
+                        continue;
                     Spawn(entry, scene);
                 }
                 catch (Exception e)

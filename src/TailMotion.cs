@@ -86,7 +86,7 @@ namespace CalvoTix
             Vector3 local = transform.InverseTransformDirection(smoothedVelocity);
             // Sideways motion swings the tail the opposite way; forward and vertical
             // motion bend it about the body's right axis.
-            var target = new Vector2(-local.x, local.z * 0.6f - local.y * 0.5f) * lagPerSpeed;
+            var target = new Vector2(local.x, local.z * 0.6f - local.y * 0.5f) * lagPerSpeed;
             target = Vector2.ClampMagnitude(target, maxLag);
             // A damped spring toward the target bend; the velocity state carries over between
             // frames, which gives the overshoot.

@@ -109,6 +109,27 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
+        public void TailTrailsSidewaysMotionToTheOtherSide()
+        {
+            var rig = new GameObject("TailRig").transform;
+            Transform tail = new GameObject("Tail1").transform, tip = new GameObject("Tail2").transform;
+            tail.SetParent(rig, false);
+            tip.SetParent(tail, false);
+            tip.localPosition = new Vector3(0f, 0f, -1f);
+            rig.gameObject.AddComponent<TailMotion>().swayAngle = 0f;
+            try
+            {
+                foreach (float side in new[] { 1f, -1f })
+                {
+                    for (int i = 0; i < 60; i++) { rig.position += Vector3.right * side * 6f * Engine.frameTime; Engine.Step(); }
+                    Assert.InRange(-side * rig.InverseTransformPoint(tip.position).x, 0.05f, 0.5f);
+                    Engine.StepSeconds(2f);
+                }
+            }
+            finally { Object.DestroyImmediate(rig.gameObject); }
+        }
+
+        [Fact]
         public void EmitterVolumeIsReappliedWhenTheSettingOrTheListenersChange()
         {
             var body = Host.StartRun();

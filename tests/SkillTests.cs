@@ -31,6 +31,10 @@ namespace CalvoTix.Tests
             float before = ki.Current;
             Host2.StepSeconds(2f);
             Assert.Equal(before + 2f * 1.1f, ki.Current, 1); // 1 a second + 0.1 per base mastery level past 1
+            ki = Ki(RoR2.StandIn.NextStage("foggyswamp"));
+            Host2.Step(1);
+            Assert.Equal(100f + 20f, ki.Max);
+            Assert.Equal(ki.Max, ki.Current); // full from the first frame on the next stage, mastery bonus included
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace CalvoTix.Tests
             if (!extrasAdded)
             {
                 extrasAdded = true;
-                FighterTitleScreen.Add(UnityEngine.StandIn.NewPrefab("Broken"), () => extraEntries, () => throw new System.InvalidOperationException("no spot"), () => 1f);
+                FighterTitleScreen.Add(UnityEngine.StandIn.NewPrefab("Broken"), () => extraEntries ? throw new System.InvalidOperationException("unbound setting") : false, () => Vector3.zero, () => 1f);
                 foreach (float height in new[] { 12f, 40f })
                 {
                     GameObject prefab = UnityEngine.StandIn.NewPrefab("Marker" + height);
@@ -66,7 +66,7 @@ namespace CalvoTix.Tests
                 Assert.Equal(180f, low.eulerAngles.y, 2);
                 Assert.Equal(title, low.gameObject.scene);
                 Assert.Single(Placed(title));
-                Assert.True(Host.Logged("Title screen model failed: System.InvalidOperationException: no spot"));
+                Assert.True(Host.Logged("Title screen model failed: System.InvalidOperationException: unbound setting"));
             }
             finally { extraEntries = false; }
         }
