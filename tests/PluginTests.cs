@@ -5,6 +5,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using R2API;
 using RoR2;
+using UnityEngine;
 using Xunit;
 
 namespace CalvoTix.Tests
@@ -27,6 +28,22 @@ namespace CalvoTix.Tests
             Assert.All(settings, s => Assert.Contains(s.Definition.Key + " = ", file));
             File.WriteAllText(path, file.Replace("Hold Time = 0.4", "Hold Time = 0.7"));
             Assert.Equal(0.7f, new ConfigFile(path, false).Bind("Flight", "Hold Time", 0.4f, "").Value); // read on the next start
+            // A hand-edited file: letter keys apply, a mistyped value keeps its default with a warning, the rest applies.
+            File.WriteAllText(path, file.Replace("Transform Key = F", "Transform Key = G").Replace("Ultimate Key = V", "Ultimate Key = Q")
+                .Replace("Hold Time = 0.4", "Hold Time = fast").Replace("Ki Drain = true", "Ki Drain = false"));
+            try
+            {
+                UnityEngine.Object.FindObjectOfType<CalvoTixPlugin>().Config.Reload();
+                Assert.Equal((KeyCode.G, KeyCode.Q, 0.4f, false), (CalvoTixPlugin.TransformKey.Value, CalvoTixPlugin.UltimateKey.Value, CalvoTixPlugin.FlightHoldTime.Value, CalvoTixPlugin.KiDrain.Value));
+                Assert.Single(BepInEx.StandIn.LogLines, l => l.Contains("Warning") && l.Contains("[Flight] Hold Time"));
+                CharacterBody body = Host.StartRun();
+                UnityEngine.StandIn.Press(KeyCode.G);
+                UnityEngine.StandIn.Step(3);
+                UnityEngine.StandIn.Release(KeyCode.G);
+                UnityEngine.StandIn.StepSeconds(4f);
+                Assert.Equal("SSJ", body.GetComponent<FormController>().CurrentForm.abbreviation);
+            }
+            finally { settings.ForEach(s => s.BoxedValue = s.DefaultValue); }
 
             foreach (BuffDef buff in new[] { FighterContent.SkillArmorBuff, FighterContent.SkillSlowBuff, FighterContent.MasteryProgressBuff })
                 Assert.Same(buff, BuffCatalog.GetBuffDef(buff.buffIndex));

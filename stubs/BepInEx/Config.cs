@@ -40,7 +40,13 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => Toml.Write(BoxedValue);
-        public void SetSerializedValue(string value) => BoxedValue = Toml.Read(value, SettingType);
+        // A value that can't be read as the setting's type is ignored with a warning; the entry keeps its value.
+        public void SetSerializedValue(string value)
+        {
+            try { BoxedValue = Toml.Read(value, SettingType); }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+            { StandIn.log.LogWarning($"Setting [{Definition.Section}] {Definition.Key}: \"{value}\" can't be read as {SettingType.Name} and is ignored"); }
+        }
         internal void Write(TextWriter w)
         {
             foreach (var line in Description.Description.Split('\n')) if (line.Trim().Length > 0) w.WriteLine("## " + line.TrimEnd());

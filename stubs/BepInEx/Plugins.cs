@@ -52,7 +52,7 @@ namespace BepInEx
     public static class StandIn
     {
         internal static PluginInfo pending;
-        static readonly ManualLogSource log = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
+        internal static readonly ManualLogSource log = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
         public static readonly List<string> LogLines = new List<string>();
         public static bool EchoToConsole = true;
         public static string ConfigFolder { get => Paths.ConfigPath; set => Paths.ConfigPath = value; }

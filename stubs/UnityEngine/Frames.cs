@@ -333,7 +333,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        Space = 32, A = 97, D = 100, F = 102, R = 114, S = 115, V = 118, W = 119, X = 120,
+        Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         LeftShift = 304, LeftControl = 306, Mouse0 = 323, Mouse1
     }
 
