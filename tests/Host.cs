@@ -38,6 +38,7 @@ namespace CalvoTix.Tests
             return body;
         }
 
+        public static void Tap(KeyCode key) { UnityEngine.StandIn.Press(key); UnityEngine.StandIn.Step(3); UnityEngine.StandIn.Release(key); }
         public static void ReleaseKeys() { foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode))) UnityEngine.StandIn.Release(key); }
         public static EntityStates.EntityState State(CharacterBody body, string machine = "Body") => EntityStateMachine.FindByCustomName(body.gameObject, machine).state;
 

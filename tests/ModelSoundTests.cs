@@ -12,7 +12,6 @@ namespace CalvoTix.Tests
     {
         static Animator AnimatorOf(CharacterBody body) => body.GetComponent<ModelLocator>().modelTransform.GetComponent<Animator>();
         static List<AkSoundEngine.Playing> HeardSince(int from) => RoR2.StandIn.Sounds.Skip(from).ToList();
-        static void Tap(KeyCode key) { Engine.Press(key); Engine.Step(3); Engine.Release(key); }
         static void Kill(CharacterBody body) => body.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f });
         static GameObject Listener => RoR2.StandIn.CameraRig.sceneCam.gameObject;
 
@@ -40,7 +39,7 @@ namespace CalvoTix.Tests
 
             Transform model = animator.transform, hair = model.Find("Hips/Spine/Chest/Neck/Head/Form_SSJ+SSJ2");
             Assert.False(hair.gameObject.activeSelf);
-            Tap(KeyCode.F);
+            Host.Tap(KeyCode.F);
             Engine.StepSeconds(4f);
             Assert.Equal("SSJ", body.GetComponent<FormController>().CurrentForm.abbreviation);
             Assert.True(hair.gameObject.activeSelf);
@@ -56,7 +55,7 @@ namespace CalvoTix.Tests
             try
             {
                 int from = RoR2.StandIn.Sounds.Count;
-                Tap(KeyCode.F);
+                Host.Tap(KeyCode.F);
                 Engine.StepSeconds(4f);
                 var heard = HeardSince(from);
                 var yell = heard.Single(s => s.eventName == "Play_tenka_yell_SSJ");

@@ -37,9 +37,7 @@ namespace CalvoTix.Tests
                 Assert.Equal((KeyCode.G, KeyCode.Q, 0.4f, false), (CalvoTixPlugin.TransformKey.Value, CalvoTixPlugin.UltimateKey.Value, CalvoTixPlugin.FlightHoldTime.Value, CalvoTixPlugin.KiDrain.Value));
                 Assert.Single(BepInEx.StandIn.LogLines, l => l.Contains("Warning") && l.Contains("[Flight] Hold Time"));
                 CharacterBody body = Host.StartRun();
-                UnityEngine.StandIn.Press(KeyCode.G);
-                UnityEngine.StandIn.Step(3);
-                UnityEngine.StandIn.Release(KeyCode.G);
+                Host.Tap(KeyCode.G);
                 UnityEngine.StandIn.StepSeconds(4f);
                 Assert.Equal("SSJ", body.GetComponent<FormController>().CurrentForm.abbreviation);
             }
