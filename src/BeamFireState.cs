@@ -188,7 +188,7 @@ namespace CalvoTix
                     hitTimer = 1f / Mathf.Max(0.1f, settings.hitsPerSecond * atkSpeed);
                     // Attack speed makes the hits come more often.
                     float dmg = settings.DamagePerSecondFor(chargeMult) / Mathf.Max(1, settings.hitsPerSecond);
-                    HitLine(Origin, direction, Range, Radius * CraterRefresh,
+                    HitLine(Origin, direction, Range, Radius,
                         dmg, settings.procCoefficient, settings.force, HitEffect(),
                         settings.stunOnHit ? DamageType.Stun1s : DamageType.Generic);
                 }

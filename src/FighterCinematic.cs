@@ -142,9 +142,12 @@ namespace CalvoTix
                 ? modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
             if (cam.characterModel)
             {
-                cam.hadFadeDisabled = cam.characterModel.disableFade;
+                // A take already playing on this model saved the value from before it; this one
+                // keeps that.
+                var earlier = playing.Find(c => c && c.characterModel == cam.characterModel);
+                cam.hadFadeDisabled = earlier ? earlier.hadFadeDisabled : cam.characterModel.disableFade;
                 // Stops the model fading out when the camera comes close; the previous value is
-                // restored on release.
+                // restored on release by the last take holding the model.
                 cam.characterModel.disableFade = true;
             }
 
@@ -180,7 +183,8 @@ namespace CalvoTix
             rigs.Clear();
             if (characterModel)
             {
-                characterModel.disableFade = hadFadeDisabled;
+                if (!playing.Exists(c => c && c != this && c.characterModel == characterModel))
+                    characterModel.disableFade = hadFadeDisabled;
                 characterModel = null;
             }
         }

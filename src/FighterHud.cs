@@ -510,7 +510,11 @@ namespace CalvoTix
                         ultimateIcon.sprite = form.ultimateIcon;
                         ultimateIcon.color = Color.white;
                     }
-                    else ultimateIcon.color = form.color;
+                    else
+                    {
+                        ultimateIcon.sprite = null;
+                        ultimateIcon.color = form.color;
+                    }
                     // Multiplies the tint after it is chosen, so both the icon and the color
                     // fallback go dim at 40% when energy is short.
                     if (!afford) ultimateIcon.color *= new Color(0.4f, 0.4f, 0.4f, 1f);

@@ -380,7 +380,7 @@ namespace CalvoTix
         }
 
         /// <summary>One step down the lineup (from base: power-ups off).</summary>
-        private void StepDown(int index) => RequestPowerDown(index == 0 ? 0 : FormLineup.GetPreviousForm(survivor, index), true);
+        private void StepDown(int index) => RequestPowerDown(index == 0 ? 0 : FormLineup.GetPreviousForm(survivor, index), index == 0);
 
         /// <summary>Where an empty energy bar sends the form: the form's "energy empty" target if both are held, else base.</summary>
         private int EnergyEmptyTarget(int index)

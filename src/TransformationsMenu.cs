@@ -111,7 +111,7 @@ namespace CalvoTix {
         /// hidden.
         /// </summary>
         static string Percent(float value) =>
-            Mathf.Abs(value) > 0.001f ? string.Format("+{0:0}%", value * 100f) : null;
+            Mathf.Abs(value) > 0.001f ? string.Format("{0:+0;-0}%", value * 100f) : null;
 
         void Update() {
             // While no controller exists, Cleanup runs every frame. It returns at once when

@@ -113,8 +113,8 @@ namespace CalvoTix.Tests
         public void PowerDownStepsDownOnTheWeaponMachineAndAHoldGoesToBaseWithPowerUpsOff() => InRun(body =>
         {
             var rage = body.GetComponent<TenkaRage>();
-            Tap(F); Tap(F); Tap(X); Assert.Equal("SSJ FighterMainState PowerDownState", Now(body));
-            Tap(F, 0.4f); Assert.True(rage.IsActive);
+            Tap(F); Tap(F); Tap(F, 0.4f); Tap(X); Assert.Equal("SSJ FighterMainState PowerDownState", Now(body));
+            Assert.True(rage.IsActive, "a step down from a form keeps the power-ups on");
             U.Press(X); U.StepSeconds(1.9f);
             Assert.Equal("SSJ", Form(body));
             Tap(X, 0.5f); Assert.Equal(("BASE", false), (Form(body), rage.IsActive));
@@ -201,6 +201,12 @@ namespace CalvoTix.Tests
             U.StepSeconds(0.6f); Assert.NotEqual(state.position, rig.currentCameraState.position);
             Assert.Contains(RoR2.StandIn.Sounds, Scream);
             U.StepSeconds(2.7f); Assert.False(rig.hasOverride || take);
+            // Two overlapping takes: the model keeps fading off until the last one ends, then fades again.
+            var model = body.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>();
+            var (first, second) = (FighterCinematicCamera.Play(body, Tenka("SSJ").transformCinematic, Vector3.forward),
+                FighterCinematicCamera.Play(body, Tenka("SSJ").transformCinematic, Vector3.forward));
+            first.Stop(); Assert.True(model.disableFade);
+            second.Stop(); Assert.False(model.disableFade);
         });
 
         [Fact]

@@ -126,9 +126,11 @@ namespace CalvoTix.Tests
             Assert.True(front.healthComponent.health < front.maxHealth - 200f);
             Assert.IsType<FighterMainState>(Host.State(body));
 
-            // A tap fires at charge ~1 (range ~60): a monster 4 m past the line's end takes only the explosion.
+            // A tap fires at charge ~1 (range ~60, radius ~1.2): a monster 4 m past the line's end takes only the
+            // explosion, and one 2.1 m beside the line is not hit.
             RoR2.StandIn.Aim(-Vector3.right);
             var far = Monster(body, new Vector3(-64.5f, 0f, 0f));
+            var side = Monster(body, new Vector3(-28f, 0f, 2.1f));
             var hits = new List<float>();
             void Hit(DamageReport r) { if (r.victimBody == far) hits.Add(r.damageDealt); }
             GlobalEventManager.onServerDamageDealt += Hit;
@@ -136,6 +138,7 @@ namespace CalvoTix.Tests
             finally { GlobalEventManager.onServerDamageDealt -= Hit; }
             Assert.NotEmpty(hits);
             Assert.All(hits, d => Assert.True(d == 24f || d == 48f, "explosion damage 2 x 12 (or its crit): " + d));
+            Assert.Equal(side.maxHealth, side.healthComponent.health);
         }
 
         [Fact]
