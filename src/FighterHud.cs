@@ -547,7 +547,7 @@ namespace CalvoTix
                 net -= form.energyDrainPerSecond * MasteryController.GetDrainMult(body, form) * CalvoTixPlugin.FormEnergyDrainMult.Value;
             // Flight drain is counted only while the body state is FlightState, and sprinting
             // makes it 2.5 times larger. Energy costs are not part of this forecast.
-            if (flight && bodyMachine && bodyMachine.state is FlightState) net -= flight.DrainPerSecond * (body.isSprinting ? 2.5f : 1f);
+            if (flight && bodyMachine && bodyMachine.state is FlightState) net -= flight.DrainPerSecond * (body.isSprinting ? FlightState.BoostDrainMult : 1f);
             return net;
         }
 

@@ -42,12 +42,11 @@ namespace CalvoTix
         /// Looked up once per type load and shared by every instance; CopyActivator falls back to
         /// ActivatorField when this is null or lacks a getter or setter.
         /// </summary>
-        private static readonly PropertyInfo ActivatorProperty = typeof(BaseSkillState).GetProperty("activatorSkillSlot",
-            BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly PropertyInfo ActivatorProperty = typeof(BaseSkillState).GetProperty("activatorSkillSlot", ActivatorFlags);
         // Field may be named activatorSkillSlot or <activatorSkillSlot>k__BackingField depending on the assembly; accept either.
         private static readonly FieldInfo ActivatorField =
-            typeof(BaseSkillState).GetField("activatorSkillSlot", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) ??
-            typeof(BaseSkillState).GetField("<activatorSkillSlot>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            typeof(BaseSkillState).GetField("activatorSkillSlot", ActivatorFlags) ??
+            typeof(BaseSkillState).GetField("<activatorSkillSlot>k__BackingField", ActivatorFlags);
 
         /// <summary>
         /// Any of these components may be absent on the body, so every cached reference can be null

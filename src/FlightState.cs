@@ -147,7 +147,7 @@ namespace CalvoTix
                     if (Energy.Current <= 0f)
                     {
                         // Running dry locks flight out for 5 seconds.
-                        Flight.StartCooldown(5f);
+                        Flight.StartCooldown(FlightController.EmptyKiCooldown);
                         outer.SetNextStateToMain();
                     }
                 }
