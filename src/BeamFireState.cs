@@ -182,10 +182,9 @@ namespace CalvoTix
                 hitTimer -= Time.fixedDeltaTime;
                 if (hitTimer <= 0f)
                 {
-                    float atkSpeed = attackSpeedStat;
                     // At 4 hits per second and 1.5 attack speed the next hit comes in 1/6 s; the
                     // 0.1 floor caps the gap at 10 s.
-                    hitTimer = 1f / Mathf.Max(0.1f, settings.hitsPerSecond * atkSpeed);
+                    hitTimer = 1f / Mathf.Max(0.1f, settings.hitsPerSecond * attackSpeedStat);
                     // Attack speed makes the hits come more often.
                     float dmg = settings.DamagePerSecondFor(chargeMult) / Mathf.Max(1, settings.hitsPerSecond);
                     HitLine(Origin, direction, Range, Radius,

@@ -197,16 +197,16 @@ namespace CalvoTix {
 
 					Renderer part;
 					if (skinned) {
-						SkinnedMeshRenderer part2 = child.AddComponent<SkinnedMeshRenderer>();
-						part2.sharedMesh = parts[i];
+						SkinnedMeshRenderer skinnedPart = child.AddComponent<SkinnedMeshRenderer>();
+						skinnedPart.sharedMesh = parts[i];
 						// Sharing the original's bones and root bone lets the parts deform with
 						// the same skeleton.
-						part2.bones = skinned.bones;
-						part2.rootBone = skinned.rootBone;
-						part2.quality = skinned.quality;
-						part2.updateWhenOffscreen = skinned.updateWhenOffscreen;
-						part2.localBounds = skinned.localBounds;
-						part = part2;
+						skinnedPart.bones = skinned.bones;
+						skinnedPart.rootBone = skinned.rootBone;
+						skinnedPart.quality = skinned.quality;
+						skinnedPart.updateWhenOffscreen = skinned.updateWhenOffscreen;
+						skinnedPart.localBounds = skinned.localBounds;
+						part = skinnedPart;
 					} else {
 						child.AddComponent<MeshFilter>().sharedMesh = parts[i];
 						part = child.AddComponent<MeshRenderer>();

@@ -434,11 +434,11 @@ namespace CalvoTix
             int suffixed = Animator.StringToHash(state + AnimationSuffix);
             // The suffixed clip is used only when it exists on this layer. An empty suffix always
             // uses the plain state name.
-            int shared = AnimationSuffix.Length > 0 && animator.HasState(layer, suffixed)
+            int chosen = AnimationSuffix.Length > 0 && animator.HasState(layer, suffixed)
                 ? suffixed
                 : Animator.StringToHash(state);
-            if (animator.HasState(layer, shared))
-                animator.CrossFadeInFixedTime(shared, 0.08f, layer);
+            if (animator.HasState(layer, chosen))
+                animator.CrossFadeInFixedTime(chosen, 0.08f, layer);
         }
 
         // The follow camera targets the model's eye pivot, so a bigger or smaller model needs the

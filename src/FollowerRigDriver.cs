@@ -47,13 +47,13 @@ namespace CalvoTix
             if (roots.Count == 0) { enabled = false; return; }
 
             // Main bones by name: bones inside a copy are skipped, and the first bone of a name wins.
-            var images = new Dictionary<string, Transform>();
+            var mainBones = new Dictionary<string, Transform>();
             foreach (Transform t in GetComponentsInChildren<Transform>(true))
             {
                 // Without this skip a copy bone could claim the name of a main bone it is meant to
                 // follow.
-                if (IsInside(t, roots) || images.ContainsKey(t.name)) continue;
-                images[t.name] = t;
+                if (IsInside(t, roots) || mainBones.ContainsKey(t.name)) continue;
+                mainBones[t.name] = t;
             }
 
             // Rest rotations are kept relative to the root, so turning the character does not
@@ -74,13 +74,13 @@ namespace CalvoTix
                     if (!copy.name.StartsWith(prefix)) continue;
                     string localName = copy.name.Substring(prefix.Length);
                     // Copy bones with no main bone of that name are left alone.
-                    if (!images.TryGetValue(localName, out Transform image)) continue;
+                    if (!mainBones.TryGetValue(localName, out Transform mainBone)) continue;
                     rig.pairs.Add(new BonePair
                     {
-                        main = image,
+                        main = mainBone,
                         follower = copy,
                         // rotation in root space = toLocal * world
-                        mainRest = toLocal * image.rotation,
+                        mainRest = toLocal * mainBone.rotation,
                         followerRest = toLocal * copy.rotation,
                         depth = Depth(copy)
                     });
@@ -123,7 +123,7 @@ namespace CalvoTix
         private void LateUpdate()
         {
             Quaternion worldRot = transform.rotation;
-            Quaternion fromLocal = Quaternion.Inverse(worldRot);
+            Quaternion toLocal = Quaternion.Inverse(worldRot);
             foreach (Rig rig in rigs)
             {
                 if (!rig.root || !rig.root.activeInHierarchy || rig.hips == null) continue;
@@ -132,7 +132,7 @@ namespace CalvoTix
                     // rotations in root space:
                     // follower = main * mainRest^-1 * followerRest - the main bone's rest-to-current
                     // delta, applied to the copy's own rest pose.
-                    Quaternion rootRot = fromLocal * p.main.rotation * Quaternion.Inverse(p.mainRest);
+                    Quaternion rootRot = toLocal * p.main.rotation * Quaternion.Inverse(p.mainRest);
                     // Converts the root-space result back to world space using the current root
                     // rotation.
                     p.follower.rotation = worldRot * (rootRot * p.followerRest);

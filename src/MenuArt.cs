@@ -85,14 +85,14 @@ public static class MenuArt
     {
         // A 130 px texture gives two 64 px slice corners with a 2 px stretchable middle, so the
         // centre band is what the sliced Image stretches.
-        const int cornerPixels = CornerPixels, size = 130;          // 130 = two 64 px corners + 2 px middle
+        const int size = 130;          // 130 = two 64 px corners + 2 px middle
         // The key holds every argument that changes the pixels, so each distinct style is painted
         // once; borderRatio is rounded to three decimals, so ratios closer than that share one
         // sprite.
         string key = $"box{ColorUtility.ToHtmlStringRGBA(fill)}{ColorUtility.ToHtmlStringRGBA(border)}{borderRatio:0.000}{topOnly}";
         if (sprites.TryGetValue(key, out Sprite cached)) return cached;
 
-        float borderThickness = cornerPixels * borderRatio;
+        float borderThickness = CornerPixels * borderRatio;
         Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
         {
             wrapMode = TextureWrapMode.Clamp,
@@ -103,7 +103,7 @@ public static class MenuArt
         {
             Vector2 point = new Vector2(px + 0.5f, py + 0.5f);
             float half = size / 2f;
-            float corner = topOnly && point.y < half ? 0f : cornerPixels;    // corner-less = square
+            float corner = topOnly && point.y < half ? 0f : CornerPixels;    // corner-less = square
             Vector2 offset = new Vector2(Mathf.Abs(point.x - half), Mathf.Abs(point.y - half)) - (new Vector2(half, half) - new Vector2(corner, corner));
             // Signed distance to a rounded rectangle: negative inside, positive outside. With
             // corner 0 it degenerates to a square edge, which is how topOnly gets square bottom
@@ -122,7 +122,7 @@ public static class MenuArt
         }
         texture.Apply();
         // slice borders: a square bottom only needs a 1 px bottom border
-        Vector4 borders = topOnly ? new Vector4(cornerPixels, 1, cornerPixels, cornerPixels) : new Vector4(cornerPixels, cornerPixels, cornerPixels, cornerPixels);
+        Vector4 borders = topOnly ? new Vector4(CornerPixels, 1, CornerPixels, CornerPixels) : new Vector4(CornerPixels, CornerPixels, CornerPixels, CornerPixels);
         Sprite sprite = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, borders);
         sprites[key] = sprite;
         return sprite;
@@ -163,17 +163,17 @@ public static class MenuArt
         };
         float[] positions = { 0f, 0.3f, 0.75f, 1f };
         Vector2 center = new Vector2(66, 66);
-        Vector2 outstroke = new Vector2(48, 90);
+        Vector2 highlight = new Vector2(48, 90);
         // Distance from the highlight point to the far lower-right corner, so the gradient
         // parameter t stays within 0..1 across the circle.
-        float maxDistance = Vector2.Distance(outstroke, new Vector2(126, 6));
+        float maxDistance = Vector2.Distance(highlight, new Vector2(126, 6));
         Texture2D texture = new Texture2D(132, 132, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
         for (int py = 0; py < 132; py++)
         for (int px = 0; px < 132; px++)
         {
             Vector2 point = new Vector2(px + 0.5f, py + 0.5f);
-            float insideCircle = Vector2.Distance(point, center);
-            float t = Mathf.Clamp01(Vector2.Distance(point, outstroke) / maxDistance);
+            float distanceFromCenter = Vector2.Distance(point, center);
+            float t = Mathf.Clamp01(Vector2.Distance(point, highlight) / maxDistance);
             Color gradient = stops[stops.Length - 1];
             // Finds the stop pair around t and interpolates between them; t past the last position
             // keeps the final stop.
@@ -184,9 +184,9 @@ public static class MenuArt
             }
             // Inside radius 60 the gradient shows; the 6 px band out to radius 66 is the rim,
             // blended over half a pixel each way.
-            Color color = Color.Lerp(ring, gradient, Mathf.Clamp01(60 - insideCircle + 0.5f));
+            Color color = Color.Lerp(ring, gradient, Mathf.Clamp01(60 - distanceFromCenter + 0.5f));
             // Alpha drops to zero at radius 66, the edge of the 132 px texture.
-            color.a = Mathf.Clamp01(66 - insideCircle + 0.5f);
+            color.a = Mathf.Clamp01(66 - distanceFromCenter + 0.5f);
             texture.SetPixel(px, py, color);
         }
         texture.Apply();

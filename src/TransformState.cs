@@ -170,9 +170,9 @@ namespace CalvoTix
             }
             characterMotor.velocity = move;
             // Drive the move direction too, relative to the body's move speed.
-            float displayed = characterBody.moveSpeed;
+            float moveSpeed = characterBody.moveSpeed;
             // Zero move speed gives no move direction rather than dividing by it.
-            characterMotor.moveDirection = displayed > 0.01f ? move / displayed : Vector3.zero;
+            characterMotor.moveDirection = moveSpeed > 0.01f ? move / moveSpeed : Vector3.zero;
 
             if (fixedAge >= duration) outer.SetNextStateToMain();
         }

@@ -283,8 +283,7 @@ namespace CalvoTix {
 
             // the drawn title, orange with a brown outline, drop-shadowed
             var title = NewText("Title", listRoot, MenuArt.DisplayFont, 40f, MenuArt.Hex("#ffb21f"), TextAnchor.MiddleCenter);
-            var tr = (RectTransform)title.transform;
-            Place(tr, S(40f), S(21f), S(21f), top: S(17f));
+            Place((RectTransform)title.transform, S(40f), S(21f), S(21f), top: S(17f));
             title.text = "TRANSFORMATIONS";
             FitText(title, 20f, 40f);
             AddOutline(title, MenuArt.Hex("#7a1200"), 3f);
