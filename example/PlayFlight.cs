@@ -1,4 +1,4 @@
-// The play-through's flight (J11): hold Jump to take off, fly forward and up along the aim, then down to land.
+// The play-through's flight: hold Jump to take off, fly forward and up along the aim, then down to land.
 using CalvoTix;
 using RoR2;
 using UnityEngine;

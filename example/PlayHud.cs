@@ -1,4 +1,4 @@
-// The host's play-through, the HUD part: the fighter's Ki bar and form panel in the game's own HUD (J17).
+// The host's play-through, the HUD part: the fighter's Ki bar and form panel in the game's own HUD.
 using System.Linq;
 using RoR2;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// The play-through's mastery (J15): forms gain EXP in the run until a level-up and the locked form's unlock
+// The play-through's mastery: forms gain EXP in the run until a level-up and the locked form's unlock
 // reach the HUD's notice line; the Transform key then reaches the unlocked form.
 using System.Linq;
 using CalvoTix;

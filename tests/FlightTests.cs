@@ -8,7 +8,7 @@ using K = UnityEngine.KeyCode;
 
 namespace CalvoTix.Tests;
 
-// J11: flight and hover, driven by the keys in a run.
+// Flight and hover, driven by the keys in a run.
 public class FlightTests
 {
     static void Tap(K key) { Press(key); Step(2); Release(key); }

@@ -5,11 +5,11 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
-using U = UnityEngine.StandIn;
+using Engine = UnityEngine.StandIn;
 
 namespace CalvoTix.Tests
 {
-    // Forms in a run from the Transform (F), Power Down (X) and Ultimate (V) keys (J6-J10, J16, J22).
+    // Forms in a run from the Transform (F), Power Down (X) and Ultimate (V) keys.
     public class FormTests : ICameraStateProvider
     {
         const KeyCode F = KeyCode.F, X = KeyCode.X, V = KeyCode.V;
@@ -19,7 +19,7 @@ namespace CalvoTix.Tests
         public bool IsUserControlAllowed(CameraRigController r) => false;
         public bool IsHudAllowed(CameraRigController r) => false;
 
-        static void Tap(KeyCode key, float hold = 0.05f) { U.Press(key); U.StepSeconds(hold); U.Release(key); U.Step(4); }
+        static void Tap(KeyCode key, float hold = 0.05f) { Engine.Press(key); Engine.StepSeconds(hold); Engine.Release(key); Engine.Step(4); }
         static string Form(CharacterBody body) => body.GetComponent<FormController>().CurrentForm.abbreviation;
         // The form, the Body machine's state and the Weapon machine's state.
         static string Now(CharacterBody body) => $"{Form(body)} {Host.State(body).GetType().Name} {Host.State(body, "Weapon").GetType().Name}";
@@ -36,7 +36,7 @@ namespace CalvoTix.Tests
             var old = (mastery.Value, full.Value);
             (mastery.Value, full.Value) = (needMastery, cutscenes);
             try { play(Host.StartRun()); }
-            finally { (mastery.Value, full.Value) = old; Host.ReleaseKeys(); U.Step(1); }
+            finally { (mastery.Value, full.Value) = old; Host.ReleaseKeys(); Engine.Step(1); }
         }
 
         [Fact]
@@ -45,20 +45,20 @@ namespace CalvoTix.Tests
             Tap(F);
             var state = Assert.IsType<TransformState>(Host.State(body));
             Assert.True(state.full && state.invincible && body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
-            U.StepSeconds(1.8f); Assert.Equal("BASE", Form(body));
-            U.StepSeconds(0.3f); Assert.Equal("SSJ", Form(body));
-            U.StepSeconds(1.3f);
+            Engine.StepSeconds(1.8f); Assert.Equal("BASE", Form(body));
+            Engine.StepSeconds(0.3f); Assert.Equal("SSJ", Form(body));
+            Engine.StepSeconds(1.3f);
             Assert.Equal(("SSJ FighterMainState Idle", false), (Now(body), body.HasBuff(RoR2Content.Buffs.HiddenInvincibility)));
-            Tap(X, 0.3f); U.Press(KeyCode.W); Tap(F); U.Release(KeyCode.W); Assert.Equal("SSJ", Form(body));
+            Tap(X, 0.3f); Engine.Press(KeyCode.W); Tap(F); Engine.Release(KeyCode.W); Assert.Equal("SSJ", Form(body));
         });
 
         [Fact]
         public void FormKeysInFlightReturnToFlight() => InRun(body =>
         {
-            U.Press(KeyCode.Space); U.StepSeconds(0.6f);
+            Engine.Press(KeyCode.Space); Engine.StepSeconds(0.6f);
             Tap(F); Assert.Equal("SSJ FlightState Idle", Now(body));
             Tap(X); Assert.Equal("BASE PowerDownState Idle", Now(body));
-            U.StepSeconds(0.3f); Assert.Equal("BASE FlightState Idle", Now(body));
+            Engine.StepSeconds(0.3f); Assert.Equal("BASE FlightState Idle", Now(body));
         }, true, false);
 
         [Fact]
@@ -72,10 +72,10 @@ namespace CalvoTix.Tests
             Tap(X, 0.3f);
             foreach (bool first in new[] { true, false })
             {
-                U.StepSeconds(2.1f); Tap(F);
+                Engine.StepSeconds(2.1f); Tap(F);
                 var state = Assert.IsType<TransformState>(Host.State(body));
                 Assert.Equal((true, first), (state.full, state.invincible));
-                U.StepSeconds(3.3f); Tap(X, 0.3f);
+                Engine.StepSeconds(3.3f); Tap(X, 0.3f);
             }
             body = Host.StartRun(); Tap(F);
             Assert.True(Assert.IsType<TransformState>(Host.State(body)).invincible);
@@ -88,11 +88,11 @@ namespace CalvoTix.Tests
             Time.timeScale = 0f;
             try { Tap(F); }
             finally { Time.timeScale = 1f; }
-            U.Step(3); Assert.Equal("BASE FighterMainState Idle", Now(body));
+            Engine.Step(3); Assert.Equal("BASE FighterMainState Idle", Now(body));
             Ki(body).ExtraRegenPerSecond = -5f; Ki(body).Add(-1000f); Tap(F);
             Assert.Equal(("BASE", true), (Form(body), LoggedSince(log, "Not enough Ki to transform.")));
             Ki(body).ExtraRegenPerSecond = 0f; Ki(body).Add(1000f);
-            U.StepSeconds(2f); Tap(F); Assert.Equal("SSJ", Form(body));
+            Engine.StepSeconds(2f); Tap(F); Assert.Equal("SSJ", Form(body));
             int needed = 3 - MasteryController.GetTotalMastery(body, Host.Tenka.Forms);
             Tap(F);
             Assert.Equal(("SSJ", true), (Form(body), LoggedSince(log, $"Super Tenka 2 needs {needed} more mastery levels.")));
@@ -102,10 +102,10 @@ namespace CalvoTix.Tests
         public void HoldingTransformPastTheHoldTimeActivatesThePowerUpWithoutTransforming() => InRun(body =>
         {
             var rage = body.GetComponent<TenkaRage>();
-            U.Press(F); U.StepSeconds(0.25f);
+            Engine.Press(F); Engine.StepSeconds(0.25f);
             Assert.False(rage.IsActive);
-            U.StepSeconds(0.1f); Assert.True(rage.IsActive);
-            U.Release(F); U.Step(5);
+            Engine.StepSeconds(0.1f); Assert.True(rage.IsActive);
+            Engine.Release(F); Engine.Step(5);
             Assert.Equal("BASE FighterMainState Idle", Now(body));
         });
 
@@ -115,7 +115,7 @@ namespace CalvoTix.Tests
             var rage = body.GetComponent<TenkaRage>();
             Tap(F); Tap(F); Tap(F, 0.4f); Tap(X); Assert.Equal("SSJ FighterMainState PowerDownState", Now(body));
             Assert.True(rage.IsActive, "a step down from a form keeps the power-ups on");
-            U.Press(X); U.StepSeconds(1.9f);
+            Engine.Press(X); Engine.StepSeconds(1.9f);
             Assert.Equal("SSJ", Form(body));
             Tap(X, 0.5f); Assert.Equal(("BASE", false), (Form(body), rage.IsActive));
             Tap(F, 0.4f); Tap(X); Assert.Equal(("BASE", false), (Form(body), rage.IsActive));
@@ -129,12 +129,12 @@ namespace CalvoTix.Tests
             try
             {
                 float before = Ki(body).Current;
-                U.StepSeconds(1f); Assert.Equal(4f * 0.9f * 2f - Ki(body).GetRegenPerSecond(), before - Ki(body).Current, 1);
+                Engine.StepSeconds(1f); Assert.Equal(4f * 0.9f * 2f - Ki(body).GetRegenPerSecond(), before - Ki(body).Current, 1);
             }
             finally { CalvoTixPlugin.FormEnergyDrainMult.Value = 1f; }
-            Ki(body).Add(-(Ki(body).Current - 0.05f)); U.StepSeconds(0.1f);
+            Ki(body).Add(-(Ki(body).Current - 0.05f)); Engine.StepSeconds(0.1f);
             Assert.Equal("SSJ FighterMainState PowerDownState", Now(body));
-            U.StepSeconds(0.5f); Assert.Equal("BASE", Form(body));
+            Engine.StepSeconds(0.5f); Assert.Equal("BASE", Form(body));
         }, false, false);
 
         [Fact]
@@ -152,7 +152,7 @@ namespace CalvoTix.Tests
                     {
                         Mastery(body, "BASE", 3); Tap(F); Tap(F);
                         Assert.Equal("SSJ2", Form(body));
-                        Ki(body).Add(-1000f); U.StepSeconds(0.1f); form = Form(body);
+                        Ki(body).Add(-1000f); Engine.StepSeconds(0.1f); form = Form(body);
                     }, true, false);
                 }
                 finally { (ssj.holdMastery, ssj2.holdMastery, ssj2.energyEmptyForm, ssj2.revertWhenEnergyEmpty) = (0, 0, "SSJ", true); }
@@ -168,7 +168,7 @@ namespace CalvoTix.Tests
             Tap(F); body.skillLocator.special.cooldownScale = 0.5f;
             float before = Ki(body).Current;
             Tap(V); Assert.Equal(("SSJ TenkaUltimate Idle", 15f), (Now(body), MathF.Round(before - Ki(body).Current)));
-            U.StepSeconds(2.2f); Ki(body).Add(-(Ki(body).Current - 10f));
+            Engine.StepSeconds(2.2f); Ki(body).Add(-(Ki(body).Current - 10f));
             int log = BepInEx.StandIn.LogLines.Count;
             Tap(V);
             Assert.Equal(("SSJ FighterMainState Idle", true), (Now(body), LoggedSince(log, "Not enough Ki for Super Wave.")));
@@ -179,8 +179,8 @@ namespace CalvoTix.Tests
         {
             (double, double, double, double) Stats() => (Math.Round(body.damage, 3), Math.Round(body.armor, 3), Math.Round(body.attackSpeed, 3), Math.Round(body.moveSpeed, 3));
             Assert.Equal((12, 0, 1, 7), Stats());
-            Tap(F); Mastery(body, "SSJ", 6); U.Step(2); Assert.Equal((12 * 1.55, 22, 1.22, 7 * 1.22), Stats());
-            U.Press(KeyCode.Mouse1); U.Step(6);
+            Tap(F); Mastery(body, "SSJ", 6); Engine.Step(2); Assert.Equal((12 * 1.55, 22, 1.22, 7 * 1.22), Stats());
+            Engine.Press(KeyCode.Mouse1); Engine.Step(6);
             Assert.Equal((12 * 1.55, 22 + 25, 1.22, 7 * 0.72), Stats());
             Tap(KeyCode.Mouse1, 0f);
         }, true, false);
@@ -198,9 +198,9 @@ namespace CalvoTix.Tests
             Assert.InRange(Vector3.Distance(state.position, chest), 1f, 3f);
             Assert.InRange(Vector3.Angle(state.rotation * Vector3.forward, chest - state.position), 0f, 20f);
             Assert.DoesNotContain(RoR2.StandIn.Sounds, Scream);
-            U.StepSeconds(0.6f); Assert.NotEqual(state.position, rig.currentCameraState.position);
+            Engine.StepSeconds(0.6f); Assert.NotEqual(state.position, rig.currentCameraState.position);
             Assert.Contains(RoR2.StandIn.Sounds, Scream);
-            U.StepSeconds(2.7f); Assert.False(rig.hasOverride || take);
+            Engine.StepSeconds(2.7f); Assert.False(rig.hasOverride || take);
             // Two overlapping takes: the model keeps fading off until the last one ends, then fades again.
             var model = body.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>();
             var (first, second) = (FighterCinematicCamera.Play(body, Tenka("SSJ").transformCinematic, Vector3.forward),
@@ -227,12 +227,12 @@ namespace CalvoTix.Tests
         public void PowerDownIsRefusedInBaseWithNoPowerUpOnAndWhilePoweringDown() => InRun(body =>
         {
             var forms = body.GetComponent<FormController>();
-            forms.RequestPowerDown(0, true); U.Step(3);
+            forms.RequestPowerDown(0, true); Engine.Step(3);
             Assert.Equal("BASE FighterMainState Idle", Now(body));
-            Tap(F, 0.4f); forms.RequestPowerDown(0, false); U.Step(3); Assert.True(body.GetComponent<TenkaRage>().IsActive);
-            Tap(F); Tap(F); forms.RequestPowerDown(1, false); U.Press(KeyCode.LeftShift);
-            U.Step(3); Assert.Equal("SSJ KiChargeState PowerDownState", Now(body));
-            forms.RequestPowerDown(0, true); U.StepSeconds(0.3f); U.Release(KeyCode.LeftShift);
+            Tap(F, 0.4f); forms.RequestPowerDown(0, false); Engine.Step(3); Assert.True(body.GetComponent<TenkaRage>().IsActive);
+            Tap(F); Tap(F); forms.RequestPowerDown(1, false); Engine.Press(KeyCode.LeftShift);
+            Engine.Step(3); Assert.Equal("SSJ KiChargeState PowerDownState", Now(body));
+            forms.RequestPowerDown(0, true); Engine.StepSeconds(0.3f); Engine.Release(KeyCode.LeftShift);
             Assert.Equal("SSJ", Form(body));
         }, false, false);
 

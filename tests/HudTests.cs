@@ -3,7 +3,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Keys = UnityEngine.StandIn;
+using Engine = UnityEngine.StandIn;
 
 namespace CalvoTix.Tests
 {
@@ -22,13 +22,13 @@ namespace CalvoTix.Tests
         }
         static string Text(string path) => Part<Text>(path).text;
         static float Fill(string bar) => ((RectTransform)Part<Image>(bar + "/Fill").transform).anchorMax.x;
-        static void Tap(KeyCode key) { Keys.Press(key); Keys.Step(3); Keys.Release(key); Keys.Step(6); }
+        static void Tap(KeyCode key) { Engine.Press(key); Engine.Step(3); Engine.Release(key); Engine.Step(6); }
 
         [Fact]
         public void KiBarAndFormPanelFollowTheFighterInARun()
         {
             CharacterBody body = Host.StartRun();
-            Keys.StepSeconds(0.6f);
+            Engine.StepSeconds(0.6f);
             var energy = body.GetComponent<EnergyController>();
             Assert.Equal("100 / 100", Text("FighterKiBar/Label"));
             Assert.Equal("+1.0/s", Text("FighterKiBar/RightLabel"));
@@ -44,14 +44,14 @@ namespace CalvoTix.Tests
             // The power-up's portrait meter fills while the rage is on (hold Transform), and empties on Power Down.
             Image meter = Part<Image>("FighterPortraitMeter/Fill");
             Assert.Equal(0f, meter.fillAmount);
-            Keys.Press(KeyCode.F); Keys.StepSeconds(0.4f); Keys.Release(KeyCode.F); Keys.Step(6);
+            Engine.Press(KeyCode.F); Engine.StepSeconds(0.4f); Engine.Release(KeyCode.F); Engine.Step(6);
             Assert.Equal(1f, meter.fillAmount);
             Tap(KeyCode.X);
             Assert.Equal(0f, meter.fillAmount);
 
             // Transformed: name in its colour, ultimate cost, colour icon and tooltip; the drain outruns regen.
             Tap(KeyCode.F);
-            Keys.StepSeconds(3.5f);
+            Engine.StepSeconds(3.5f);
             FormDef ssj = Host.Tenka.Forms[1];
             Text name = Part<Text>("FormNameRow/FormName");
             Assert.Equal(("Super Tenka", ssj.color), (name.text, name.color));
@@ -69,27 +69,27 @@ namespace CalvoTix.Tests
 
             // Short of Ki for the ultimate: the icon dims.
             float drain = CalvoTixPlugin.FormEnergyDrainMult.Value;
-            try { CalvoTixPlugin.FormEnergyDrainMult.Value = 40f; Keys.StepSeconds(1f); }
+            try { CalvoTixPlugin.FormEnergyDrainMult.Value = 40f; Engine.StepSeconds(1f); }
             finally { CalvoTixPlugin.FormEnergyDrainMult.Value = drain; }
-            Keys.Step();
+            Engine.Step();
             Assert.True(energy.Current < 30f);
             Assert.Equal(ssj.color * new Color(0.4f, 0.4f, 0.4f, 1f), icon.color);
 
             // Mastery levels up quickly: the notices show, then clear after their time; every form is unlocked.
             float exp = CalvoTixPlugin.MasteryExpMult.Value;
-            try { CalvoTixPlugin.MasteryExpMult.Value = 100f; Keys.StepSeconds(0.6f); }
+            try { CalvoTixPlugin.MasteryExpMult.Value = 100f; Engine.StepSeconds(0.6f); }
             finally { CalvoTixPlugin.MasteryExpMult.Value = exp; }
             Assert.Equal("Super Tenka 2 Unlocked!", Text("Notice"));
             Assert.Equal("All forms unlocked", Text("InfoRow/Label"));
             Assert.Equal(MasteryController.GetLevel(body, ssj).ToString(), Text("LevelNumber"));
-            Keys.StepSeconds(3.6f);
+            Engine.StepSeconds(3.6f);
             Assert.Equal("", Text("Notice"));
 
             // Show HUD off hides every part; on again shows them.
             GameObject[] parts = { Part<RectTransform>("FighterLeftBars").gameObject, Part<RectTransform>("FighterFormPanel").gameObject, Part<RectTransform>("FighterPortraitMeter").gameObject };
-            try { CalvoTixPlugin.ShowHud.Value = false; Keys.Step(); Assert.All(parts, p => Assert.False(p.activeInHierarchy)); }
+            try { CalvoTixPlugin.ShowHud.Value = false; Engine.Step(); Assert.All(parts, p => Assert.False(p.activeInHierarchy)); }
             finally { CalvoTixPlugin.ShowHud.Value = true; }
-            Keys.Step();
+            Engine.Step();
             Assert.All(parts, p => Assert.True(p.activeInHierarchy));
         }
 
@@ -99,30 +99,30 @@ namespace CalvoTix.Tests
             CharacterBody body = Host.StartRun();
             var energy = body.GetComponent<EnergyController>();
             var bodyMachine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
-            Keys.StepSeconds(0.6f);
+            Engine.StepSeconds(0.6f);
             Tap(KeyCode.F);
-            Keys.StepSeconds(3.5f);
+            Engine.StepSeconds(3.5f);
             try
             {
                 // Charging Ki while transformed: the charge (16 % of 100, halved above 60 %) is added and the upkeep left out.
-                Keys.Press(KeyCode.LeftShift); Keys.StepSeconds(0.3f);
+                Engine.Press(KeyCode.LeftShift); Engine.StepSeconds(0.3f);
                 Assert.IsType<KiChargeState>(bodyMachine.state);
                 Assert.Equal("+9.0/s", Text("FighterKiBar/RightLabel"));
-                Keys.Release(KeyCode.LeftShift); Keys.StepSeconds(0.3f);
+                Engine.Release(KeyCode.LeftShift); Engine.StepSeconds(0.3f);
                 // Flying while transformed: regen 1 - upkeep 2 - flight 2, as the Ki really goes.
-                Keys.Press(KeyCode.Space); Keys.StepSeconds(0.6f);
+                Engine.Press(KeyCode.Space); Engine.StepSeconds(0.6f);
                 Assert.IsType<FlightState>(bodyMachine.state);
                 float before = energy.Current;
                 Assert.Equal("-3.0/s", Text("FighterKiBar/RightLabel"));
-                Keys.StepSeconds(1f);
+                Engine.StepSeconds(1f);
                 Assert.Equal(-3f, energy.Current - before, 1);
                 // Boosting (sprint toggled while moving) drains flight Ki 2.5 times over.
-                Keys.Press(KeyCode.W); Tap(KeyCode.LeftControl); Keys.StepSeconds(0.2f);
+                Engine.Press(KeyCode.W); Tap(KeyCode.LeftControl); Engine.StepSeconds(0.2f);
                 Assert.IsType<FlightState>(bodyMachine.state);
                 Assert.Equal("-6.0/s", Text("FighterKiBar/RightLabel"));
             }
-            finally { foreach (KeyCode key in new[] { KeyCode.LeftShift, KeyCode.Space, KeyCode.W }) Keys.Release(key); }
-            Keys.StepSeconds(0.5f);
+            finally { foreach (KeyCode key in new[] { KeyCode.LeftShift, KeyCode.Space, KeyCode.W }) Engine.Release(key); }
+            Engine.StepSeconds(0.5f);
             Assert.Equal("-1.0/s", Text("FighterKiBar/RightLabel"));
         }
 
@@ -131,9 +131,9 @@ namespace CalvoTix.Tests
         {
             CharacterBody body = Host.StartRun();
             CharacterBody other = RoR2.StandIn.AddPlayer(Host.Tenka.BodyPrefab, new Vector3(3f, 1f, 0f));
-            Keys.StepSeconds(1.2f);
+            Engine.StepSeconds(1.2f);
             Tap(KeyCode.R);
-            Keys.StepSeconds(0.5f);
+            Engine.StepSeconds(0.5f);
             // Only the HUD's target builds into it: one Ki bar, showing the local fighter (who spent Ki on a blast).
             Text ki = Object.FindObjectsOfType<Text>().Single(t => t.name == "Label" && t.transform.parent.name == "FighterKiBar");
             Assert.Equal($"{body.GetComponent<EnergyController>().Current:0} / 100", ki.text);
@@ -144,11 +144,11 @@ namespace CalvoTix.Tests
             try
             {
                 RoR2.StandIn.Hud.localUserViewer = new LocalUser { cachedMaster = other.master };
-                Keys.Step();
+                Engine.Step();
                 Assert.All(parts, p => Assert.False(p.activeSelf));
             }
             finally { RoR2.StandIn.Hud.localUserViewer = viewer; }
-            Keys.Step();
+            Engine.Step();
             Assert.All(parts, p => Assert.True(p.activeSelf));
         }
 
@@ -160,7 +160,7 @@ namespace CalvoTix.Tests
             {
                 CalvoTixPlugin.HudScale.Value = 2f;
                 Host.StartRun();
-                Keys.StepSeconds(0.6f);
+                Engine.StepSeconds(0.6f);
                 Assert.Equal(new Vector2(900f, 168f), Part<RectTransform>("FighterFormPanel").rect.size);
                 Assert.Equal(52f, Part<RectTransform>("FighterKiBar").rect.height);
                 Rect art = Part<Image>("FighterPortraitMeter/Silhouette").sprite.rect;

@@ -9,7 +9,7 @@ using static UnityEngine.StandIn;
 
 namespace CalvoTix.Tests;
 
-// J15: mastery EXP, levels, bonuses and unlocks in a run.
+// Mastery EXP, levels, bonuses and unlocks in a run.
 public class MasteryTests
 {
     static FormDef Form(int index) => Host.Tenka.Forms[index];

@@ -7,7 +7,7 @@ using Engine = UnityEngine.StandIn;
 
 namespace CalvoTix.Tests
 {
-    // Model, sound and death (J24, J25, J28).
+    // Model, sound and death.
     public class ModelSoundTests
     {
         static Animator AnimatorOf(CharacterBody body) => body.GetComponent<ModelLocator>().modelTransform.GetComponent<Animator>();
@@ -16,7 +16,7 @@ namespace CalvoTix.Tests
         static GameObject Listener => RoR2.StandIn.CameraRig.sceneCam.gameObject;
 
         [Fact]
-        public void J24_AnimatorFootstepsAndFormLookFollowTheRun()
+        public void AnimatorFootstepsAndFormLookFollowTheRun()
         {
             var body = Host.StartRun();
             var animator = AnimatorOf(body);
@@ -47,7 +47,7 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
-        public void J25_TransformSoundsPlayOnOneEmitterPerKindAtTheirVolumes()
+        public void TransformSoundsPlayOnOneEmitterPerKindAtTheirVolumes()
         {
             var body = Host.StartRun();
             CalvoTixPlugin.VoiceVolume.Value = 80f;
@@ -75,7 +75,7 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
-        public void J28_KillingTheFighterPlaysTheDeathStateWithSpeedResetAndTheLineOnce()
+        public void KillingTheFighterPlaysTheDeathStateWithSpeedResetAndTheLineOnce()
         {
             var body = Host.StartRun();
             var animator = AnimatorOf(body);
@@ -152,7 +152,7 @@ namespace CalvoTix.Tests
             }
         }
 
-        // Slip: the held camera line was applied with Min, pulling the camera down instead of holding it up.
+        // The held camera line was once applied with Min, pulling the camera down instead of holding it up.
         [Fact]
         public void HeldCameraLineLiftsThePivotOnlyWhileTheBodyIsBelowIt()
         {
@@ -169,7 +169,7 @@ namespace CalvoTix.Tests
             model.ReleaseCameraHeight();
         }
 
-        // Slip: the death line went through PlaySound, ignoring Character Voices and suffixing only the last "|" line.
+        // The death line once went through PlaySound, ignoring Character Voices and suffixing only the last "|" line.
         [Fact]
         public void DeathLineObeysTheVoiceSettingAndSuffixesWhicheverLineIsPicked()
         {

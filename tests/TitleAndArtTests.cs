@@ -82,9 +82,9 @@ namespace CalvoTix.Tests
                 int sounds = RoR2.StandIn.Sounds.Count;
                 GameObject model = RoR2.StandIn.OpenCharacterSelect(Host.Tenka.SurvivorDef).currentDisplay;
                 Animator animator = model.GetComponentInChildren<Animator>();
-                int body = animator.GetLayerIndex("Body");
+                int bodyLayer = animator.GetLayerIndex("Body");
                 UnityEngine.StandIn.Step();
-                Assert.True(animator.GetNextAnimatorStateInfo(body).IsName("SurvivorSelect"));
+                Assert.True(animator.GetNextAnimatorStateInfo(bodyLayer).IsName("SurvivorSelect"));
                 Assert.Empty(Voices(model, sounds));
                 UnityEngine.StandIn.StepSeconds(0.15f);
                 AkSoundEngine.Playing voice = Voices(model, sounds).Single();
