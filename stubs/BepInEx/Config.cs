@@ -87,8 +87,8 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var definition = new ConfigDefinition(section, key); var configDescription = new ConfigDescription(description);
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var definition = new ConfigDefinition(section, key);
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, new ConfigDescription(description));
             entries[definition] = entry;
             if (orphans.TryGetValue(definition, out string text)) { orphans.Remove(definition); entry.SetSerializedValue(text); }
             Save();

@@ -619,7 +619,7 @@ namespace RoR2
     public struct LayerIndex
     {
         public int intVal;
-        public LayerMask mask => (LayerMask)(1 << intVal);
+        public LayerMask mask => 1 << intVal;
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 }, entityPrecise = new LayerIndex { intVal = 15 };
     }
 

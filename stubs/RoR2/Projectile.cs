@@ -41,8 +41,7 @@ namespace RoR2.Projectile
             foreach (var key in new[] { ghostPrefabAddress, ghostPrefabReference })
                 if (key != null && key.RuntimeKeyIsValid()) { var loaded = Addressables.LoadAssetAsync<GameObject>(key.RuntimeKey).WaitForCompletion(); if (loaded) prefab = loaded; }
             if (!prefab) return;
-            var instance = Instantiate(prefab, transform.position, transform.rotation);
-            ghost = instance.GetComponent<ProjectileGhostController>();
+            ghost = Instantiate(prefab, transform.position, transform.rotation).GetComponent<ProjectileGhostController>();
             if (ghost) ghost.authorityTransform = transform;
         }
         void OnDestroy() { if (ghost) Destroy(ghost.gameObject); }

@@ -174,8 +174,7 @@ namespace RoR2
         void Start()
         {
             if (state != null) return;
-            var first = nextState ?? NewState(mainStateType) ?? new Idle();
-            SetState(first);
+            SetState(nextState ?? NewState(mainStateType) ?? new Idle());
         }
         public void SetNextState(EntityState newNextState) { if (newNextState != null) { newNextState.outer = this; nextState = newNextState; } }
         public void SetNextStateToMain() => SetNextState(NewState(mainStateType) ?? new Idle());

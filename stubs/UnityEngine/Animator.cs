@@ -194,8 +194,8 @@ namespace UnityEngine
         static float Length(AnimatorState s) => s.motion && s.motion.length > 0f ? s.motion.length : 1f;
 
         public int GetLayerIndex(string layerName) => controller ? controller.layers.FindIndex(l => l.name == layerName) : -1;
-        Layer Lay(int i) { var r = R; return i >= 0 && i < r.layers.Length ? r.layers[i] : null; }
-        public void SetLayerWeight(int layerIndex, float weight) { var l = Lay(layerIndex); if (l != null && layerIndex > 0) l.weight = Mathf.Clamp01(weight); }
+        Layer LayerAt(int i) { var r = R; return i >= 0 && i < r.layers.Length ? r.layers[i] : null; }
+        public void SetLayerWeight(int layerIndex, float weight) { var l = LayerAt(layerIndex); if (l != null && layerIndex > 0) l.weight = Mathf.Clamp01(weight); }
 
         float Value(int hash) => run.values.TryGetValue(hash, out float v) ? v : 0f;
         void Set(string name, float v) { var r = R; int h = StringToHash(name); if (r.values.ContainsKey(h)) r.values[h] = v; }
@@ -219,7 +219,7 @@ namespace UnityEngine
         {
             state = Find(hash, ref layer);
             if (state == null) { Debug.LogWarning($"Animator.GotoState: State could not be found ({name})"); return null; }
-            return Lay(layer);
+            return LayerAt(layer);
         }
         public void Play(string stateName, int layer, float normalizedTime)
         {
@@ -240,14 +240,14 @@ namespace UnityEngine
             if (seconds <= 0f || l.state == null) { l.state = s; l.time = offset; l.next = null; return; }
             l.next = s; l.nextTime = offset; l.fade = 0f; l.fadeLength = seconds;
         }
-        public bool IsInTransition(int layerIndex) => Lay(layerIndex)?.next != null;
+        public bool IsInTransition(int layerIndex) => LayerAt(layerIndex)?.next != null;
         AnimatorStateInfo Info(int layer, AnimatorState s, float time)
         {
             if (s == null) return default;
             return new AnimatorStateInfo { shortHash = s.nameHash, fullHash = StringToHash(controller.layers[layer].name + "." + s.name), len = Length(s), norm = time / Length(s), looping = s.motion && s.motion.isLooping };
         }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l == null ? default : Info(layerIndex, l.state, l.time); }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { var l = Lay(layerIndex); return l?.next == null ? default : Info(layerIndex, l.next, l.nextTime); }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { var l = LayerAt(layerIndex); return l == null ? default : Info(layerIndex, l.state, l.time); }
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { var l = LayerAt(layerIndex); return l?.next == null ? default : Info(layerIndex, l.next, l.nextTime); }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {

@@ -150,14 +150,14 @@ namespace UnityEngine
         {
             get
             {
-                double X = x, Y = y, Z = z, Wd = w;
-                double m12 = 2 * (Y * Z - Wd * X), m02 = 2 * (X * Z + Wd * Y), m22 = 1 - 2 * (X * X + Y * Y);
-                double m10 = 2 * (X * Y + Wd * Z), m11 = 1 - 2 * (X * X + Z * Z), m20 = 2 * (X * Z - Wd * Y), m00 = 1 - 2 * (Y * Y + Z * Z);
+                double X = x, Y = y, Z = z, W = w;
+                double m12 = 2 * (Y * Z - W * X), m02 = 2 * (X * Z + W * Y), m22 = 1 - 2 * (X * X + Y * Y);
+                double m10 = 2 * (X * Y + W * Z), m11 = 1 - 2 * (X * X + Z * Z), m20 = 2 * (X * Z - W * Y), m00 = 1 - 2 * (Y * Y + Z * Z);
                 double sx = Math.Max(-1, Math.Min(1, -m12)), ex = Math.Asin(sx), ey, ez;
                 if (Math.Abs(sx) < 0.9999999) { ey = Math.Atan2(m02, m22); ez = Math.Atan2(m10, m11); }
                 else { ey = Math.Atan2(-m20, m00); ez = 0; }
-                float W(double r) { float d = (float)(r * 180 / Math.PI % 360); return d < 0f ? d + 360f : d; }
-                return new Vector3(W(ex), W(ey), W(ez));
+                float ToDegrees360(double r) { float d = (float)(r * 180 / Math.PI % 360); return d < 0f ? d + 360f : d; }
+                return new Vector3(ToDegrees360(ex), ToDegrees360(ey), ToDegrees360(ez));
             }
             set => this = Euler(value);
         }

@@ -199,8 +199,7 @@ namespace UnityEngine
         {
             int i = shapes.FindIndex(s => s.name == shapeName);
             if (i < 0) { shapes.Add((shapeName, new List<BlendFrame>())); i = shapes.Count - 1; }
-            var frames = shapes[i].frames;
-            frames.Add(new BlendFrame { weight = frameWeight, dv = (Vector3[])deltaVertices.Clone(), dn = (Vector3[])deltaNormals?.Clone(), dt = (Vector3[])deltaTangents?.Clone() });
+            shapes[i].frames.Add(new BlendFrame { weight = frameWeight, dv = (Vector3[])deltaVertices.Clone(), dn = (Vector3[])deltaNormals?.Clone(), dt = (Vector3[])deltaTangents?.Clone() });
         }
         protected internal override Object CloneObject()
         {
