@@ -22,7 +22,7 @@ namespace CalvoTix.Tests
         }
         static string Text(string path) => Part<Text>(path).text;
         static float Fill(string bar) => ((RectTransform)Part<Image>(bar + "/Fill").transform).anchorMax.x;
-        static void Tap(KeyCode key) { Engine.Press(key); Engine.Step(3); Engine.Release(key); Engine.Step(6); }
+        static void Tap(KeyCode key) { Host.Tap(key); Engine.Step(6); }
 
         [Fact]
         public void KiBarAndFormPanelFollowTheFighterInARun()

@@ -218,7 +218,7 @@ namespace CalvoTix.Tests
                 return rate;
             }
             Assert.Equal(8f, Rate(70f), 2);
-            Engine.Press(KeyCode.Space); Engine.Step(3); Engine.Release(KeyCode.Space); Engine.Step(10);
+            Host.Tap(KeyCode.Space); Engine.Step(10);
             Assert.False(body.characterMotor.isGrounded);
             Assert.Equal(6.4f, Rate(30f), 2);
             Assert.Equal(3.2f, Rate(70f), 2);

@@ -121,7 +121,7 @@ namespace CalvoTix.Tests
 
                 var body = RoR2.StandIn.StartRun(tenka.SurvivorDef);
                 UnityEngine.StandIn.Step(2);
-                UnityEngine.StandIn.Press(KeyCode.F); UnityEngine.StandIn.Step(3); UnityEngine.StandIn.Release(KeyCode.F);
+                Host.Tap(KeyCode.F);
                 UnityEngine.StandIn.StepSeconds(1f);
                 Assert.Equal("Calm Tenka", body.GetComponent<FormController>().CurrentForm.displayName);
 
