@@ -20,6 +20,7 @@ public class FlightTests
     [Fact]
     public void HoldingJumpFliesAlongTheAimWithBoostAndDrainUntilReleased()
     {
+        Host.Start();
         FlightEnergyDrainMult.Value = 1.5f;
         try
         {

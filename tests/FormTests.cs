@@ -140,6 +140,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void EmptyKiGoesToTheEmptyFormOnlyWhenBothFormsAreHeld()
         {
+            Host.Start();
             FormDef ssj = Tenka("SSJ"), ssj2 = Tenka("SSJ2");
             // The form SSJ2 is in right after Ki runs out, with these hold levels and empty-Ki rules.
             string Empty(int hold, int hold2, string to = "SSJ", bool revert = true)

@@ -155,6 +155,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void HudScaleSizesTheHud()
         {
+            Host.Start();
             float scale = CalvoTixPlugin.HudScale.Value;
             try
             {

@@ -18,7 +18,9 @@ public class MasteryTests
     static string Notice() => RoR2.StandIn.Hud.GetComponentsInChildren<Text>(true).Single(t => t.name == "Notice").text;
     static CharacterBody Monster() { var m = RoR2.StandIn.SpawnMonster(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody"), new Vector3(0f, 0f, 2.5f)); Step(2); return m; }
     static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.01f, expected + 0.01f);
-    static float Gain(CharacterBody body, float seconds) { float exp = Data(body).exp[0]; StepSeconds(seconds); return Data(body).exp[0] - exp; }
+    // The base form's EXP since level 1, so a level-up (a crit can bring one) doesn't take from a gain.
+    static float TotalExp(CharacterBody body) => Data(body).exp[0] + Enumerable.Range(1, Data(body).levels[0] - 1).Sum(ExpForNextLevel);
+    static float Gain(CharacterBody body, float seconds) { float exp = TotalExp(body); StepSeconds(seconds); return TotalExp(body) - exp; }
     static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
         victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
     static void Tap(KeyCode key) { Press(key); Step(2); Release(key); }
@@ -26,6 +28,7 @@ public class MasteryTests
     [Fact]
     public void FormsGainMasteryFromTimeAndHitsLevelUpAndUnlockTheLockedForm()
     {
+        Host.Start();
         MasteryExpMult.Value = 10f;
         CharacterBody body = null; float dealt = 0f;
         System.Action<DamageReport> count = r => { if (r.attackerBody == body) dealt += Mathf.Min(r.damageDealt, r.victim.fullCombinedHealth); };

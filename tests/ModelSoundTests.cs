@@ -173,6 +173,7 @@ namespace CalvoTix.Tests
         [Fact]
         public void DeathLineObeysTheVoiceSettingAndSuffixesWhicheverLineIsPicked()
         {
+            Host.Start();
             CalvoTixPlugin.VoiceEnabled.Value = false;
             try
             {
